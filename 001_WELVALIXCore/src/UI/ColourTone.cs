@@ -1,0 +1,6 @@
+/*
+ * Two colour tones to choose from: grey or white.
+ */
+namespace WELVALIX.Core.UI;
+
+public enum ColourTone { Grey, White }

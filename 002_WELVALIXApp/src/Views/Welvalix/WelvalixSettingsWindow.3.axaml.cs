@@ -1,0 +1,18 @@
+using WELVALIX.App.Welvalix;
+using Avalonia.Collections;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
+using Avalonia.Media;
+using Avalonia.Threading;
+using WelvalixSettingsVM = WELVALIX.App.Welvalix.WelvalixSettingsViewModel;
+
+namespace WELVALIX.App.Views.Welvalix;
+
+/// <summary>
+/// Legacy standalone caster Options window.
+/// </summary>
+public partial class WelvalixSettingsWindow : Window
+{
+}
