@@ -40,7 +40,7 @@ namespace WELVALIX.Core.Instruments
     /// <summary>
     /// Typed config for the <c>liveStatus</c> template (tabbed-key-panel plan,
     /// Step B part 2): an N-row label/value grid with an optional level-driven
-    /// banner. Built from a <see cref="SectionDef"/> by the renderer — the typed
+    /// banner. Built from a <see cref="TileDef"/> by the renderer — the typed
     /// twin of
     /// <c>PanelXml.ReadSectionConfig</c>’s <c>fields</c> list.
     /// </summary>
@@ -68,7 +68,7 @@ namespace WELVALIX.Core.Instruments
         /// section title/banner. Missing/malformed entries leave the defaults
         /// (empty).
         /// </summary>
-        public static LiveStatusConfig FromSection(SectionDef section)
+        public static LiveStatusConfig FromSection(TileDef section)
         {
             var fields = ReadFields(section.Config);
             // Title is taken verbatim, and a null BannerColour is turned into "" so consumers need

@@ -11,7 +11,7 @@ namespace WELVALIX.Core.Instruments;
 /// <summary>
 /// A Step-Generator section's title plus its three model-param keys,
 /// its optional Mode / Clamp toggle spans, and banner colour,
-/// all read from a catalogue section's opaque <see cref="SectionDef.Config"/> bag.
+/// all read from a catalogue section's opaque <see cref="TileDef.Config"/> bag.
 /// </summary>
 public sealed record StepGeneratorConfig
 {
@@ -24,7 +24,7 @@ public sealed record StepGeneratorConfig
     public bool ShowClamp { get; init; }
 
     /// <summary>Builds a config from a catalogue section; a missing key reads as empty (omitted).</summary>
-    public static StepGeneratorConfig FromSection(SectionDef section) =>
+    public static StepGeneratorConfig FromSection(TileDef section) =>
         new()
         {
             Title = section.Title, BannerColour = section.BannerColour ?? "",

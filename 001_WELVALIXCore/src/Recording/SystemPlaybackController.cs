@@ -62,7 +62,7 @@ public sealed class SystemPlaybackController
         // untouched.
         if (next == SystemRecordingState.Recording)
             EnterLive();
-        else if (next == SystemRecordingState.NotRecording)
+        else if (next == SystemRecordingState.Idle)
             _deferReload(AutoReloadNewest);
     }
 

@@ -41,9 +41,9 @@ public static class AutoExportPolicy
     {
         // The toggle is checked first: when it is off, no transition ever fires.
         if (!autoExportEnabled) return false;
-        // Only a move into Stopped counts; Recording to Paused, for example, returns false.
-        if (next != RecordingStateEnum.Stopped) return false;
-        // Recording→Stopped and Paused→Stopped fire; Stopped→Stopped, such as a second Stop press,
+        // Only a move into Idle (stopped) counts; Recording to Paused, for example, returns false.
+        if (next != RecordingStateEnum.Idle) return false;
+        // Recording→Idle and Paused→Idle fire; Idle→Idle, such as a second Stop press,
         // does not, because the earlier state was neither Recording nor Paused.
         return prev == RecordingStateEnum.Recording || prev == RecordingStateEnum.Paused;
     }

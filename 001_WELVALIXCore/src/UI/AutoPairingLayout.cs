@@ -90,8 +90,8 @@ public static class AutoPairingLayout
         int col = 0, row = 0;
         foreach (var kind in tiles)
         {
-            // Any kind other than Wide takes one column.
-            int span = kind == TileWidthKind.Wide ? 2 : 1;
+            // Any kind other than Full takes one column.
+            int span = kind == TileWidthKind.Full ? 2 : 1;
             // Defensive clamp: a wide tile on a 1-column grid would be
             // shape-impossible — degrade to narrow rather than throw.
             if (span > columns) span = columns;

@@ -36,7 +36,7 @@ public class ButtonStateManager
     /// below.
     /// </summary>
     private int _xCursorState, _yCursorState, _slopeState, _hvState, _runState;
-    private ConnectPhase _connectPhase = ConnectPhase.Disconnected;
+    private ConnectPhase _connectPhase = ConnectPhase.Idle;
     /// <summary>
     /// Holds the last N of M instruments passed to SetAggregateConnectState; the single-instrument
     /// path stores 1 or 0 out of 1.
@@ -219,7 +219,7 @@ public class ButtonStateManager
     /// Bool setter for callers that only know connected / disconnected. Routes through
     /// <see cref="SetConnectPhase"/> so the connected count is updated as well.
     /// </summary>
-    public void SetConnected(bool connected) => SetConnectPhase(connected ? ConnectPhase.Connected : ConnectPhase.Disconnected);
+    public void SetConnected(bool connected) => SetConnectPhase(connected ? ConnectPhase.Connected : ConnectPhase.Idle);
 
     public void ToggleAdvanced()
     {

@@ -10,7 +10,7 @@ public static class LiveStatusValueFormatter
     {
         // Only the exact unit "A" takes this path.
         if (unit == "A")
-            return EngineeringNotation.FormatCurrent(value, decimals: 3);
+            return EngineeringNotation.FormatCurrent(value, decimalPlaces: 3);
 
         if (string.IsNullOrEmpty(unit))
             return value.ToString("F3", System.Globalization.CultureInfo.InvariantCulture);

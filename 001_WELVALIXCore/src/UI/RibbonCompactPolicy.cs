@@ -8,7 +8,7 @@ namespace WELVALIX.Core.UI;
 
 public static class RibbonCompactPolicy
 {
-    public static bool IsCompact(int ribbonColumnCount, SectionDef section)
+    public static bool IsCompact(int ribbonColumnCount, TileDef section)
     {
         if (ribbonColumnCount <= 1)
             return true;

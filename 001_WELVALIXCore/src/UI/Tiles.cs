@@ -5,6 +5,6 @@ namespace WELVALIX.Core.UI;
 
 public enum TileAxis { Vertical, Horizontal }
 
-public enum TileBias { Left, Right }
+public enum TileBias { None, LeftWeighted, RightWeighted }
 
 public enum TileWidthKind { Full, Half }

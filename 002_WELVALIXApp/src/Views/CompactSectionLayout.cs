@@ -26,7 +26,7 @@ public static class CompactSectionLayout
 	/// Returns <c>true</c> when <paramref name="section"/> should be rendered
 	/// in the compact (half-width) preview layout.
 	/// </summary>
-	public static bool IsCompact(SectionDef section) =>
+	public static bool IsCompact(TileDef section) =>
 		string.Equals(section.Width, "half", StringComparison.OrdinalIgnoreCase);
 
 	/// <summary>

@@ -37,10 +37,10 @@ public static class SectionBuilders
 
     /// <summary>
     /// Builds the wired control for a ribbon section, dispatching on the section type.
-    /// Types without a wired builder fall back to <see cref="Build(SectionDef, int)"/>.
+    /// Types without a wired builder fall back to <see cref="Build(TileDef, int)"/>.
     /// </summary>
     public static Control Build(
-        SectionDef section,
+        TileDef section,
         Action<string, object> onParameter,
         DutIconResolver? dutIconResolver = null,
         Func<string, bool>? isDutSelected = null,
@@ -121,7 +121,7 @@ public static class SectionBuilders
     /// Grid of device-type buttons, built against the subset of DUT tags supplied by the caller.
     /// Each button shows a 48 px icon above its label.
     /// </summary>
-    private static Control BuildDeviceTypeWired(SectionDef section, Action<string, object> onParameter,
+    private static Control BuildDeviceTypeWired(TileDef section, Action<string, object> onParameter,
         DutIconResolver? dutIconResolver, Func<string, bool>? isDutSelected, Func<string, bool>? isDutVisible,
         Func<string, string?>? dutHelpAnchorLookup, Action<string>? setHelpContext,
         IReadOnlyList<string>? dutSubset = null, bool buttonOnBlack = false)
@@ -336,7 +336,7 @@ public static class SectionBuilders
     /// Read-only readout panel: one row per configured field, label on the left and a value block
     /// on the right, with no input events and so no command keys.
     /// </summary>
-    private static Control BuildLiveStatus(SectionDef section)
+    private static Control BuildLiveStatus(TileDef section)
     {
         // LiveStatusConfig parses the section's config; its Fields order fixes the row order.
         var config = LiveStatusConfig.FromSection(section);
@@ -391,7 +391,7 @@ public static class SectionBuilders
 
     // ---- Param Chain sections ----
 
-    private static Control BuildSingleIncDecWired(SectionDef section, Action<string, object> onParameter, string label, string defaultValue, string verbSuffix)
+    private static Control BuildSingleIncDecWired(TileDef section, Action<string, object> onParameter, string label, string defaultValue, string verbSuffix)
     {
         // Shared shape for single-stepper sections: one IncDecControl in a panel, with no option
         // row.
@@ -413,7 +413,7 @@ public static class SectionBuilders
     /// <summary>
     /// Maximum-voltage stepper with a polarity pill and an Auto Z pill under it.
     /// </summary>
-    private static Control BuildCollectorVoltageWired(SectionDef section, Action<string, object> onParameter)
+    private static Control BuildCollectorVoltageWired(TileDef section, Action<string, object> onParameter)
     {
         var panel = new StackPanel { Spacing = 2 };
         var compact = RibbonCompactPolicy.IsCompact(_ribbonColumnCount, section);
@@ -440,7 +440,7 @@ public static class SectionBuilders
     /// <summary>
     /// Maximum-current stepper with one pulse-mode pill.
     /// </summary>
-    private static Control BuildCollectorCurrentWired(SectionDef section, Action<string, object> onParameter)
+    private static Control BuildCollectorCurrentWired(TileDef section, Action<string, object> onParameter)
     {
         var panel = new StackPanel { Spacing = 2 };
         var compact = RibbonCompactPolicy.IsCompact(_ribbonColumnCount, section);
@@ -460,7 +460,7 @@ public static class SectionBuilders
     /// Maximum-power stepper with two text blocks under it for a reading and a warning, neither of
     /// which has input events.
     /// </summary>
-    private static Control BuildCollectorPowerWired(SectionDef section, Action<string, object> onParameter)
+    private static Control BuildCollectorPowerWired(TileDef section, Action<string, object> onParameter)
     {
         var panel = new StackPanel { Spacing = 2 };
         var compact = RibbonCompactPolicy.IsCompact(_ribbonColumnCount, section);
@@ -487,7 +487,7 @@ public static class SectionBuilders
     /// <summary>
     /// Step-size stepper with polarity and current/voltage mode pills laid out left and right.
     /// </summary>
-    private static Control BuildStepSizeWired(SectionDef section, Action<string, object> onParameter)
+    private static Control BuildStepSizeWired(TileDef section, Action<string, object> onParameter)
     {
         var panel = new StackPanel { Spacing = 2 };
         var compact = RibbonCompactPolicy.IsCompact(_ribbonColumnCount, section);
@@ -509,7 +509,7 @@ public static class SectionBuilders
     /// Offset-level stepper with polarity and range pills and a centred hidden warning line below
     /// them.
     /// </summary>
-    private static Control BuildStepOffsetWired(SectionDef section, Action<string, object> onParameter)
+    private static Control BuildStepOffsetWired(TileDef section, Action<string, object> onParameter)
     {
         var panel = new StackPanel { Spacing = 2 };
         var compact = RibbonCompactPolicy.IsCompact(_ribbonColumnCount, section);
@@ -542,7 +542,7 @@ public static class SectionBuilders
     /// Step-count stepper with a maximum readout label on the left and a base/gate pulse pill on
     /// the right.
     /// </summary>
-    private static Control BuildStepCountWired(SectionDef section, Action<string, object> onParameter)
+    private static Control BuildStepCountWired(TileDef section, Action<string, object> onParameter)
     {
         var panel = new StackPanel { Spacing = 2 };
         var compact = RibbonCompactPolicy.IsCompact(_ribbonColumnCount, section);
@@ -563,7 +563,7 @@ public static class SectionBuilders
     /// <summary>
     /// Clamp is display only: one text line, and onParameter is never used.
     /// </summary>
-    private static Control BuildStepClampWired(SectionDef section, Action<string, object> onParameter)
+    private static Control BuildStepClampWired(TileDef section, Action<string, object> onParameter)
     {
         var panel = new StackPanel { Spacing = 2 };
         var clampInfo = new TextBlock { Name = section.Id + "_clamp", Text = "Clamp: On Idle", FontSize = 12, Foreground = new SolidColorBrush(Color.Parse("#AAAAAA")), HorizontalAlignment = HorizontalAlignment.Left, Margin = new Avalonia.Thickness(4, 2, 0, 0) };
@@ -575,7 +575,7 @@ public static class SectionBuilders
     /// Voltage, current and power steppers stacked with small gaps, plus an optional row of pulse
     /// and Auto Z pills switched on by config flags.
     /// </summary>
-    private static Control BuildCollectorSupplyWired(SectionDef section, Action<string, object> onParameter)
+    private static Control BuildCollectorSupplyWired(TileDef section, Action<string, object> onParameter)
     {
         // CollectorSupplyConfig reads the ShowPulse and ShowAutoZ flags from the section.
         var config = CollectorSupplyConfig.FromSection(section);
@@ -632,7 +632,7 @@ public static class SectionBuilders
     /// Step size, offset and count steppers, followed by optional mode and clamp pills chosen by
     /// StepGeneratorConfig.
     /// </summary>
-    private static Control BuildStepGeneratorWired(SectionDef section, Action<string, object> onParameter)
+    private static Control BuildStepGeneratorWired(TileDef section, Action<string, object> onParameter)
     {
         var config = StepGeneratorConfig.FromSection(section);
         var panel = new StackPanel { Spacing = 2 };
@@ -682,7 +682,7 @@ public static class SectionBuilders
 
     // ---- Construct sections from Q3 Construct JSON ----
 
-    private static Control BuildRangeSelectorWired(SectionDef section, Action<string, object> onParameter)
+    private static Control BuildRangeSelectorWired(TileDef section, Action<string, object> onParameter)
     {
         // Range stepper with optional AUTO-RANGE, NULL and SHORT pills beneath it.
         var panel = new StackPanel { Spacing = 2 };
@@ -732,7 +732,7 @@ public static class SectionBuilders
     /// Rate and averaging steppers in one panel, the same pair that the sampleRate and averaging
     /// sections build one at a time.
     /// </summary>
-    private static Control BuildSamplingWired(SectionDef section, Action<string, object> onParameter)
+    private static Control BuildSamplingWired(TileDef section, Action<string, object> onParameter)
     {
         var panel = new StackPanel { Spacing = 2 };
 
@@ -757,7 +757,7 @@ public static class SectionBuilders
     /// <summary>
     /// Rate stepper alone, with the same fixed name and keys as in the combined sampling section.
     /// </summary>
-    private static Control BuildSampleRateWired(SectionDef section, Action<string, object> onParameter)
+    private static Control BuildSampleRateWired(TileDef section, Action<string, object> onParameter)
     {
         var panel = new StackPanel { Spacing = 2 };
         var compact = RibbonCompactPolicy.IsCompact(_ribbonColumnCount, section);
@@ -772,7 +772,7 @@ public static class SectionBuilders
     /// One button per mode listed in the config, in a horizontal row; each button sends its mode
     /// value unchanged.
     /// </summary>
-    private static Control BuildAcquisitionModeWired(SectionDef section, Action<string, object> onParameter)
+    private static Control BuildAcquisitionModeWired(TileDef section, Action<string, object> onParameter)
     {
         var panel = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 2 };
         // A missing "modes" key yields an empty panel without error.
@@ -818,7 +818,7 @@ public static class SectionBuilders
     /// Averaging stepper alone, named "sampling_avg" and sending "sampling.*" keys regardless of
     /// section Id.
     /// </summary>
-    private static Control BuildAveragingWired(SectionDef section, Action<string, object> onParameter)
+    private static Control BuildAveragingWired(TileDef section, Action<string, object> onParameter)
     {
         var panel = new StackPanel { Spacing = 2 };
         var compact = RibbonCompactPolicy.IsCompact(_ribbonColumnCount, section);
@@ -832,7 +832,7 @@ public static class SectionBuilders
     /// <summary>
     /// Voltage stepper with optional polarity and on/off pills, labelled from config.
     /// </summary>
-    private static Control BuildBiasSourceWired(SectionDef section, Action<string, object> onParameter)
+    private static Control BuildBiasSourceWired(TileDef section, Action<string, object> onParameter)
     {
         var panel = new StackPanel { Spacing = 2 };
 
@@ -877,7 +877,7 @@ public static class SectionBuilders
     /// Time/div stepper that, unlike the others, keeps its own position on a ladder and sends the
     /// resulting value; it may also add a time-format selector and a navigation bar.
     /// </summary>
-    private static Control BuildTimebaseWired(SectionDef section, Action<string, object> onParameter)
+    private static Control BuildTimebaseWired(TileDef section, Action<string, object> onParameter)
     {
         // Local seconds-per-division ladder walked by the +/- steppers.
         int timebaseIdx = 2; // 5 s/div default
@@ -950,7 +950,7 @@ public static class SectionBuilders
     /// Y-axis stepper plus mode pills (AUTO, MANUAL, optional FSD, LOG) and an optional polarity
     /// group; the pills track their own highlight locally.
     /// </summary>
-    private static Control BuildYScaleWired(SectionDef section, Action<string, object> onParameter)
+    private static Control BuildYScaleWired(TileDef section, Action<string, object> onParameter)
     {
         var panel = new StackPanel { Spacing = 2 };
         var compact = RibbonCompactPolicy.IsCompact(_ribbonColumnCount, section);
@@ -1143,9 +1143,9 @@ public static class SectionBuilders
     // ---- Original builders ----
 
     /// <summary>
-    /// Builds a section from the generic SectionDef without parameter wiring.
+    /// Builds a section from the generic TileDef without parameter wiring.
     /// </summary>
-    public static Control Build(SectionDef section, int ribbonColumnCount = 2)
+    public static Control Build(TileDef section, int ribbonColumnCount = 2)
     {
         // Sets the shared static column count for this build; the wired overload's fallback path
         // reaches here with the default of 2.
@@ -1179,7 +1179,7 @@ public static class SectionBuilders
     /// <summary>
     /// Unwired range stepper with pills in a wrapping row instead of inside the stepper.
     /// </summary>
-    private static Control BuildRangeSelector(SectionDef section)
+    private static Control BuildRangeSelector(TileDef section)
     {
         var panel = new StackPanel { Spacing = 2 };
 
@@ -1212,7 +1212,7 @@ public static class SectionBuilders
     /// <summary>
     /// Static rate and averaging steppers with fixed texts and no names.
     /// </summary>
-    private static Control BuildSampling(SectionDef section)
+    private static Control BuildSampling(TileDef section)
     {
         var panel = new StackPanel { Spacing = 2 };
 
@@ -1225,7 +1225,7 @@ public static class SectionBuilders
         return panel;
     }
 
-    private static Control BuildBiasSource(SectionDef section)
+    private static Control BuildBiasSource(TileDef section)
     {
         var panel = new StackPanel { Spacing = 2 };
 
@@ -1254,7 +1254,7 @@ public static class SectionBuilders
     /// Static timebase: fixed "5s" text plus the optional selector and navigation bar stacked
     /// directly in the panel.
     /// </summary>
-    private static Control BuildTimebase(SectionDef section)
+    private static Control BuildTimebase(TileDef section)
     {
         var panel = new StackPanel { Spacing = 2 };
 
@@ -1280,7 +1280,7 @@ public static class SectionBuilders
     /// <summary>
     /// Static Y-scale preview: caption, a large AUTO readout, and pill rows without handlers.
     /// </summary>
-    private static Control BuildYScale(SectionDef section)
+    private static Control BuildYScale(TileDef section)
     {
         var panel = new StackPanel { Spacing = 2 };
 
@@ -1328,7 +1328,7 @@ public static class SectionBuilders
     /// File selector whose compact mode uses the static column count, which is 2 when reached
     /// through the wired fallback.
     /// </summary>
-    private static Control BuildFileSelector(SectionDef section)
+    private static Control BuildFileSelector(TileDef section)
     {
         var showGotoButtons = GetConfigBool(section.Config, "showGotoButtons");
         return new FileSelector
@@ -1341,7 +1341,7 @@ public static class SectionBuilders
     /// <summary>
     /// Small text label that stands in for a section type without a real layout.
     /// </summary>
-    private static Control BuildPlaceholder(SectionDef section, string text)
+    private static Control BuildPlaceholder(TileDef section, string text)
     {
         var panel = new TextBlock
         {

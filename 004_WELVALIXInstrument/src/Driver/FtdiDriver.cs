@@ -30,6 +30,12 @@ public static class FtdiDriver
     public const uint FT_PURGE_RX      = (1u << 0);
     public const uint FT_PURGE_TX      = (1u << 1);
 
+    /// <summary>Line settings for FT_SetDataCharacteristics and FT_SetFlowControl.</summary>
+    public const byte   FT_BITS_8      = 8;
+    public const byte   FT_STOP_BITS_1 = 0;
+    public const byte   FT_PARITY_NONE = 0;
+    public const ushort FT_FLOW_NONE   = 0x0000;
+
     [DllImport(DLL, CallingConvention = CallingConvention.StdCall)] public static extern uint FT_CreateDeviceInfoList(out uint numDevices);
     [DllImport(DLL, CallingConvention = CallingConvention.StdCall)] public static extern uint FT_SetVIDPID(uint vid, uint pid);
     /// <summary>

@@ -245,7 +245,7 @@ public sealed partial class WelvalixManager : IDisposable
         try
         {
             var payload = WelvalixProtocol.BuildRegisterWriteBatch(
-                registerAddress: 4,
+                startAddr: 4,
                 new uint[] { (uint)amplitudeCode, (uint)offsetCodeUsed });
             _ftdi.Write(payload, payload.Length);
         }
@@ -278,7 +278,7 @@ public sealed partial class WelvalixManager : IDisposable
         try
         {
             var reset = WelvalixProtocol.BuildRegisterWriteBatch(
-                registerAddress: 1, new uint[] { 0 });
+                startAddr: 1, new uint[] { 0 });
             _ftdi.Write(reset, reset.Length);
         }
         catch { }

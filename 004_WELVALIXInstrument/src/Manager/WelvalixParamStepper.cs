@@ -62,11 +62,11 @@ public static class WelvalixParamStepper
             WelvalixResistance.R1K, WelvalixResistance.R2K, WelvalixResistance.R5K, WelvalixResistance.R10K];
 
     /// <summary>
-    /// Only the Welvalix100 and Tst100 tags get the short ladder; every other tag value falls
-    /// through to the full one.
+    /// Only the WELVALIX100 tag gets the short ladder; every other tag value falls through to the
+    /// full one.
     /// </summary>
     private static WelvalixResistance[] ResistancesForVariant(WelvalixVariantTag variant)
-        => variant is WelvalixVariantTag.Welvalix100 or WelvalixVariantTag.Tst100
+        => variant is WelvalixVariantTag.WELVALIX100
             ? ResistancesWelvalix100
             : ResistancesWelvalix200Plus;
 

@@ -37,7 +37,7 @@ public sealed class WelvalixAutoVoltageController
     public const WelvalixTestVoltage FloorVoltage = WelvalixTestVoltage.V1;
     /// <summary>Coexist: held-Varying frames required, once the frequency ladder has found its eye, before the one deferred downward step is released.</summary>
     public const int CoexistDeferFrames = 20;
-    private static readonly WelvalixVariantTag LadderTag = new WelvalixVariantTag(WelvalixModel.WELVALIX, WelvalixVariant.Standard, plus: false, DeviceKind.Standard);
+    private static readonly WelvalixVariantTag LadderTag = WelvalixVariantTag.WELVALIX100;
 
     public bool Engaged => _engaged;
     /// <summary>The voltage the controller currently holds.</summary>

@@ -11,9 +11,6 @@ namespace WELVALIX.Instrument.Reference;
 public sealed record WelvalixComponentEstimate(double ImpedanceOhms, double PhaseDegrees, double ResistanceOhms, double ReactanceOhms,
     double? CapacitanceFarads, double? InductanceHenries, WelvalixComponentKind Dominant);
 
-/// <summary>What kind of network a (V, I) trace tells us about.</summary>
-public enum WelvalixComponentKind { Resistive, Capacitive, Inductive, Open, Short }
-
 /// <summary>Estimates a series R–C/R–L network from a (V, I) trace: |Z| from the amplitude ratio and sin φ from the trace's shoelace area (positive for a capacitive, leading loop; negative for an inductive, lagging one); R = |Z|·cos φ and |X| = |Z|·|sin φ|, with C or L when a frequency is given.</summary>
 public static class WelvalixComponentEstimator
 {

@@ -57,7 +57,7 @@ public static class WelvalixMiniScopeCells
         // the panel doesn't collapse; every other mode shows no cells.
         if (plan is null || selected is null)
         {
-            if (mode != WelvalixMiniScopeMode.PinBeforeAfter)
+            if (mode != WelvalixMiniScopeMode.PreviousNext)
                 return Array.Empty<Cell>();
             return new[] { Blank, Blank };
         }
@@ -74,7 +74,7 @@ public static class WelvalixMiniScopeCells
         // here.
         int selIdx = sameComp.FindIndex(p => p.Uid == selectedPinUid);
 
-        if (mode == WelvalixMiniScopeMode.PinBeforeAfter)
+        if (mode == WelvalixMiniScopeMode.PreviousNext)
         {
             // The pin before and the pin after the selected one; a blank
             // cell stands in where there is no neighbour.

@@ -5,8 +5,6 @@
  */
 namespace WELVALIX.Instrument.TestPlan;
 
-using WELVALIX.Core.Scope;
-
 /// <summary>
 /// Projects a pin's stored golden signature + capture-time
 /// generator settings into the <see cref="WelvalixScopePlot"/> shape

@@ -19,33 +19,11 @@ public enum WelvalixComponentShape
     Common = 10,
 }
 
-public enum WelvalixEditTarget
-{
-    None = 0,
-    Pin = 1,
-    Component = 2,
-}
-
-public enum WelvalixLabelMode
-{
-    Inside = 0,
-    Outside = 1,
-    OneSide = 2,
-}
-
 public enum WelvalixPinBadge
 {
     None = 0,
     Orphaned = 1,
     Amended = 2,
-}
-
-public enum WelvalixPinLabelSide
-{
-    RightOfDot = 0,
-    LeftOfDot = 1,
-    AboveDot = 2,
-    BelowDot = 3,
 }
 
 public enum WelvalixPlanMatch

@@ -1,5 +1,5 @@
 /*
- * Render formats for a results grid: raw, SI unit or axis-tick style.
+ * Render formats for a results grid: raw, engineering (SI unit) or engineering locked to the axis unit.
  */
 namespace WELVALIX.Core.UI.Cursors;
 
@@ -8,6 +8,6 @@ namespace WELVALIX.Core.UI.Cursors;
 public enum ResultsGridFormat
 {
     Raw,
-    SIUnit,
-    AxisTick,
+    Engineering,
+    EngineeringLockedUnit,
 }

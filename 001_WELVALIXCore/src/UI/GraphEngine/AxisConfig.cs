@@ -158,7 +158,7 @@ public class AxisConfig
                 // prefix text.
                 double multiplier = UnitMode == UnitMode.Locked
                     ? GraphAxisHelper.MultiplierForPrefix(LockedPrefix)
-                    : GraphAxisHelper.AutoSIPrefix(value).mult;
+                    : GraphAxisHelper.AutoSIPrefix(value).multiplier;
                 double scaled = value * multiplier;
                 // Large or tiny scaled values use four significant digits, so 25000 gives
                 // "2.5E+04"; all other values get one decimal, so 42 gives "42.0".

@@ -1,6 +1,6 @@
 /*
- * Two mini scope modes to choose from: PrevNext or Dynamic.
+ * Two mini scope modes to choose from: PreviousNext (the pins before and after) or Dynamic (plan-wide).
  */
 namespace WELVALIX.Core.UI.Welvalix;
 
-public enum WelvalixMiniScopeMode { PrevNext, Dynamic }
+public enum WelvalixMiniScopeMode { PreviousNext, Dynamic }

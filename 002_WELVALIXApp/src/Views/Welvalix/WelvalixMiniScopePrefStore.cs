@@ -61,7 +61,7 @@ namespace WELVALIX.App.Views.Welvalix
         {
             // These defaults are used when the file is missing or unreadable, or holds a mode name
             // that does not parse or a cap not in MaxOptions.
-            var mode = WelvalixMiniScopeMode.TopN;
+            var mode = WelvalixMiniScopeMode.Dynamic;
             var max = 16;
             try
             {
