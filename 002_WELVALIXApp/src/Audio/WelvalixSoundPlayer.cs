@@ -113,7 +113,7 @@ public sealed class WelvalixSoundPlayer
         try
         {
             using var stream = AssetLoader.Open(
-                new Uri($"avares://DALRIRIX.App/Assets/Sounds/{name}.wav"));
+                new Uri($"avares://WELVALIX26.App/Assets/Sounds/{name}.wav"));
 
             using var ms = new MemoryStream();
             stream.CopyTo(ms);

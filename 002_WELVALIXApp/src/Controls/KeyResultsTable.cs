@@ -63,8 +63,8 @@ public partial class KeyResultsTable : UserControl
     public event EventHandler? TextSizeCycled;
 
     public void SetData(IReadOnlyList<KeyLRowData> rows,
-                        IAxisFormat xAxis,
-                        IAxisFormat yAxis,
+                        CursorAxis xAxis,
+                        CursorAxis yAxis,
                         int textMode,
                         string? stepValueLabel = null)
     {
@@ -147,7 +147,7 @@ public partial class KeyResultsTable : UserControl
     }
 
     private static Control BuildRow(KeyLRowData row, int[] widths, double fontSize,
-                                    IAxisFormat? xAxis, IAxisFormat? yAxis, int rowIndex,
+                                    CursorAxis? xAxis, CursorAxis? yAxis, int rowIndex,
                                     bool showHfe, bool showVa)
     {
         // Rows are only slightly taller than the text, so font size 12 gives 13.8 pixels.
@@ -254,12 +254,12 @@ public partial class KeyResultsTable : UserControl
     /// 0.000123456 gives 0.0001235. Otherwise the axis type, base unit, unit mode and locked prefix
     /// go to CursorReadoutFormatter.
     /// </summary>
-    private static string Format(double? v, IAxisFormat? axis)
+    private static string Format(double? v, CursorAxis? axis)
     {
         if (!v.HasValue) return Dash;
         if (axis is null) return v.Value.ToString("G4", CultureInfo.InvariantCulture);
-        return CursorReadoutFormatter.Format(v.Value, axis.AxisType, axis.BaseUnit,
-                                             axis.UnitMode, axis.LockedPrefix);
+        return CursorReadoutFormatter.Format(v.Value, axis.Value.Type, axis.Value.BaseUnit,
+                                             axis.Value.UnitMode, axis.Value.LockedPrefix);
     }
 }
 

@@ -324,7 +324,7 @@ public static class UiTestSuite
         Console.WriteLine("\n[TEST] --- Block 8: Bottom-ribbon right-click ---\n");
 
         // 8.1 — Set PngCapture to Bottom (force)
-        await h.SetPlacement("PngCapture", RibbonPlacement.Bottom, "Force PNG to bottom");
+        await h.SetPlacement("PngCapture", RibbonPlacement.BottomRibbon, "Force PNG to bottom");
         await h.Wait(300, "Bottom ribbon panel auto-shows");
         await h.Capture("8.1_png_on_bottom.png");
 

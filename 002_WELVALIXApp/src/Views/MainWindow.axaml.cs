@@ -29,12 +29,9 @@ using Avalonia.Threading;
 using SkiaSharp;
 using WELVALIX.Core.Comms;
 using WELVALIX.Core.Experiments;
-using WELVALIX.Core.Graphing;
 using WELVALIX.App.Controls;
 using WELVALIX.Core.Settings;
 using WELVALIX.Core.UI;
-using WELVALIX.Core.Cal;
-using WELVALIX.Core.Diagnostics;
 
 namespace WELVALIX.App.Views;
 

@@ -13,6 +13,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using Avalonia.Threading;                 // Dispatcher.UIThread.Post — marshal bg events to UI
 using WELVALIX.Core.Settings;                  // SystemSettings — WelvalixSettings thresholds
 using WELVALIX.Instrument.Manager;

@@ -9,7 +9,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Threading;
-using WELVALIX.App.Assets;
 using WELVALIX.Instrument.Protocol;
 using WELVALIX.Instrument.TestPlan;
 

@@ -12,7 +12,6 @@ namespace WELVALIX.App.Views.Welvalix;
 using WELVALIX.App.Welvalix;
 using WELVALIX.App.Controls;
 using WELVALIX.App.Theming;
-using WELVALIX.Core.Models.Reference;
 using WELVALIX.Core.Settings;
 using WELVALIX.Core.UI;
 using WELVALIX.Instrument.Models;

@@ -326,7 +326,7 @@ public partial class WelvalixPcbView : UserControl
 
         // The Zoom button only flips the mode; the rubber band itself is handled by the pointer
         // handlers.
-        _zoomBtn = new WelvalixZoomButton { Label = "Zoom", IsActive = false };
+        _zoomBtn = new WelvalixPillButton { Label = "Zoom", IsActive = false };
         _zoomBtn.Clicked += (_, _) =>
         {
             _zoomMode = !_zoomMode;
@@ -336,7 +336,7 @@ public partial class WelvalixPcbView : UserControl
 
         // Back starts disabled; PushHistory enables it and ZoomBack disables it again once the
         // history is empty.
-        _backBtn = new WelvalixZoomButton { Label = "Back", IsEnabled = false };
+        _backBtn = new WelvalixPillButton { Label = "Back", IsEnabled = false };
         _backBtn.Clicked += (_, _) => ZoomBack();
         ToolStrip.LeftItems.Add(_backBtn);
 
@@ -763,8 +763,8 @@ public partial class WelvalixPcbView : UserControl
     /// setters still check for null, while internal paths use ! on the assumption that the
     /// constructor has finished.
     /// </summary>
-    private WelvalixZoomButton? _zoomBtn;
-    private WelvalixZoomButton? _backBtn;
+    private WelvalixPillButton? _zoomBtn;
+    private WelvalixPillButton? _backBtn;
     private WelvalixPillButton? _zoomInBtn;
     private WelvalixPillButton? _zoomOutBtn;
     private WelvalixPillButton? _resetBtn;

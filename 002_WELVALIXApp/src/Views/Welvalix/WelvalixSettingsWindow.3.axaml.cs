@@ -6,7 +6,6 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Threading;
-using WelvalixSettingsVM = WELVALIX.App.Welvalix.WelvalixSettingsViewModel;
 
 namespace WELVALIX.App.Views.Welvalix;
 

@@ -8,7 +8,6 @@
  */
 using WELVALIX.App.Controls;
 using WELVALIX.App.Theming;
-using WELVALIX.Core.Oed;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;

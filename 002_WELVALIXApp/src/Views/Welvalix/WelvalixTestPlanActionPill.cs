@@ -17,7 +17,6 @@ using WELVALIX.App;
 using WELVALIX.App.Welvalix;
 using WELVALIX.App.Theming;
 using WELVALIX.App.Controls;
-using WELVALIX.App.Windows;
 
 namespace WELVALIX.App.Views.Welvalix;
 
