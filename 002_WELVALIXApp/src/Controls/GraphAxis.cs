@@ -116,7 +116,7 @@ public sealed class GraphAxis
             return;
         }
 
-        if (RangeMode == RangeMode.Symmetrical)
+        if (RangeMode == RangeMode.FullScale)
         {
             // Ignores the data: FullScale -2 gives -2..2, and 0 falls back to -1..1.
             var fs = System.Math.Abs(FullScale);
@@ -132,7 +132,7 @@ public sealed class GraphAxis
 
         // Both decade types use data magnitudes, so signs are dropped: samples -5 and 2 become 5
         // and 2, are swapped into order, and give bounds 1..10.
-        if (AxisType == AxisType.Decade || AxisType == AxisType.DecadeZeroCentered)
+        if (AxisType == AxisType.Logarithmic || AxisType == AxisType.SymmetricLogarithmic)
         {
             // True log10 decades: decade-aligned bounds around the data magnitudes
             var posMin = _dataMin == double.MaxValue ? LogFloor : System.Math.Max(System.Math.Abs(_dataMin), LogFloor);
@@ -250,8 +250,8 @@ public sealed class GraphAxis
     {
         var ticks = new List<double>();
 
-        bool isDecadeAxis = AxisType == AxisType.DecadeZeroCentered;
-        bool isLogAxis = AxisType == AxisType.Decade;
+        bool isDecadeAxis = AxisType == AxisType.SymmetricLogarithmic;
+        bool isLogAxis = AxisType == AxisType.Logarithmic;
 
         // Only decade axes get explicit major ticks; linear axes get an empty list.
         if (!isDecadeAxis && !isLogAxis) return ticks;
@@ -314,7 +314,7 @@ public sealed class GraphAxis
         // Zero sits at 0.5 and each half runs logarithmically out to the largest magnitude. The +1
         // reserves one decade between zero and LogFloor: with LogFloor 1e-10 and absMax 1000 the
         // range is 14, so 1e-10 maps to about 0.536 and -1 maps to 0.5 - 0.5 × 11/14 ≈ 0.107.
-        if (AxisType == AxisType.DecadeZeroCentered)
+        if (AxisType == AxisType.SymmetricLogarithmic)
         {
             double absMax = System.Math.Max(System.Math.Abs(Min), System.Math.Abs(Max));
             if (absMax <= LogFloor) return 0.5;
@@ -324,7 +324,7 @@ public sealed class GraphAxis
             double frac = (System.Math.Log10(absValue / LogFloor) + 1) / log10Range;
             return value >= 0 ? 0.5 + 0.5 * frac : 0.5 - 0.5 * frac;
         }
-        if (AxisType == AxisType.Decade)
+        if (AxisType == AxisType.Logarithmic)
         {
             // Drops the sign and clamps tiny magnitudes to LogFloor; with Min 0.001 and Max 1000,
             // value 1 gives (0 + 3) / 6 = 0.5.
@@ -349,7 +349,7 @@ public sealed class GraphAxis
     {
         // Undoes Normalize: 0.536 with LogFloor 1e-10 and absMax 1000 gives frac ≈ 0.071, logPos
         // 1, and 10^0 × 1e-10 = 1e-10; points within 1e-9 of 0.5 return exactly 0.
-        if (AxisType == AxisType.DecadeZeroCentered)
+        if (AxisType == AxisType.SymmetricLogarithmic)
         {
             double absMax = System.Math.Max(System.Math.Abs(Min), System.Math.Abs(Max));
             if (absMax <= LogFloor) return 0;
@@ -360,7 +360,7 @@ public sealed class GraphAxis
             double physPos = System.Math.Pow(10, logPos - 1) * LogFloor;
             return normalized >= 0.5 ? physPos : -physPos;
         }
-        if (AxisType == AxisType.Decade)
+        if (AxisType == AxisType.Logarithmic)
         {
             // The result is a power of ten, so it is always positive, even when Max is negative.
             double log10Min = System.Math.Log10(System.Math.Max(System.Math.Abs(Min), LogFloor));
@@ -375,14 +375,14 @@ public sealed class GraphAxis
     {
         // For decade zero-centered axes, divisions are evenly spaced normalized
         // from 0 (bottom) to 1 (top), with 0.5 = zero-crossing.
-        if (AxisType == AxisType.DecadeZeroCentered)
+        if (AxisType == AxisType.SymmetricLogarithmic)
         {
             // Divisions are equal steps of the normalized scale, so with MajorDivisions 4 the
             // middle index 2 lands on 0.5 and returns 0.
             double normalized = division / (double)MajorDivisions;
             return Denormalize(normalized);
         }
-        if (AxisType == AxisType.Decade)
+        if (AxisType == AxisType.Logarithmic)
         {
             double log10Min = System.Math.Log10(System.Math.Max(System.Math.Abs(Min), LogFloor));
             double log10Max = System.Math.Log10(System.Math.Max(System.Math.Abs(Max), LogFloor));
@@ -410,7 +410,7 @@ public sealed class GraphAxis
         if (CustomTickFormatter != null) return CustomTickFormatter(value);
         // For log axes the tick value IS the true log10 decade — format it with
         // the proper unit directly, bypassing the scaled ActiveMultiplier path.
-        if (AxisType == AxisType.Decade || AxisType == AxisType.DecadeZeroCentered)
+        if (AxisType == AxisType.Logarithmic || AxisType == AxisType.SymmetricLogarithmic)
             return AxisConfig.FormatAutoUnit(value, BaseUnit);
 
         // Scales the raw value into the active prefix: 0.0025 with multiplier 1000 displays as 2.5

@@ -650,12 +650,12 @@ public class WelvalixPlot : Control
         get => XAxis.Min;
         // Setting either limit switches the axis to Locked, so auto-ranging stops until AutoScale,
         // ZoomResetAll or ZoomResetForce puts it back to Auto.
-        set { XAxis.RangeMode = GraphEngine.RangeMode.Locked; XAxis.FixedMin = value; }
+        set { XAxis.RangeMode = GraphEngine.RangeMode.Fixed; XAxis.FixedMin = value; }
     }
     public double XMax
     {
         get => XAxis.Max;
-        set { XAxis.RangeMode = GraphEngine.RangeMode.Locked; XAxis.FixedMax = value; }
+        set { XAxis.RangeMode = GraphEngine.RangeMode.Fixed; XAxis.FixedMax = value; }
     }
 
     // ===== Zoom / navigation =====
@@ -684,10 +684,10 @@ public class WelvalixPlot : Control
         // 0, a box from 2 to 5 stores FixedMin 5 and FixedMax 2.
         bool xInv = XAxis.Min > XAxis.Max;
         bool yInv = YAxis.Min > YAxis.Max;
-        XAxis.RangeMode = GraphEngine.RangeMode.Locked;
+        XAxis.RangeMode = GraphEngine.RangeMode.Fixed;
         XAxis.FixedMin = xInv ? maxX : minX;
         XAxis.FixedMax = xInv ? minX : maxX;
-        YAxis.RangeMode = GraphEngine.RangeMode.Locked;
+        YAxis.RangeMode = GraphEngine.RangeMode.Fixed;
         YAxis.FixedMin = yInv ? maxY : minY;
         YAxis.FixedMax = yInv ? minY : maxY;
 
@@ -710,10 +710,10 @@ public class WelvalixPlot : Control
         if (_zoomStack.Count > 0)
         {
             var (oldMinX, oldMaxX, oldMinY, oldMaxY) = _zoomStack.Pop();
-            XAxis.RangeMode = GraphEngine.RangeMode.Locked;
+            XAxis.RangeMode = GraphEngine.RangeMode.Fixed;
             XAxis.FixedMin = oldMinX;
             XAxis.FixedMax = oldMaxX;
-            YAxis.RangeMode = GraphEngine.RangeMode.Locked;
+            YAxis.RangeMode = GraphEngine.RangeMode.Fixed;
             YAxis.FixedMin = oldMinY;
             YAxis.FixedMax = oldMaxY;
             _isZoomed = _zoomStack.Count > 0;
@@ -812,12 +812,12 @@ public class WelvalixPlot : Control
     public double YMin
     {
         get => YAxis.Min;
-        set { YAxis.RangeMode = GraphEngine.RangeMode.Locked; YAxis.FixedMin = value; }
+        set { YAxis.RangeMode = GraphEngine.RangeMode.Fixed; YAxis.FixedMin = value; }
     }
     public double YMax
     {
         get => YAxis.Max;
-        set { YAxis.RangeMode = GraphEngine.RangeMode.Locked; YAxis.FixedMax = value; }
+        set { YAxis.RangeMode = GraphEngine.RangeMode.Fixed; YAxis.FixedMax = value; }
     }
     public string XAxisLabel
     {
@@ -1036,7 +1036,7 @@ public class WelvalixPlot : Control
     {
         // Both logarithmic axis types draw a major line per decade value from MajorTickValues and
         // minor lines at 2 to 9 times each decade.
-        if (axis.AxisType is GraphEngine.AxisType.Log10 or GraphEngine.AxisType.A2_Log10)
+        if (axis.AxisType is GraphEngine.AxisType.Logarithmic or GraphEngine.AxisType.SymmetricLogarithmic)
         {
             // Log axis: a major line per decade, minor lines at 2..9 × each decade
             foreach (double major in axis.MajorTickValues())

@@ -6,8 +6,8 @@
  */
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.Primitives;
-using Avalonia.Interactivity;
+using Avalonia.Automation.Peers;
+using Avalonia.Automation.Provider;
 using Avalonia.LogicalTree;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
@@ -59,7 +59,7 @@ public sealed class UiTestHarness
     public Task RightClickControl(string name, string label) => OnUi(label, () =>
     {
         var c = Find(x => x.Name == name) ?? throw new InvalidOperationException($"no control '{name}'");
-        if (c.ContextFlyout is { } flyout) flyout.ShowAt(c, showAtPointer: true);
+        if (c.ContextFlyout is { } flyout) flyout.ShowAt(c);
         else if (c.ContextMenu is { } menu) menu.Open(c);
         else throw new InvalidOperationException($"'{name}' has no context menu");
     });
@@ -114,11 +114,11 @@ public sealed class UiTestHarness
 
     private static void Click(Control? c, string what)
     {
-        switch (c)
+        if (c is null) throw new InvalidOperationException($"no control {what}");
+        switch (ControlAutomationPeer.CreatePeerForElement(c))
         {
-            case Button b: b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); break;
-            case ToggleButton t: t.IsChecked = !(t.IsChecked ?? false); break;
-            case null: throw new InvalidOperationException($"no control {what}");
+            case IToggleProvider t: t.Toggle(); break;
+            case IInvokeProvider b: b.Invoke(); break;
             default: throw new InvalidOperationException($"{what} is a {c.GetType().Name}, not a button");
         }
     }

@@ -511,7 +511,7 @@ public partial class MainDisplayView : UserControl
             {
                 // Run / pause / stop render only when the aggregated
                 // instrument capabilities allow them.
-                "epic.run"   when  visibility.ShowRun   => new SystemRpsPill(RpsKind.Record, _bus),
+                "epic.run"   when  visibility.ShowRun   => new SystemRpsPill(RpsKind.Run, _bus),
                 "epic.pause" when  visibility.ShowPause => new SystemRpsPill(RpsKind.Pause,  _bus),
                 "epic.stop"  when  visibility.ShowStop  => new SystemRpsPill(RpsKind.Stop,   _bus),
                 // The connect slot expands into one connect pill per pinned

@@ -315,7 +315,7 @@ public partial class MainWindow : Window
             if (n > 0)
             {
                 var worst = _notifications.HighestSeverity;
-                string col = worst == NotificationSeverity.Critical ? "#FF2222"
+                string col = worst == NotificationSeverity.Error ? "#FF2222"
                            : worst == NotificationSeverity.Warning ? "#FFAA00" : "#2288FF";
                 UpdateBadge.Background = new SolidColorBrush(Color.Parse(col));
                 if (UpdateBadge.Child is TextBlock tb)

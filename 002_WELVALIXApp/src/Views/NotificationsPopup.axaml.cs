@@ -47,10 +47,10 @@ public partial class NotificationsPopup : Window
 
     private Control BuildRow(WELVALIX.Core.UI.Notification n)
     {
-        // Any severity not listed falls back to the same colour as Information.
+        // Any severity not listed falls back to the same colour as Info.
         string sevColor = n.Severity switch
         {
-            WELVALIX.Core.UI.NotificationSeverity.Information => "#2288FF",
+            WELVALIX.Core.UI.NotificationSeverity.Info => "#2288FF",
             WELVALIX.Core.UI.NotificationSeverity.Warning => "#FFAA00",
             WELVALIX.Core.UI.NotificationSeverity.Error => "#FF2222",
             _ => "#2288FF",

@@ -100,7 +100,7 @@ public static class WelvalixParamStepper
     }
 
     /// <summary>Nearest member of the fixed voltage ladder to a given mV target.</summary>
-    public static WelvalixTestVoltage NearestVoltage(int targetMv, WelvalixVariantTag variant)
+    public static WelvalixTestVoltage NearestVoltage(int targetMv, WelvalixVariantTag variant = default)
         => NearestByValue(AllVoltages, targetMv, v => (int)v);
 
     /// <summary>Nearest member of the fixed frequency ladder to a given Hz target.</summary>

@@ -1,4 +1,4 @@
 namespace WELVALIX.Core.UI.Cursors;
 
 /// <summary>Cursor identity.</summary>
-public enum CursorId { AX, BX, AY, BY }
+public enum CursorId { XA, XB, YA, YB }

@@ -46,8 +46,8 @@ public static class CursorKeyDispatcher
         int xStep = shift ? 10 : 1;
         double yStep = shift ? 0.1 : 0.01;
 
-        bool isXCursor = lastActive.Value is CursorId.AX or CursorId.BX;
-        bool isYCursor = lastActive.Value is CursorId.AY or CursorId.BY;
+        bool isXCursor = lastActive.Value is CursorId.XA or CursorId.XB;
+        bool isYCursor = lastActive.Value is CursorId.YA or CursorId.YB;
 
         // Left/Right only move AX or BX and Up/Down only AY or BY; a mismatched pair breaks out to
         // the final null, so a Y cursor never moves sideways.

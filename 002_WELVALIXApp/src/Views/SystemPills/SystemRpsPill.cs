@@ -152,10 +152,10 @@ public sealed class SystemRpsPill : Button
             SystemRecordingState.Paused    => RecordingStateEnum.Paused,
             _                              => RecordingStateEnum.Idle,
         };
-        // runEnabled and anyIndicatorEnabled are held constant here, so the look depends only on
+        // isConnected and isWithinStoppingTransient are held constant here, so the look depends only on
         // the recording state and this pill's kind.
         var visual = RecordingPillVisuals.Resolve(
-            runEnabled: true, legacyState, _kind, anyIndicatorEnabled: false);
+            isConnected: true, legacyState, _kind, isWithinStoppingTransient: false);
 
         // Any kind other than Run, Pause or Stop gets no icon.
         _iconImage.Source = _kind switch

@@ -275,7 +275,7 @@ namespace WELVALIX.App.Views.Welvalix
         {
             // Ignored when idle, during runner-driven cursor writes, on an empty selection, or
             // when the pick equals the cursor ignoring case.
-            if (_runner.Mode == WelvalixAutoMode.None) return;
+            if (_runner.Mode == WelvalixAutoMode.Off) return;
             if (_drivingCursor) return;
             string? pin = WelvalixPinSelectionStore.Instance.Get(_instrumentId);
             if (string.IsNullOrEmpty(pin)) return;
@@ -292,7 +292,7 @@ namespace WELVALIX.App.Views.Welvalix
             // §20i: clicking a different pin during an amend capture
             // cancels the amend instead of silently re-targeting the
             // single-pin run.
-            if (_runner.Mode == WelvalixAutoMode.AmendGolden)
+            if (_runner.Mode == WelvalixAutoMode.ManualCapture)
             {
                 Console.WriteLine($"[WELVALIX-UUT] §20i single-pin capture cancelled: selection moved " +
                     $"off the armed pin {_runner.CursorPinUid} -> {pin}");
@@ -326,9 +326,9 @@ namespace WELVALIX.App.Views.Welvalix
             if (string.Equals(plan.Pins.FirstOrDefault(p => p.Uid == _runner.CursorPinUid)?.ComponentUid, compUid,
                               StringComparison.OrdinalIgnoreCase))
                 return;
-            // Takes the component's first pin in plan order whose kind is not Bypass; a component
-            // with only bypass pins leaves the lineup where it is.
-            WelvalixPlanPin? pin = plan.Pins.FirstOrDefault(p => p.ComponentUid == compUid && p.Kind != WelvalixPlanPinKind.Bypass);
+            // Takes the component's first pin in plan order whose kind is not Common; a component
+            // with only common pins leaves the lineup where it is.
+            WelvalixPlanPin? pin = plan.Pins.FirstOrDefault(p => p.ComponentUid == compUid && p.Kind != WelvalixPlanPinKind.Common);
             if (pin == null) return;
 
             // The selection is written before the jump. Otherwise OnMeasurement would see the old
@@ -360,7 +360,7 @@ namespace WELVALIX.App.Views.Welvalix
         public void OnMeasurement(SignatureCapture cap)
         {
             // Frames arriving while no run is active are dropped, not buffered.
-            if (_runner.Mode == WelvalixAutoMode.None) return;
+            if (_runner.Mode == WelvalixAutoMode.Off) return;
 
             // The operator's selection wins. If it differs from the cursor, the runner jumps
             // first, so the frame is judged against the selected pin.
@@ -370,9 +370,9 @@ namespace WELVALIX.App.Views.Welvalix
                 _runner.JumpToPin(pin);
 
             // The activity text is matched against the enum names; a null or unrecognised value
-            // becomes Unknown rather than failing the frame.
+            // counts as Varying (unsettled) rather than failing the frame.
             WelvalixActivity activity =
-                Enum.TryParse(cap.Activity, out WelvalixActivity parsed) ? parsed : WelvalixActivity.Unknown;
+                Enum.TryParse(cap.Activity, out WelvalixActivity parsed) ? parsed : WelvalixActivity.Varying;
             _runner.OnFrame(activity, cap.StableCount, cap);
         }
 
@@ -389,9 +389,9 @@ namespace WELVALIX.App.Views.Welvalix
             if (plan == null) return;
             if (_runner.Mode is WelvalixAutoMode.Capture or WelvalixAutoMode.Test
                                  or WelvalixAutoMode.ManualTest
-                                 or WelvalixAutoMode.AmendGolden)
+                                 or WelvalixAutoMode.ManualCapture)
                 WelvalixCaptureFlash.Instance.Flash(_instrumentId);
-            if (_runner.Mode is WelvalixAutoMode.Capture or WelvalixAutoMode.AmendGolden)
+            if (_runner.Mode is WelvalixAutoMode.Capture or WelvalixAutoMode.ManualCapture)
                 WelvalixSoundPlayer.Instance.Play(WelvalixSound.CaptureSignature);
             else if (_runner.Mode is WelvalixAutoMode.Test or WelvalixAutoMode.ManualTest)
             {
@@ -410,7 +410,7 @@ namespace WELVALIX.App.Views.Welvalix
                 // An amend is applied only when the updated pin is the armed one and the runner is
                 // still in AmendGolden mode.
                 if (_pendingAmend is { } amend && amend.PinUid == pinUid &&
-                    _runner.Mode == WelvalixAutoMode.AmendGolden)
+                    _runner.Mode == WelvalixAutoMode.ManualCapture)
                 {
                     // The document captured at arm time must be the very same object as the open
                     // one. After a swap, the amend is dropped and nothing is credited to either

@@ -42,7 +42,7 @@ public partial class WelvalixBadTestTreeView : UserControl
         FailedTestTree.Items.Clear();
         if (plan is null) return;
 
-        var redBrush = new SolidColorBrush(Color.Parse(WelvalixPinMarkerBuilder.ColourFor(WelvalixPlanPinStatus.Fail)));
+        var redBrush = new SolidColorBrush(Color.Parse(WelvalixPinMarkerBuilder.ColourFor(WelvalixPlanPinStatus.Bad)));
         // Counts every pin, passed or failed, across all groups in display order, so a row's
         // number is its position in the whole plan and passing pins leave gaps: pins 1, 2, 3 with
         // only pin 2 failing show as "2.".
@@ -54,7 +54,7 @@ public partial class WelvalixBadTestTreeView : UserControl
             foreach (var pin in group.Pins.OrderBy(p => p.PinNumber))
             {
                 failCounter++;
-                if (pin.Status == WelvalixPlanPinStatus.Fail)
+                if (pin.Status == WelvalixPlanPinStatus.Bad)
                     failedPins.Add((failCounter, pin));
             }
             // Components with no failing pin get no node at all.

@@ -20,7 +20,7 @@ public sealed class WelvalixBasicModePill : UserControl
         _instrumentId = instrumentId;
         _btn = new WelvalixModeButton("◎", "Basic",
             "Basic mode: clip onto a single component and read it: live V-I scope + signal generator, an estimated R / C / L value, and a page of example signatures to compare against. No test plan needed.",
-            "vitrace.png", legacyGlyphFirst: false);
+            "vitrace.png");
         // A click only writes the mode to the store, and the active look then follows from the
         // Changed event.
         _btn.Clicked += (_, _) => WelvalixWorkspaceModeStore.Instance.Set(_instrumentId, WelvalixWorkspaceMode.Basic);

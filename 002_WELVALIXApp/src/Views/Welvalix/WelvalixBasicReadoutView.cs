@@ -249,7 +249,7 @@ public sealed class WelvalixBasicReadoutView : UserControl, ILayoutToggleHost
         // other than the two cases below do nothing.
         switch (_latch.OnFrame(cap.Activity == "Stable", cap.StableCount))
         {
-            case WelvalixLatchCapture.AutoCapture:
+            case WelvalixLatchCapture.Golden:
                 // Cloning gives the store arrays independent of the capture object.
                 WelvalixBasicHoldStore.Instance.SetReference(
                     _instrumentId,
@@ -258,7 +258,7 @@ public sealed class WelvalixBasicReadoutView : UserControl, ILayoutToggleHost
                 RefreshLatch();
                 break;
 
-            case WelvalixLatchCapture.ManualCapture:
+            case WelvalixLatchCapture.Dut:
                 var v = (double[])cap.Voltages.Clone();
                 var i = (double[])cap.Currents.Clone();
                 WelvalixBasicHoldStore.Instance.SetTest(_instrumentId, v, i);

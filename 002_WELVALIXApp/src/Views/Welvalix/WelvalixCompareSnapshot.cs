@@ -146,10 +146,10 @@ public static class WelvalixCompareSnapshot
     /// </summary>
     private static string KindLabel(WelvalixComponentKind kind) => kind switch
     {
-        WelvalixComponentKind.Capacitor => "CAPACITOR",
-        WelvalixComponentKind.Inductor => "INDUCTOR",
-        WelvalixComponentKind.OpenCircuit => "OPEN CIRCUIT",
-        WelvalixComponentKind.ShortCircuit => "SHORT",
+        WelvalixComponentKind.Capacitive => "CAPACITOR",
+        WelvalixComponentKind.Inductive => "INDUCTOR",
+        WelvalixComponentKind.Open => "OPEN CIRCUIT",
+        WelvalixComponentKind.Short => "SHORT",
         _ => "RESISTOR"
     };
 

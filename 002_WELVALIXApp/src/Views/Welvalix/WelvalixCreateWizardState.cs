@@ -27,7 +27,7 @@ public sealed class WelvalixCreateWizardState
     public IReadOnlyList<(double X, double Y)> Collected => _collected;
 
     public bool IsFreeform => IsActive
-        && Request!.Value.Shape == WelvalixComponentShape.Freeform;
+        && Request!.Value.Shape == WelvalixComponentShape.ConnectorFree;
 
     public bool IsActive => Request is not null;
 
@@ -49,9 +49,9 @@ public sealed class WelvalixCreateWizardState
         _finished = false;
         _anchorPinNumbers = request.Shape switch
         {
-            WelvalixComponentShape.Freeform => Array.Empty<int>(),
+            WelvalixComponentShape.ConnectorFree => Array.Empty<int>(),
             WelvalixComponentShape.Grid when request.Rows > 0 => WelvalixComponentTemplate.GridAnchorPins(request.Rows, request.Cols),
-            WelvalixComponentShape.Rect => WelvalixComponentTemplate.RectAnchorPins(request.PinCount, request.Rows),
+            WelvalixComponentShape.IcRect => WelvalixComponentTemplate.RectAnchorPins(request.PinCount, request.Rows),
             _ => WelvalixComponentTemplate.AnchorPins(request.Shape, request.PinCount)
         };
         // Clears the points, so restarting mid-run discards any earlier clicks.

@@ -212,7 +212,7 @@ public class WelvalixEditPointsPill : UserControl
         }
         // When the picker is not visible, the view gets no domains and no current choice, the same
         // as with no component.
-        var picker = WelvalixDomainPicker.For(plan, comp, propertyOverride: null);
+        var picker = WelvalixDomainPicker.For(plan, comp, workingDomainUid: null);
         _inner.SetDomainOptions(picker.Visible ? picker.Domains : noDomains,
                                 picker.Visible ? picker.Current : null);
     }

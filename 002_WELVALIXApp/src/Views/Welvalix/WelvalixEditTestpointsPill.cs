@@ -231,7 +231,7 @@ public class WelvalixEditTestpointsPill : UserControl
                 list.Add((img.Id, name));
             }
         }
-        var active = WelvalixActiveImage.Resolve(plan).ImageId;
+        var active = WelvalixActiveImage.Resolve(plan).Id;
         _inner.SetImages(list, active);
     }
 
@@ -269,7 +269,7 @@ public class WelvalixEditTestpointsPill : UserControl
     private void ApplyDomainPicker(WelvalixPlanFile? plan)
     {
         var empty = Array.Empty<(string Uid, string Name)>();
-        var model = WelvalixDomainPicker.For(plan, component: null, WelvalixCommonDomainMru.Instance.Current(_instrumentId));
+        var model = WelvalixDomainPicker.For(plan, selected: null, WelvalixCommonDomainMru.Instance.Current(_instrumentId));
         // When the model is hidden, both lists are empty and there is no current value, which
         // clears the picker.
         if (!model.Visible)

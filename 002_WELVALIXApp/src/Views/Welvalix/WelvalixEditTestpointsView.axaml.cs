@@ -172,7 +172,7 @@ public partial class WelvalixEditTestpointsView : UserControl
     /// Raised when Create is clicked while the create state is active.
     /// </summary>
     public event System.Action? CreateCancelled;
-    private WelvalixComponentShape _selectedShape = WelvalixComponentShape.IcDip;
+    private WelvalixComponentShape _selectedShape = WelvalixComponentShape.DIP;
     /// <summary>
     /// Because IcDip starts out selected, Create can be enabled at startup as soon as its pin count
     /// has a selection.
@@ -200,14 +200,14 @@ public partial class WelvalixEditTestpointsView : UserControl
     // Shape options shown in the shapebar, in catalogue order.
     private static readonly (WelvalixComponentShape Shape, string Label)[] ShapeOptions =
     {
-        (WelvalixComponentShape.Single,    "Single Pin"),
+        (WelvalixComponentShape.SinglePin,    "Single Pin"),
         (WelvalixComponentShape.TwoPin,    "2 pin"),
         (WelvalixComponentShape.ThreePin,  "3 pin"),
         (WelvalixComponentShape.FourPin,   "4 pin"),
         (WelvalixComponentShape.FivePin,   "5 pin"),
-        (WelvalixComponentShape.IcDip,     "IC-DIP"),
-        (WelvalixComponentShape.IcSquare,  "IC-Square"),
-        (WelvalixComponentShape.IcRectangle, "IC-Rectangle"),
+        (WelvalixComponentShape.DIP,     "IC-DIP"),
+        (WelvalixComponentShape.QFP,  "IC-Square"),
+        (WelvalixComponentShape.IcRect, "IC-Rectangle"),
         (WelvalixComponentShape.Connector, "Connector"),
         (WelvalixComponentShape.ConnectorFree,   "Connector-Free"),
         (WelvalixComponentShape.Common,    "COMMON"),
@@ -315,7 +315,7 @@ public partial class WelvalixEditTestpointsView : UserControl
         // rebuilt whenever the total changes.
         SizeBox.SelectionChanged += (_, _) =>
         {
-            if (_selectedShape == WelvalixComponentShape.IcRectangle)
+            if (_selectedShape == WelvalixComponentShape.IcRect)
                 RepopulateFirstSide();
             UpdateCreateEnabled();
         };
@@ -475,14 +475,14 @@ public partial class WelvalixEditTestpointsView : UserControl
 
     private static string ShapeTip(WelvalixComponentShape shape) => shape switch
     {
-        WelvalixComponentShape.Single    => "One test point (a single pin).",
+        WelvalixComponentShape.SinglePin    => "One test point (a single pin).",
         WelvalixComponentShape.TwoPin    => "A 2-pin part in a row: resistor, capacitor, diode...",
         WelvalixComponentShape.ThreePin  => "A 3-pin part in a row: transistor, regulator...",
         WelvalixComponentShape.FourPin   => "A 4-pin part in a row.",
         WelvalixComponentShape.FivePin   => "A 5-pin part in a row.",
-        WelvalixComponentShape.IcDip     => "Dual-inline IC: two rows of pins. Set the total pin count, then place row by row.",
-        WelvalixComponentShape.IcSquare  => "Square IC with pins on all four sides (QFP). Set the total pin count.",
-        WelvalixComponentShape.IcRectangle => "Rectangular IC with pins on four sides. Set total pins + the first-side count.",
+        WelvalixComponentShape.DIP     => "Dual-inline IC: two rows of pins. Set the total pin count, then place row by row.",
+        WelvalixComponentShape.QFP  => "Square IC with pins on all four sides (QFP). Set the total pin count.",
+        WelvalixComponentShape.IcRect => "Rectangular IC with pins on four sides. Set total pins + the first-side count.",
         WelvalixComponentShape.Connector => "Connector with a pin grid. Set rows x columns.",
         WelvalixComponentShape.ConnectorFree   => "Connector with no fixed count: pins are added as you click.",
         WelvalixComponentShape.Common    => "COMMON (reference) attach point - one click. Often ground, but can be a rail (+HT, +12V) or a bridged speaker output. Never tested; it halts the Auto walk so you can move the COMMON lead.",
@@ -511,7 +511,7 @@ public partial class WelvalixEditTestpointsView : UserControl
 
         var isConnector = _selectedShape == WelvalixComponentShape.Connector;
         var isFreePin   = _selectedShape == WelvalixComponentShape.ConnectorFree;
-        var isRect      = _selectedShape == WelvalixComponentShape.IcRectangle;
+        var isRect      = _selectedShape == WelvalixComponentShape.IcRect;
 
         // Size options.
         var counts = WelvalixComponentSizeCatalogue.ValidPinCounts(_selectedShape);
@@ -576,7 +576,7 @@ public partial class WelvalixEditTestpointsView : UserControl
                 sizeOk = RowsBox.SelectedIndex >= 0
                          && ColsBox.SelectedIndex >= 0;
                 break;
-            case WelvalixComponentShape.IcRectangle:
+            case WelvalixComponentShape.IcRect:
                 sizeOk = SizeBox.SelectedIndex >= 0
                          && FirstSideBox.SelectedIndex >= 0;
                 break;
@@ -602,7 +602,7 @@ public partial class WelvalixEditTestpointsView : UserControl
                 // Example: the default 4 rows by 16 columns gives 64 pins.
                 pinCount = rows * cols;
                 break;
-            case WelvalixComponentShape.IcRectangle:
+            case WelvalixComponentShape.IcRect:
                 if (SizeBox.SelectedIndex < 0 || FirstSideBox.SelectedIndex < 0) return;
                 pinCount = (int)SizeBox.SelectedItem!;
                 // The first-side count travels in the rows field of the request, and cols stays 0.

@@ -20,7 +20,7 @@ namespace WELVALIX.App.Views.Welvalix
         {
             var btn = new WelvalixModeButton("📁", "File",
                 "Open or create a test plan (.ept) or a per-board test (.uut). Click for the four options.",
-                imageAsset: "FileOpenCompact.png", showArrow: false);
+                iconFile: "FileOpenCompact.png");
 
             var panel = new StackPanel { Orientation = Orientation.Vertical, Spacing = 4 };
             panel.Children.Add(new WelvalixOpenUutPill(instrumentId));

@@ -35,7 +35,7 @@ namespace WELVALIX.App.Views.Welvalix
             // The lock keeps reads and writes from different threads apart; an unknown id falls
             // back to Live, so IsLatched and IsLocked are both false for it.
             lock (_lock)
-                return _stage.TryGetValue(instrumentId, out var s) ? s : WelvalixLatchStage.Live;
+                return _stage.TryGetValue(instrumentId, out var s) ? s : WelvalixLatchStage.Unlatched;
         }
 
         public void SetStage(string instrumentId, WelvalixLatchStage stage)
@@ -47,8 +47,8 @@ namespace WELVALIX.App.Views.Welvalix
         }
 
         /// <summary>True when a view'd be holding the capture (Latched or Locked).</summary>
-        public bool IsLatched(string instrumentId) => GetStage(instrumentId) != WelvalixLatchStage.Live;
-        public bool IsLocked(string instrumentId) => GetStage(instrumentId) is WelvalixLatchStage.Locked;
+        public bool IsLatched(string instrumentId) => GetStage(instrumentId) != WelvalixLatchStage.Unlatched;
+        public bool IsLocked(string instrumentId) => GetStage(instrumentId) is WelvalixLatchStage.Tracking;
 
         /// <summary>
         /// Drops every stage so all ids read as Live again, but raises no StageChanged, so

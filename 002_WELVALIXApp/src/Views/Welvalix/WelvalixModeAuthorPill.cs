@@ -66,7 +66,7 @@ public sealed class WelvalixModeAuthorPill : UserControl
             instrumentId,
             // Force a fresh read on every call so settings edits take effect on the
             // next capture / test cycle without an app restart.
-            loadThresholds: static () =>
+            thresholds: static () =>
             {
                 // Any failure while finding the root or reading and parsing the settings file
                 // drops to the defaults below, as does a missing root or file.
@@ -79,17 +79,17 @@ public sealed class WelvalixModeAuthorPill : UserControl
                         if (System.IO.File.Exists(path))
                         {
                             var ss = WELVALIX.Core.Settings.SystemSettings.Load(path);
-                            // The tuple carries seven values plus a nested group of four for
-                            // continuous recapture. The gain is turned from a percent into a
-                            // fraction, e.g. 25 becomes 0.25. The order must match what the
-                            // coordinator's loadThresholds parameter expects.
+                            // The tuple carries seven values then four for continuous
+                            // recapture. The gain is turned from a percent into a fraction,
+                            // e.g. 25 becomes 0.25. The order must match what the
+                            // coordinator's thresholds parameter expects.
                             return (ss.Welvalix.SettleCycles, ss.Welvalix.GoldenMatchPercent,
                                 ss.Welvalix.CaptureHoldCycles, ss.Welvalix.CaptureStablePercent,
                                 ss.Welvalix.OpenCircuitPercent,
                                 ss.Welvalix.HuntFrequencyOnCapture,
                                 ss.Welvalix.AutoFreqGainPercent / 100d,
-                                (ss.Welvalix.ContinuousCapture, ss.Welvalix.RecaptureMatchPercent,
-                                    ss.Welvalix.RecaptureFloorPercent, ss.Welvalix.RecaptureCycles));
+                                ss.Welvalix.ContinuousCapture, ss.Welvalix.RecaptureMatchPercent,
+                                    ss.Welvalix.RecaptureFloorPercent, ss.Welvalix.RecaptureCycles);
                         }
                     }
                 }
@@ -103,11 +103,11 @@ public sealed class WelvalixModeAuthorPill : UserControl
                 return (d.SettleCycles, d.GoldenMatchPercent,
                     d.CaptureHoldCycles, d.CaptureStablePercent, d.OpenCircuitPercent,
                     d.HuntFrequencyOnCapture, d.AutoFreqGainPercent / 100d,
-                    (d.ContinuousCapture, d.RecaptureMatchPercent, d.RecaptureFloorPercent,
-                        d.RecaptureCycles));
+                    d.ContinuousCapture, d.RecaptureMatchPercent, d.RecaptureFloorPercent,
+                        d.RecaptureCycles);
             },
             // On a new PIN target, tune the drive to that pin's saved test (if any).
-            applyFrequency: f => _session.SetFrequency((int)f));
+            setFrequency: f => _session.SetFrequency((int)f));
 
         // PIN_VRF playback shares the session and is subscribed and unsubscribed together with
         // this pill's handlers.
@@ -203,11 +203,11 @@ public sealed class WelvalixModeAuthorPill : UserControl
             case WelvalixWorkspaceMode.Edit:
             case WelvalixWorkspaceMode.Basic:
                 // Both Basic and Edit drop the coordinator back to Idle.
-                if (_coord.Mode != WelvalixAutoMode.Idle)
+                if (_coord.Mode != WelvalixAutoMode.Off)
                     _coord.Stop();
                 break;
             case WelvalixWorkspaceMode.Capture:
-                if (_coord.Mode != WelvalixAutoMode.CaptureAll)
+                if (_coord.Mode != WelvalixAutoMode.Capture)
                     _coord.StartCapture();
                 break;
             case WelvalixWorkspaceMode.AutoTest:
@@ -231,7 +231,7 @@ public sealed class WelvalixModeAuthorPill : UserControl
     private void RefreshVisuals()
     {
         var mode = WelvalixWorkspaceModeStore.Instance.Get(_instrumentId);
-        var armed = _coord.AmendArmed;
+        var armed = _coord.AmendPinUid != null;
         var kind = WelvalixUutStore.Instance.KindFor(_instrumentId);
 
         // Active tab comes from the shared policy (mode + amend window).

@@ -572,9 +572,9 @@ public partial class WelvalixPcbView : UserControl
         if (compO != null && WelvalixSavedView.IsValid(compO.Zoom, compO.ViewCentreX, compO.ViewCentreY))
         {
             // A saved per-component camera takes precedence over the automatic framing below.
-            targetScale = compO.Zoom!.Value;
-            cxImage     = compO.ViewCentreX!.Value;
-            cyImage     = compO.ViewCentreY!.Value;
+            targetScale = compO.Zoom;
+            cxImage     = compO.ViewCentreX;
+            cyImage     = compO.ViewCentreY;
         }
         else
         {
@@ -1995,12 +1995,12 @@ public partial class WelvalixPcbView : UserControl
             if (marker.Badge != WelvalixPinBadge.None)
             {
                 // The badge ring is 1.6 dots wide and drawn after the dot; its stroke colour
-                // depends on whether the badge is Xxpic or another kind.
+                // depends on whether the badge is Orphaned or another kind.
                 double badgeDia2 = dotDia * 1.6;
                 var badge = new Ellipse
                 {
                     Width = badgeDia2, Height = badgeDia2, Fill = null,
-                    Stroke = new SolidColorBrush(Color.Parse(marker.Badge == WelvalixPinBadge.Xxpic ? "#FF8800" : "#00CCFF"), 1),
+                    Stroke = new SolidColorBrush(Color.Parse(marker.Badge == WelvalixPinBadge.Orphaned ? "#FF8800" : "#00CCFF"), 1),
                     StrokeThickness = dotStroke * 1.5, UseLayoutRounding = false, IsHitTestVisible = false
                 };
                 Canvas.SetLeft(badge, mx - badgeDia2 / 2.0);
@@ -2010,8 +2010,8 @@ public partial class WelvalixPcbView : UserControl
 
             if (!string.IsNullOrEmpty(marker.Label))
             {
-                // Components missing from the mode map fall back to Global.
-                var labelMode = modes.TryGetValue(marker.ComponentKey, out var lm) ? lm : WelvalixLabelMode.Global;
+                // Components missing from the mode map keep the natural side (Inside).
+                var labelMode = modes.TryGetValue(marker.ComponentKey, out var lm) ? lm : WelvalixLabelMode.Inside;
                 AddPinLabel(marker, mx, my, fill, dotDia, labelOffX, labelOffY, leftLabelW, pxToHost, labelMode);
             }
         }
@@ -2033,8 +2033,8 @@ public partial class WelvalixPcbView : UserControl
     {
         // The component mode can override the side each pin asked for.
         var side = WelvalixPinMarkerBuilder.ApplyMode(marker.LabelSide, componentMode);
-        bool isLeftRight = side is WelvalixPinLabelSide.Right or WelvalixPinLabelSide.Left;
-        bool left = side == WelvalixPinLabelSide.Left, above = side == WelvalixPinLabelSide.Above;
+        bool isLeftRight = side is WelvalixPinLabelSide.RightOfDot or WelvalixPinLabelSide.LeftOfDot;
+        bool left = side == WelvalixPinLabelSide.LeftOfDot, above = side == WelvalixPinLabelSide.AboveDot;
         if (isLeftRight)
         {
             // Side labels use a label angle of 0, so only the board-rotation compensation from

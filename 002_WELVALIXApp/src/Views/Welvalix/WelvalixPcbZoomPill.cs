@@ -124,7 +124,7 @@ namespace WELVALIX.App.Views.Welvalix
             // pin highlight but leaves the component highlight as it was.
             _inner.SelectedPinUid = pinUid;
             if (pinUid == null) return;
-            var plan = WelvalixPlanStore.Instance.Get(_instrumentId).plan;
+            var plan = WelvalixPlanStore.Instance.Get(_instrumentId).Plan;
             var pin = plan?.Pins.FirstOrDefault(p => p.Uid == pinUid);
             if (pin == null) return;
             // A pin with a ComponentUid moves both the highlight and the view to that component. A

@@ -61,7 +61,7 @@ namespace WELVALIX.App.Views.Welvalix
             var pinUid = WelvalixPinSelectionStore.Instance.Get(_instrumentId);
             // A cleared selection sends nothing, so the session keeps whatever was last sent.
             if (string.IsNullOrEmpty(pinUid)) return;
-            var plan = WelvalixPlanStore.Instance.Get(_instrumentId).plan;
+            var plan = WelvalixPlanStore.Instance.Get(_instrumentId).Plan;
             var sig = plan?.Pins.FirstOrDefault(p => p.Uid == pinUid)?.GoldenSignature;
             if (sig == null) return;   // No captured signature — nothing to override to.
 

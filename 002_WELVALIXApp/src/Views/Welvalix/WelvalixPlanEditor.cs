@@ -54,7 +54,7 @@ public sealed class WelvalixPlanEditor
         // Common components always get the next common name from the existing names. Other shapes
         // get the next unknown name when the requested name is blank or whitespace, and otherwise
         // the trimmed request name, so "  U3 " becomes "U3".
-        string name = request.Shape == WelvalixComponentShape.CommonComponent
+        string name = request.Shape == WelvalixComponentShape.Common
             ? WelvalixCommonComponentNamer.Next(plan.Components.Select(c => c.Name))
             : string.IsNullOrWhiteSpace(request.Name)
                 ? WelvalixUnknownComponentNamer.Next(plan.Components.Select(c => c.Name))
@@ -69,13 +69,13 @@ public sealed class WelvalixPlanEditor
 
         // MRU carry-forward (T51688): a newly classified part joins the technician's
         // current open bus when that bus already has data pins.
-        if (request.Shape != WelvalixComponentShape.CommonComponent)
+        if (request.Shape != WelvalixComponentShape.Common)
         {
             // The current bus is carried over only when some pin whose ComponentUid equals that
             // bus uid has Data kind; an empty or bus-less current value leaves CommonDomain unset.
             var cur = WelvalixCommonDomainMru.Instance.Current(instrumentId);
             if (!string.IsNullOrEmpty(cur)
-                && plan.Pins.Any(p => p.ComponentUid == cur && p.Kind == WelvalixPlanPinKind.Data))
+                && plan.Pins.Any(p => p.ComponentUid == cur && p.Kind == WelvalixPlanPinKind.Common))
                 comp.CommonDomain = cur;
         }
 
@@ -132,7 +132,7 @@ public sealed class WelvalixPlanEditor
             ImageRef = imageRef,
             PixelX = imgPxX,
             PixelY = imgPxY,
-            Status = WelvalixPlanPinStatus.Unknown
+            Status = WelvalixPlanPinStatus.Untested
         });
     }
 
@@ -168,17 +168,17 @@ public sealed class WelvalixPlanEditor
         switch (request.Shape)
         {
             // Two-pin resistors and common components add no pins here.
-            case WelvalixComponentShape.Resistor2:
-            case WelvalixComponentShape.CommonComponent:
+            case WelvalixComponentShape.TwoPin:
+            case WelvalixComponentShape.Common:
             {
                 // The placed anchors are all the pins: nothing to interpolate. A common
                 // component's pins are marked Data and it becomes the current bus.
-                if (request.Shape == WelvalixComponentShape.CommonComponent)
+                if (request.Shape == WelvalixComponentShape.Common)
                 {
                     // Every pin of the component is switched to Data, which is what lets
                     // StartCreate carry this component forward as the current bus later.
                     foreach (var pin in plan.Pins.Where(p => p.ComponentUid == componentUid))
-                        pin.Kind = WelvalixPlanPinKind.Data;
+                        pin.Kind = WelvalixPlanPinKind.Common;
                     // Touch records this component as the instrument's current bus; StartCreate
                     // reads it back through Current.
                     WelvalixCommonDomainMru.Instance.Touch(instrumentId, componentUid);
@@ -188,7 +188,7 @@ public sealed class WelvalixPlanEditor
 
             // The guard sends a grid request with zero or negative Rows to the default case, which
             // interpolates by shape and pin count instead.
-            case WelvalixComponentShape.Grid10x10 when request.Rows > 0:
+            case WelvalixComponentShape.Grid when request.Rows > 0:
             {
                 // A set makes each membership test constant time while filtering the interpolated
                 // grid.
@@ -202,7 +202,7 @@ public sealed class WelvalixPlanEditor
 
             // Rectangular parts are keyed by pin count and row count, both for the anchor set and
             // for interpolation.
-            case WelvalixComponentShape.Rect:
+            case WelvalixComponentShape.IcRect:
             {
                 var anchorPins = new System.Collections.Generic.HashSet<int>(
                     WelvalixComponentTemplate.RectAnchorPins(request.PinCount, request.Rows));
@@ -496,7 +496,7 @@ public sealed class WelvalixPlanEditor
         // The reference, status and the last comparison values are reset together, so no stale
         // match value stays with a pin whose reference is gone.
         pin.GoldenSignature = null;
-        pin.Status = WelvalixPlanPinStatus.Unknown;
+        pin.Status = WelvalixPlanPinStatus.Untested;
         pin.LastMatchValue = null;
         pin.LastDutSignature = null;
         PersistAndRepublish(instrumentId, plan!, sourcePath);
@@ -515,7 +515,7 @@ public sealed class WelvalixPlanEditor
         foreach (var pin in pins)
         {
             pin.GoldenSignature = null;
-            pin.Status = WelvalixPlanPinStatus.Unknown;
+            pin.Status = WelvalixPlanPinStatus.Untested;
             pin.LastMatchValue = null;
             pin.LastDutSignature = null;
         }
@@ -562,7 +562,7 @@ public sealed class WelvalixPlanEditor
         var (plan, sourcePath) = WelvalixPlanStore.Instance.Get(instrumentId);
         if (plan is null || plan.Pins.Count == 0) return;
         // Sorted without a bus priority (T50684).
-        WelvalixPinSequenceSort.SortInPlace(plan, imageWidth, imageHeight, stripFraction, direction, secondaryDescending, WelvalixSequencePriority.None);
+        WelvalixPinSequenceSort.SortInPlace(plan, imageWidth, imageHeight, stripFraction, direction, secondaryDescending, WelvalixSequencePriority.Component);
         PersistAndRepublish(instrumentId, plan, sourcePath);
     }
 
@@ -784,7 +784,7 @@ public sealed class WelvalixPlanEditor
             ImageRef = imageRef,
             PixelX = x,
             PixelY = y,
-            Status = WelvalixPlanPinStatus.Unknown
+            Status = WelvalixPlanPinStatus.Untested
         });
     }
 }

@@ -29,12 +29,11 @@ public sealed class WelvalixPrevPinPill : UserControl
         _instrumentId = instrumentId;
         _btn = new WelvalixModeButton(
             glyph: "↺",
-            title: "Previous Pin",
+            label: "Previous Pin",
             tooltip:
                 "Previous Pin: step back to re-capture (Capture) or re-test (Auto Test) the "
                 + "prior pin.",
-            iconFile: "previous pin.png",
-            isActive: false);
+            iconFile: "previous pin.png");
         // The click does no stepping itself; it only raises StepBackRequested through the store,
         // for whichever listener performs the step.
         _btn.Clicked += (_, _) => WelvalixPrevPinStore.Instance.RequestStepBack(_instrumentId);

@@ -53,11 +53,11 @@ public static class WelvalixRibbonPolicy
             || mode == WelvalixWorkspaceMode.Once;
     }
 
-    /// <summary>Whether to re-arm after an applied edit: every auto mode except Manual.</summary>
+    /// <summary>Whether to re-arm after an applied edit: every auto mode except ManualTest.</summary>
     public static bool RearmOnApply(WelvalixAutoMode current)
     {
-        // Only Manual returns false; every other auto mode re-arms.
-        return current != WelvalixAutoMode.Manual;
+        // Only ManualTest returns false; every other auto mode re-arms.
+        return current != WelvalixAutoMode.ManualTest;
     }
 
     /// <summary>

@@ -90,7 +90,7 @@ namespace WELVALIX.App.Views.Welvalix
             {
                 if (MiniScopeMaxCombo.SelectedItem is int v)
                 {
-                    WelvalixMiniScopePrefStore.Instance.SetMax(v);
+                    WelvalixMiniScopePrefStore.Instance.SetMaxCells(v);
                 }
             };
 
@@ -111,7 +111,7 @@ namespace WELVALIX.App.Views.Welvalix
             {
                 if (AutoFreqGainCombo.SelectedItem is ComboBoxItem cb && cb.Tag is int sel)
                 {
-                    WelvalixAutoFreqPrefStore.Instance.SetGain(sel);
+                    WelvalixAutoFreqPrefStore.Instance.SetGainPercent(sel);
                 }
             };
 
@@ -132,7 +132,7 @@ namespace WELVALIX.App.Views.Welvalix
             {
                 if (SortStripWidthCombo.SelectedItem is ComboBoxItem cb && cb.Tag is int sel)
                 {
-                    WelvalixSequenceSortPrefStore.Instance.SetStrip(sel);
+                    WelvalixSequenceSortPrefStore.Instance.SetStripPercent(sel);
                 }
             };
 
@@ -157,7 +157,7 @@ namespace WELVALIX.App.Views.Welvalix
             {
                 if (TimezoneCombo.SelectedItem is ComboBoxItem cb && cb.Tag is int sel)
                 {
-                    WelvalixTimezoneStore.Instance.SetOffset(sel);
+                    WelvalixTimezoneStore.Instance.SetOffsetHours(sel);
                     // Refreshes the clock at once, so the new offset shows without waiting up to a
                     // second for the next tick.
                     UpdateLocalTime();

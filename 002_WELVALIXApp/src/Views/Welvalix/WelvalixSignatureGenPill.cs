@@ -96,7 +96,7 @@ public class WelvalixSignatureGenPill : UserControl, WELVALIX.App.Controls.ILayo
         // Auto-frequency: the gain comes from the persisted pref.
         _autoController = new WELVALIX.Instrument.Protocol.WelvalixAutoFrequencyController(
             f => _session.SetFrequency((int)f), 5,
-            WELVALIX.App.Welvalix.WelvalixAutoFreqPrefStore.Instance.GainFraction);
+            WELVALIX.App.Views.Welvalix.WelvalixAutoFreqPrefStore.Instance.GainFraction);
 
         // Auto-voltage: commands the test voltage (millivolts → volts).
         _autoVoltageController = new WELVALIX.Instrument.Protocol.WelvalixAutoVoltageController(
@@ -109,7 +109,7 @@ public class WelvalixSignatureGenPill : UserControl, WELVALIX.App.Controls.ILayo
         {
             _autoEngaged = !_autoEngaged;
             _autoController.SetEngaged(_autoEngaged);
-            WELVALIX.App.Welvalix.WelvalixAutoFreqEngagedStore.Instance.Set(_instrumentId, _autoEngaged);
+            WELVALIX.App.Views.Welvalix.WelvalixAutoFreqEngagedStore.Instance.Set(_instrumentId, _autoEngaged);
             ApplyAutoCoexist();  // auto-frequency locks the voltage range up — recompute
             _inner.SetAutoActive(_autoEngaged);
         };
@@ -126,8 +126,8 @@ public class WelvalixSignatureGenPill : UserControl, WELVALIX.App.Controls.ILayo
         {
             // Comet state lives only in the preference store, so after toggling, the indicator is
             // read back from the store rather than from a local flag.
-            WELVALIX.App.Welvalix.WelvalixCometPrefStore.Instance.Toggle();
-            _inner.SetCometActive(WELVALIX.App.Welvalix.WelvalixCometPrefStore.Instance.Enabled);
+            WELVALIX.App.Views.Welvalix.WelvalixCometPrefStore.Instance.Toggle();
+            _inner.SetCometActive(WELVALIX.App.Views.Welvalix.WelvalixCometPrefStore.Instance.Enabled);
         };
 
         // Subscribe comes first so mode and latch changes are heard. The one-time default then
@@ -146,7 +146,7 @@ public class WelvalixSignatureGenPill : UserControl, WELVALIX.App.Controls.ILayo
         _autoDefaultApplied = true;
         _autoEngaged = true;
         _autoController.SetEngaged(true);
-        WELVALIX.App.Welvalix.WelvalixAutoFreqEngagedStore.Instance.Set(_instrumentId, true);
+        WELVALIX.App.Views.Welvalix.WelvalixAutoFreqEngagedStore.Instance.Set(_instrumentId, true);
         ApplyAutoCoexist();
     }
 
@@ -164,12 +164,12 @@ public class WelvalixSignatureGenPill : UserControl, WELVALIX.App.Controls.ILayo
 
     void ApplyMode()
     {
-        var mode = WELVALIX.App.Welvalix.WelvalixWorkspaceModeStore.Instance.Get(_instrumentId);
-        bool enabled = WELVALIX.App.Welvalix.WelvalixRibbonPolicy.SignalControlsEnabled(mode);
-        bool locked = WELVALIX.App.Welvalix.WelvalixLatchStore.Instance.IsLocked(_instrumentId);
+        var mode = WELVALIX.App.Views.Welvalix.WelvalixWorkspaceModeStore.Instance.Get(_instrumentId);
+        bool enabled = WELVALIX.App.Views.Welvalix.WelvalixRibbonPolicy.SignalControlsEnabled(mode);
+        bool locked = WELVALIX.App.Views.Welvalix.WelvalixLatchStore.Instance.IsLocked(_instrumentId);
         // A lock suspends both auto loops and disables the knobs; the frequency loop is also
         // suspended while the mode's runner owns it.
-        _autoController.Suspend(WELVALIX.App.Welvalix.WelvalixRibbonPolicy.AutoFrequencyRunnerOwned(mode) || locked);
+        _autoController.Suspend(WELVALIX.App.Views.Welvalix.WelvalixRibbonPolicy.AutoFrequencyRunnerOwned(mode) || locked);
         // The voltage loop is suspended whenever the mode disallows signal controls, while the
         // frequency loop depends on runner ownership instead.
         _autoVoltageController.Suspend((!enabled) || locked);
@@ -178,7 +178,7 @@ public class WelvalixSignatureGenPill : UserControl, WELVALIX.App.Controls.ILayo
         // _autoEngaged or _autoVoltageEngaged, so clearing the lock lights them again.
         _inner.SetAutoActive(enabled && !locked && _autoEngaged);
         _inner.SetAutoVoltageActive(enabled && !locked && _autoVoltageEngaged);
-        _inner.SetCometActive(WELVALIX.App.Welvalix.WelvalixCometPrefStore.Instance.Enabled);
+        _inner.SetCometActive(WELVALIX.App.Views.Welvalix.WelvalixCometPrefStore.Instance.Enabled);
     }
 
     void Subscribe()
@@ -194,21 +194,21 @@ public class WelvalixSignatureGenPill : UserControl, WELVALIX.App.Controls.ILayo
             if (!string.Equals(id, _instrumentId, StringComparison.OrdinalIgnoreCase)) return;
             Dispatcher.UIThread.Post(ApplyMode);
         };
-        WELVALIX.App.Welvalix.WelvalixWorkspaceModeStore.Instance.Changed += _onModeChanged;
+        WELVALIX.App.Views.Welvalix.WelvalixWorkspaceModeStore.Instance.Changed += _onModeChanged;
         _onLatchStage = id =>
         {
             if (!string.Equals(id, _instrumentId, StringComparison.OrdinalIgnoreCase)) return;
             Dispatcher.UIThread.Post(ApplyMode);   // lock arm/clear kills/restores these knobs
         };
-        WELVALIX.App.Welvalix.WelvalixLatchStore.Instance.StageChanged += _onLatchStage;
+        WELVALIX.App.Views.Welvalix.WelvalixLatchStore.Instance.StageChanged += _onLatchStage;
 
         // Live gain: apply the pref now and again on every change.
-        _autoController.SetGain(WELVALIX.App.Welvalix.WelvalixAutoFreqPrefStore.Instance.GainFraction);
+        _autoController.SetGain(WELVALIX.App.Views.Welvalix.WelvalixAutoFreqPrefStore.Instance.GainFraction);
         // The gain is re-read from the store when the posted action runs, not when the event
         // fires.
         _onGainChanged = () => Dispatcher.UIThread.Post(
-            () => _autoController.SetGain(WELVALIX.App.Welvalix.WelvalixAutoFreqPrefStore.Instance.GainFraction));
-        WELVALIX.App.Welvalix.WelvalixAutoFreqPrefStore.Instance.Changed += _onGainChanged;
+            () => _autoController.SetGain(WELVALIX.App.Views.Welvalix.WelvalixAutoFreqPrefStore.Instance.GainFraction));
+        WELVALIX.App.Views.Welvalix.WelvalixAutoFreqPrefStore.Instance.Changed += _onGainChanged;
     }
 
     void Unsubscribe()
@@ -218,9 +218,9 @@ public class WelvalixSignatureGenPill : UserControl, WELVALIX.App.Controls.ILayo
         // builds and registers fresh ones.
         _session.ConfigReplyReceived -= OnConfigReply;
         _session.MeasurementReceived -= OnMeasurementFrame;
-        if (_onModeChanged != null) { WELVALIX.App.Welvalix.WelvalixWorkspaceModeStore.Instance.Changed -= _onModeChanged; _onModeChanged = null; }
-        if (_onLatchStage != null) { WELVALIX.App.Welvalix.WelvalixLatchStore.Instance.StageChanged -= _onLatchStage; _onLatchStage = null; }
-        if (_onGainChanged != null) { WELVALIX.App.Welvalix.WelvalixAutoFreqPrefStore.Instance.Changed -= _onGainChanged; _onGainChanged = null; }
+        if (_onModeChanged != null) { WELVALIX.App.Views.Welvalix.WelvalixWorkspaceModeStore.Instance.Changed -= _onModeChanged; _onModeChanged = null; }
+        if (_onLatchStage != null) { WELVALIX.App.Views.Welvalix.WelvalixLatchStore.Instance.StageChanged -= _onLatchStage; _onLatchStage = null; }
+        if (_onGainChanged != null) { WELVALIX.App.Views.Welvalix.WelvalixAutoFreqPrefStore.Instance.Changed -= _onGainChanged; _onGainChanged = null; }
         _subscribed = false;
     }
 
@@ -241,9 +241,9 @@ public class WelvalixSignatureGenPill : UserControl, WELVALIX.App.Controls.ILayo
     {
         // Every reply overwrites all three shown values and the limit indicator, including values
         // the auto loops commanded through SetFrequency or SetVoltage.
-        _inner.VoltageCtl.Value    = WELVALIX.Instrument.Models.WelvalixSignatureFormat.Voltage(reply.TestVoltageMv);
-        _inner.ResistanceCtl.Value = WELVALIX.Instrument.Models.WelvalixSignatureFormat.Resistance(reply.ResistanceOhms);
-        _inner.FrequencyCtl.Value  = WELVALIX.Instrument.Models.WelvalixSignatureFormat.Frequency(reply.FrequencyHz);
+        _inner.VoltageCtl.Value    = WELVALIX.App.Views.Welvalix.WelvalixSignatureFormat.Voltage(reply.TestVoltageMv);
+        _inner.ResistanceCtl.Value = WELVALIX.App.Views.Welvalix.WelvalixSignatureFormat.Resistance(reply.ResistanceOhms);
+        _inner.FrequencyCtl.Value  = WELVALIX.App.Views.Welvalix.WelvalixSignatureFormat.Frequency(reply.FrequencyHz);
         _inner.SetLimitActive(reply.LimitActive);
 
         // Keep the voltage controller's home + ceiling in step with the echoed config.
@@ -251,7 +251,7 @@ public class WelvalixSignatureGenPill : UserControl, WELVALIX.App.Controls.ILayo
         _autoVoltageController.SetHomeVoltage(
             WELVALIX.Instrument.Manager.WelvalixParamStepper.NearestVoltage(reply.TestVoltageMv));
         _autoVoltageController.SetCeiling(reply.LimitActive
-            ? WELVALIX.Instrument.Models.WelvalixTestVoltage.W5
-            : WELVALIX.Instrument.Models.WelvalixTestVoltage.W10);
+            ? WELVALIX.Instrument.Models.WelvalixTestVoltage.V5
+            : WELVALIX.Instrument.Models.WelvalixTestVoltage.V10);
     }
 }
