@@ -1,5 +1,5 @@
 /*
- * Supplies the label, image, help anchor and tooltip to the shared test-plan action pill. As its
+ * Supplies the label, image, module id and tooltip to the shared test-plan action pill. As its
  * action, it creates a new, empty test plan for the pill's instrument.
  */
 using WELVALIX.App.Welvalix;
@@ -17,9 +17,9 @@ public sealed class WelvalixNewTestPill : WelvalixTestPlanActionPill
 {
     public WelvalixNewTestPill(string instrumentId) : base(
         instrumentId,
-        glyphLabel: "New Plan",
-        imageFile: "new_EPT.png",
-        helpAnchor: "welvalix.new-test",
+        label: "New Plan",
+        iconFilename: "new_EPT.png",
+        moduleId: "welvalix.new-test",
         tooltip: "Create a new, empty test plan (.ept) for a board type. Add pins and components in Edit mode, then learn their golden signatures in Capture.")
     {
     }
