@@ -1,6 +1,7 @@
 /*
  * Supplies the label, image, module id and tooltip to the shared test-plan action pill. As its
- * action, it opens an existing UUT test document (.uut), asking whether to continue or retest one that already has results.
+ * action, it opens an existing UUT test document (.uut); the file service asks whether to continue
+ * or retest one that already has results.
  */
 using Avalonia.Controls;
 using System.Threading.Tasks;
