@@ -280,7 +280,7 @@ public sealed class WelvalixSession : IDisposable
     public void ReloadWelvalixThresholds() => ApplyWelvalixThresholds(_manager, _settingsDir);
 
     /// <summary>
-    /// settings → manager hydration seam: load the shared system_settings.json from
+    /// settings → manager hydration seam: load the shared settings/system_settings.json under
     /// <paramref name="settingsDir"/> and overwrite the manager's thresholds
     /// (OpenCircuitPercent, StablePercent, GoldenMatchPercent, SettleCycles) from it.
     /// Fail-closed: null dir, missing file, or ANY parse/read/IO error leaves the prior
@@ -291,8 +291,8 @@ public sealed class WelvalixSession : IDisposable
         // Null or empty directory returns at once, leaving the manager's current thresholds
         // untouched and logging nothing.
         if (string.IsNullOrEmpty(settingsDir)) return;
-        // The file name is fixed; only the directory varies between callers.
-        string path = Path.Combine(settingsDir, "system_settings.json");
+        // The file is settings/system_settings.json under the root, as every other reader has it.
+        string path = Path.Combine(settingsDir, "settings", "system_settings.json");
         // A missing file also returns silently; only failures while loading or applying reach the
         // warning below.
         if (!File.Exists(path)) return;
