@@ -25,8 +25,9 @@ public sealed class ConnectionConfig
     [JsonPropertyName("address")]
     public string Address { get; set; } = "";
 
+    /// <summary>Colour slot 0..7; a row saved without one is given a free slot on load.</summary>
     [JsonPropertyName("paletteSlot")]
-    public int PaletteSlot { get; set; }
+    public int PaletteSlot { get; set; } = Layouts.PaletteSlotAllocator.Unassigned;
 
     /// <summary>Number of this row's first channel in its family's shared channel numbering.</summary>
     [JsonPropertyName("firstChannelNumber")]

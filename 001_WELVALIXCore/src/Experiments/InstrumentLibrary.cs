@@ -73,6 +73,11 @@ public static class InstrumentLibrary
         var removed = experiment.Instruments[index];
         experiment.Instruments.RemoveAt(index);
         // F5: cascade - remove every pill owned by this instrument and the matching placements.
+        foreach (var pill in experiment.PillDirectory.PillsForInstrument(removed.Id))
+        {
+            experiment.Workspace?.ActionStrip?.Clear(pill.UniqueId);
+            experiment.Workspace?.InfoStrip?.Clear(pill.UniqueId);
+        }
         experiment.PillDirectory.RemoveInstrumentPills(removed.Id);
     }
 }

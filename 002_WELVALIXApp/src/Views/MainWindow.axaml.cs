@@ -347,10 +347,11 @@ public partial class MainWindow : Window
         _epicRoot = WELVALIX.Core.UI.WelvalixRootResolver.FindRoot(AppContext.BaseDirectory);
         // At this point _settings is still null, so ResolveActiveExperimentPath returns
         // experiments/default.json under the base directory, and the folder name comes from
-        // SafeExperimentName of that path. Loading settings later does not change _sessionDir.
-        _sessionDir = System.IO.Path.Combine(
-            _epicRoot ?? ".", "results",
-            WELVALIX.Core.Session.SessionDirInitializer.SafeExperimentName(ResolveActiveExperimentPath()));
+        // SafeExperimentName of that path. The folder is created here, because the session-file
+        // consumer opens files in it without creating it. Loading settings later does not change
+        // _sessionDir.
+        _sessionDir = WELVALIX.Core.Session.SessionDirInitializer.EnsureExperimentResultsDir(
+            _epicRoot ?? ".", ResolveActiveExperimentPath());
 
         // ---- System-level recording wiring -----------
 

@@ -10,8 +10,8 @@ public sealed class ExperimentTests
 {
     private const string LegacyExperiment = """
         {"name": "legacy",
-         "instruments": [{"id": "w1", "instrumentType": "WELVALIX100", "paletteSlot": 0},
-                         {"id": "d1", "instrumentType": "DMM", "paletteSlot": -1}],
+         "instruments": [{"id": "w1", "instrumentType": "WELVALIX100"},
+                         {"id": "d1", "instrumentType": "DMM"}],
          "workspace": {"actionStrip": {"slots": ["p_new", "p_dev", "p_basic", "p_csv", "", "", "", "", "", "", "", ""]},
                        "infoStrip": {"slots": ["p_spa", "", "", "", "", "", "", ""]}},
          "pillDirectory": {"pills": [
@@ -73,6 +73,7 @@ public sealed class ExperimentTests
         Assert.Equal([0, 1, 2], exp.Instruments.Select(i => i.PaletteSlot));
         var (first, second) = (exp.Instruments[0].Id, exp.Instruments[1].Id);
         Assert.Equal(15, exp.PillDirectory.PillsForInstrument(first).Count());
+        PerInstrumentActionStripPills.Ensure(exp);
 
         InstrumentLibrary.RemoveInstrument(exp, 0);
         InstrumentLibrary.RemoveInstrument(exp, 5);
@@ -80,6 +81,9 @@ public sealed class ExperimentTests
         Assert.Equal([second, "d1"], exp.Instruments.Select(i => i.Id));
         Assert.Empty(exp.PillDirectory.PillsForInstrument(first));
         Assert.Equal(15, exp.PillDirectory.Pills.Count);
+        // The removed pills' strip slots are freed, so no slot names a pill that is gone.
+        Assert.All(exp.Workspace!.ActionStrip!.Slots.Concat(exp.Workspace.InfoStrip!.Slots),
+            id => Assert.True(id == "" || exp.PillDirectory.TryGet(id, out _)));
     }
 
     [Fact]

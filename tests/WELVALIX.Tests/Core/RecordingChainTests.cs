@@ -38,8 +38,7 @@ public sealed class RecordingChainTests : IDisposable
             _ = new ConnectionRouter(Bus);
             var mgr = new MultiTraceBufferManager();
             var root = WelvalixRootResolver.FindRoot(baseDir);
-            // MainWindow computes this folder (results/default before settings load) but never
-            // creates it; the test creates it the way SessionDirInitializer would.
+            // MainWindow creates this folder (results/default before settings load) the same way.
             SessionDir = SessionDirInitializer.EnsureExperimentResultsDir(
                 root, Path.Combine(baseDir, "experiments", "default.json"));
             var consumer = new SessionFileConsumer(false);
