@@ -52,11 +52,11 @@ public static class WelvalixAutoAssigner
 
             FtdiDeviceInfo? match = null;
             // A slot that names a serial never falls back to another device: if that serial is
-            // absent, the slot stays empty this pass.
+            // absent or already claimed, the slot stays empty this pass.
             if (!string.IsNullOrEmpty(c.ExpectedSerialId))
             {
                 match = FindBySerial(devices, c.ExpectedSerialId!);
-                if (match is null) continue;
+                if (match is null || claimed.Contains(match.SerialNumber)) continue;
             }
             else
             {

@@ -38,6 +38,8 @@ public static class WelvalixCalText
         Line("ADC1@10V", cal.Adc1At10V);
         Line("ADC1@0V", cal.Adc1At0V);
         Line("ADC1@-10V", cal.Adc1AtNeg10V);
+        Line("DCBIAS@10V", cal.DcBiasAt10V);
+        Line("DCBIAS@-10V", cal.DcBiasAtNeg10V);
 
         foreach (var (nominalOhms, key) in WelvalixCalibration.ResistanceCalKeys)
         {

@@ -45,7 +45,9 @@ public static class WelvalixUutDiff
             var MasterGold = mp.GoldenSignature != null;
             if (!LiveGold && MasterGold)
                 GoldenAdded++;
-            else if (LiveGold && MasterGold && SignatureJson(lp.GoldenSignature!) != SignatureJson(mp.GoldenSignature!))
+            // A golden amended for this board only is meant to differ from master's.
+            else if (LiveGold && MasterGold && !WelvalixUutLifecycle.IsAmended(uut, mp.Uid)
+                     && SignatureJson(lp.GoldenSignature!) != SignatureJson(mp.GoldenSignature!))
                 GoldenChanged++;
         }
         // True only when the fingerprint moved but none of the counts explains it, for example a

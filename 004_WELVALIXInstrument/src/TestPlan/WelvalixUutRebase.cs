@@ -87,7 +87,8 @@ public static class WelvalixUutRebase
             {
                 // Amended on this board: the board's golden survives the rebase; a differing
                 // master golden joins the history first.
-                if (NewPin.GoldenSignature is not null && SignatureJson(NewPin.GoldenSignature) != SignatureJson(OldPin.GoldenSignature))
+                if (NewPin.GoldenSignature is not null && SignatureJson(NewPin.GoldenSignature) != SignatureJson(OldPin.GoldenSignature)
+                    && !NewPin.History.Any(x => SignatureJson(x) == SignatureJson(NewPin.GoldenSignature)))
                     NewPin.History.Add(NewPin.GoldenSignature);
                 NewPin.GoldenSignature = OldPin.GoldenSignature;
                 GoldensAmendKept++;

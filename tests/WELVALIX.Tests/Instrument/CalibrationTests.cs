@@ -57,7 +57,8 @@ public class CalibrationTests
     public void Cal_text_parse_rules_and_derived_adc_coefficients()
     {
         var cal = WelvalixCalibration.LoadFromText("Calibration date = 2024-03-18 14:05\r\nserial=SN=1\r\nDAC@10V=40000\nDAC@-10V=x\n" +
-            "ADC0@10V=3000\nADC0@-10V=1000\nADC1@10V=1000\nADC1@-10V=3000\n1Kohm=998.5\n2Kohm=-1\nno equals sign\n");
+            "ADC0@10V=3000\nADC0@-10V=1000\nADC1@10V=1000\nADC1@-10V=3000\n1Kohm=998.5\n2Kohm=-1\nno equals sign\n" +
+            "DCBIAS@10V=2948\nDCBIAS@-10V=1148\n");
 
         Assert.Equal(("2024-03-18 14:05", "SN=1"), (cal.CalibrationDate, cal.Serial));
         Assert.Equal((32767, 0), (cal.DacAt10V, cal.DacAtNeg10V));
@@ -65,6 +66,7 @@ public class CalibrationTests
         Assert.Equal(-2000.0, cal.Adc0Offset, 1e-6);
         Assert.Equal((1.0, 0.0), (cal.Adc1Gain, cal.Adc1Offset));      // inverted anchors: neutral
         Assert.Equal((998.5, 2000.0), (cal.TrueResistances[1000], cal.TrueResistances[2000]));
+        Assert.True(WelvalixCalibration.AreEqual(cal, WelvalixCalibration.LoadFromText(WelvalixCalText.Serialize(cal))));
     }
 
     [Theory]

@@ -50,6 +50,7 @@ public class DeviceTests
     [InlineData("ftdi:WX100001|:", 0)]            // the device is taken by a bound row
     [InlineData("ftdi:|:", 1)]                    // a bound row without a serial claims nothing
     [InlineData(":|:", 1)]                        // one device, one row
+    [InlineData(":|:WX100001", 1)]                // a device claimed in this pass is not handed out again
     public void Auto_assigner_claims_each_device_once(string rows, int assigned)
     {
         var experiment = new Experiment();

@@ -97,6 +97,11 @@ public class UutTests
         Assert.Equal(1, r.AmendedKept);
         Assert.Same(amended, uut.Plan.Pins[0].GoldenSignature);
         Assert.Equal(Curves.Short().I, Assert.Single(uut.Plan.Pins[0].History).I);   // master's golden is archived
+
+        // The amendment is no difference from master, and rebasing again archives nothing twice.
+        Assert.Empty(WelvalixUutDiff.Summarize(uut, v2).Lines());
+        WelvalixUutRebase.Rebase(uut, v2, "t3", "op");
+        Assert.Single(uut.Plan.Pins[0].History);
     }
 
     [Theory]
