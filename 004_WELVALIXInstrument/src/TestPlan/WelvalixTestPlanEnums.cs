@@ -17,7 +17,6 @@ public enum WelvalixComponentShape
     Connector = 8,
     ConnectorFree = 9,
     Common = 10,
-    Grid = 11,
 }
 
 public enum WelvalixPinBadge

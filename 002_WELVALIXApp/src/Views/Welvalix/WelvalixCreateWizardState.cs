@@ -50,7 +50,7 @@ public sealed class WelvalixCreateWizardState
         _anchorPinNumbers = request.Shape switch
         {
             WelvalixComponentShape.ConnectorFree => Array.Empty<int>(),
-            WelvalixComponentShape.Grid when request.Rows > 0 => WelvalixComponentTemplate.GridAnchorPins(request.Rows, request.Cols),
+            WelvalixComponentShape.Connector when request.Rows > 0 => WelvalixComponentTemplate.GridAnchorPins(request.Rows, request.Cols),
             WelvalixComponentShape.IcRect => WelvalixComponentTemplate.RectAnchorPins(request.PinCount, request.Rows),
             _ => WelvalixComponentTemplate.AnchorPins(request.Shape, request.PinCount)
         };

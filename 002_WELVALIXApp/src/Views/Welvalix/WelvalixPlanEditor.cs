@@ -188,7 +188,7 @@ public sealed class WelvalixPlanEditor
 
             // The guard sends a grid request with zero or negative Rows to the default case, which
             // interpolates by shape and pin count instead.
-            case WelvalixComponentShape.Grid when request.Rows > 0:
+            case WelvalixComponentShape.Connector when request.Rows > 0:
             {
                 // A set makes each membership test constant time while filtering the interpolated
                 // grid.
