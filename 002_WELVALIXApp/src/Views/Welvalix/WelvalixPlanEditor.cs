@@ -167,8 +167,9 @@ public sealed class WelvalixPlanEditor
         // doubled.
         switch (request.Shape)
         {
-            // Two-pin resistors and common components add no pins here.
+            // Two-pin resistors, free connectors and common components add no pins here.
             case WelvalixComponentShape.TwoPin:
+            case WelvalixComponentShape.ConnectorFree:
             case WelvalixComponentShape.Common:
             {
                 // The placed anchors are all the pins: nothing to interpolate. A common
