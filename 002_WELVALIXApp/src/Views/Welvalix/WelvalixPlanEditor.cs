@@ -462,6 +462,8 @@ public sealed class WelvalixPlanEditor
 
         plan.Pins.RemoveAll(p => p.ComponentUid == componentUid);
         plan.Components.RemoveAll(c => c.Uid == componentUid);
+        // The sequence drops the entries of the pins that went with it.
+        plan.Sequence.RemoveAll(s => plan.Pins.All(p => p.Uid != s.Uid));
 
         // The selection store compares uids ignoring case, and only a matching selection is
         // cleared.
