@@ -34,7 +34,8 @@ public static class WelvalixComponentEstimator
         // This is sin(x)/x with x = 2π/n. For n = 96 it is about 0.9993, so the correction is tiny
         // at that rate and grows as samples per period drop.
         double binFrac = n >= 3 ? n * Math.Sin(2 * Math.PI / n) / (2 * Math.PI) : 1.0;     // measured fundamental-bin amplitude vs the true one
-        double sinPhi = area / (Math.PI * vRms * iRms * binFrac);
+        // A dead short has no voltage and so no phase: its trace is taken as purely resistive.
+        double sinPhi = vRms > 0 ? area / (Math.PI * vRms * iRms * binFrac) : 0;
         return FromPolar(z, sinPhi, freqHz);
     }
 

@@ -168,7 +168,7 @@ public sealed class PlanEditorTests : IDisposable
     public void Clear_golden_no_test_and_skip_shorts_change_the_pins_in_the_file()
     {
         var plan = Plans.Sample();
-        plan.Pins[2].GoldenSignature = Plans.Golden(Curves.Sine(0.002, 0.005));
+        plan.Pins[2].GoldenSignature = Plans.Golden(Curves.Short());
         Open(plan);
 
         _editor.ClearGolden(_id, "A");
