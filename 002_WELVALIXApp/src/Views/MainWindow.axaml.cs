@@ -204,6 +204,9 @@ public partial class MainWindow : Window
     /// </summary>
     public WELVALIX.Core.Settings.SystemSettings? Settings => _settings;
 
+    /// <summary>The instrument session that a settings window opened from elsewhere works on.</summary>
+    public WELVALIX.App.Welvalix.WelvalixSession? WelvalixSession => _welvalixSession;
+
     /// <summary>
     /// Writes the size into the in-memory settings and, when the root is known, into
     /// system_settings.json as well. With no settings loaded the call does nothing, not even the
@@ -957,6 +960,11 @@ public partial class MainWindow : Window
                     () => OnColoursClick(this, new RoutedEventArgs()),
                     () => OnLogoClick(this, new RoutedEventArgs()),
                     ShowNotificationsPopup);
+                // The display view's logo (last in its top-right strip) is the visible one, so the
+                // app-options menu moves there from the hidden ribbon logo.
+                var logoMenu = LogoButton.ContextMenu;
+                LogoButton.ContextMenu = null;
+                _displayView.TopRightHost.Children[^1].ContextMenu = logoMenu;
             }
 
             // The live grid is the display view's top-level content.

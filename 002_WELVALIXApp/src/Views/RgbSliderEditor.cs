@@ -47,7 +47,7 @@ public sealed class RgbSliderEditor : Window
         _store = store;
 
         Title = $"Edit colour - {key}";
-        Width = 460; Height = 320;
+        Width = 460; SizeToContent = SizeToContent.Height;
         Background = new SolidColorBrush(Color.Parse("#0C0C0C"));
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         CanResize = false;

@@ -1,8 +1,9 @@
 /*
  * Startup check of the display time zone: when the whole-hour offset from UTC chosen in Settings
  * (WelvalixTimezoneStore, which shifts on-screen timestamps) differs from this computer's own UTC
- * offset, one warning goes to the notification feed. Clicking it opens the settings window, where
- * the offset is picked. The suppressOffsetMismatchPrompt setting turns the check off.
+ * offset, one warning goes to the notification feed. Clicking it opens the settings window on the
+ * main window's session, where the offset is picked. The suppressOffsetMismatchPrompt setting
+ * turns the check off.
  */
 using System;
 using System.IO;
@@ -28,7 +29,7 @@ public static class WelvalixOffsetMismatchPrompt
         NotificationService.Instance.Post(NotificationSeverity.Warning, "Time zone",
             $"Timestamps are shown at {Label(chosen)}, but this computer is at {Label(machine)}. " +
             "Click to open Settings and choose the local offset from UTC.",
-            () => _ = new WelvalixSettingsWindow().ShowDialog(owner()));
+            () => _ = new WelvalixSettingsWindow((owner() as MainWindow)?.WelvalixSession!).ShowDialog(owner()));
     }
 
     /// <summary>True when system_settings.json under the resolved root asks for no prompt.</summary>
