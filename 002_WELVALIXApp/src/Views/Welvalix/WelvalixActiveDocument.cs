@@ -35,13 +35,13 @@ namespace WELVALIX.App.Views.Welvalix
     public static class WelvalixActiveDocument
     {
         /// <summary>
-        /// Master maps to Master, UutAmend and UutContinue both map to Uut, and every other mode,
-        /// such as Basic, maps to None.
+        /// Edit and Capture (plan authoring) map to Master, AutoTest and ManualTest (testing a UUT)
+        /// map to Uut, and every other mode, such as Basic, maps to None.
         /// </summary>
         public static WelvalixActiveDocKind Select(WelvalixWorkspaceMode mode) => mode switch
         {
-            WelvalixWorkspaceMode.Master => WelvalixActiveDocKind.Master,
-            WelvalixWorkspaceMode.UutAmend or WelvalixWorkspaceMode.UutContinue => WelvalixActiveDocKind.Uut,
+            WelvalixWorkspaceMode.Edit or WelvalixWorkspaceMode.Capture => WelvalixActiveDocKind.Master,
+            WelvalixWorkspaceMode.AutoTest or WelvalixWorkspaceMode.ManualTest => WelvalixActiveDocKind.Uut,
             _ => WelvalixActiveDocKind.None,
         };
     }

@@ -5,8 +5,7 @@
 namespace WELVALIX.App.Views.Welvalix;
 
 /// <summary>What the workspace is doing: Basic compare, plan authoring (Edit, Capture), testing a
-/// UUT (Test, AutoTest, ManualTest, Cont, Once), reviewing (History) or working on one document
-/// (Master plan, UUT amend, UUT continue).</summary>
+/// UUT (Test, AutoTest, ManualTest, Cont, Once) or reviewing (History).</summary>
 public enum WelvalixWorkspaceMode
 {
     Test,
@@ -18,9 +17,6 @@ public enum WelvalixWorkspaceMode
     Cont,
     Once,
     History,
-    Master,
-    UutAmend,
-    UutContinue,
 }
 
 /// <summary>Which document is open for an instrument.</summary>
