@@ -2,8 +2,9 @@
  * The WELVALIX100's own pill kinds: the module ids MainDisplayView renders in the Action Strip and
  * the Info Strip. The Action Strip order is the catalogue order, grouped as the strip's dividers
  * expect: mode pills ending with Auto Freeze, the test pills ending with UUT update, then the four
- * file pills that the compact strip folds into one File menu (Open .uut, New .uut, Open .ept,
- * New .ept). The Info Strip kinds show the open documents and the calibration status.
+ * file pills that the compact strip folds into one File menu (Open Test and New Test for a .uut,
+ * Open Plan and New Plan for an .ept). The Info Strip kinds show the open documents and the
+ * calibration status.
  */
 namespace WELVALIX.Core.Layouts.Welvalix;
 
@@ -18,8 +19,8 @@ public static class WelvalixPillCatalogue
         new PillKind(ChannelTag: null, ModuleId: "welvalix.mode", DefaultLabel: "Test") { Container = "actionStrip" },
         new PillKind(ChannelTag: null, ModuleId: "welvalix.prev-pin", DefaultLabel: "Prev Pin") { Container = "actionStrip" },
         new PillKind(ChannelTag: null, ModuleId: "welvalix.uut-update", DefaultLabel: "Update From Plan") { Container = "actionStrip" },
-        new PillKind(ChannelTag: null, ModuleId: "welvalix.uut-open", DefaultLabel: "Open UUT") { Container = "actionStrip" },
-        new PillKind(ChannelTag: null, ModuleId: "welvalix.uut-new", DefaultLabel: "New UUT") { Container = "actionStrip" },
+        new PillKind(ChannelTag: null, ModuleId: "welvalix.uut-open", DefaultLabel: "Open Test") { Container = "actionStrip" },
+        new PillKind(ChannelTag: null, ModuleId: "welvalix.uut-new", DefaultLabel: "New Test") { Container = "actionStrip" },
         new PillKind(ChannelTag: null, ModuleId: "welvalix.open-test", DefaultLabel: "Open Plan") { Container = "actionStrip" },
         new PillKind(ChannelTag: null, ModuleId: "welvalix.new-test", DefaultLabel: "New Plan") { Container = "actionStrip" },
         new PillKind(ChannelTag: null, ModuleId: "welvalix.plan-name", DefaultLabel: "Plan") { Container = "infoStrip" },

@@ -14,7 +14,7 @@ public sealed class WelvalixNewUutPill : WelvalixTestPlanActionPill
 {
     public WelvalixNewUutPill(string instrumentId) : base(
         instrumentId,
-        label: "New UUT",
+        label: "New Test",
         iconFilename: "new_UUT.png",
         moduleId: "welvalix.uut-new",
         tooltip: "Start a new per-board test (.uut) from the open test plan: enter the board's serial, then test it in Auto Test.")

@@ -15,7 +15,7 @@ public sealed class WelvalixOpenUutPill : WelvalixTestPlanActionPill
 {
     public WelvalixOpenUutPill(string instrumentId) : base(
         instrumentId,
-        label: "Open UUT",
+        label: "Open Test",
         iconFilename: "open_UUT.png",
         moduleId: "welvalix.uut-open",
         tooltip: "Open a per-board test (.uut) to continue it or to retest a repaired board; its test plan opens with it.")
