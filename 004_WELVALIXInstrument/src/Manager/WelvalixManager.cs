@@ -261,6 +261,9 @@ public sealed partial class WelvalixManager : IDisposable
         // device is open, and errors are ignored.
         _lastDcOutputCode = dacCode;
         if (_ftdi == null || !_ftdi.IsOpen) return;
+        // BuildDcOutput runs the stream at 100 Hz, so its frames are decoded with that frequency's
+        // averager.
+        lock (_paramLock) { _frequency = WelvalixTestFrequency.Hz100; }
         try
         {
             var seq = WelvalixCommandSequence.BuildDcOutput(scaleNominalMv, dacCode);
@@ -270,7 +273,9 @@ public sealed partial class WelvalixManager : IDisposable
     }
 
     /// <summary>
-    /// Writes a single zero to register 1; nothing is sent while the device is closed.
+    /// Writes a single zero to register 1, then sends the operating point again (BuildDcOutput
+    /// zeroed the DAC amplitude and offset) with a reply; nothing is sent while the device is
+    /// closed.
     /// </summary>
     public void ExitDcOutputCalMode()
     {
@@ -282,6 +287,7 @@ public sealed partial class WelvalixManager : IDisposable
             _ftdi.Write(reset, reset.Length);
         }
         catch { }
+        EmitStateReply("exitDcOutputCal");
     }
 
     /// <summary>
