@@ -225,9 +225,12 @@ public class WelvalixSignatureGenPill : UserControl, WELVALIX.App.Controls.ILayo
     }
 
     // Each frame feeds the frequency controller first; the voltage controller is told
-    // whether the frequency loop has settled before it sees the same frame.
+    // whether the frequency loop has settled before it sees the same frame. While the calibration
+    // window holds the device in capture mode the loops see no frames, so they never resend the
+    // operating point over its DC output.
     void OnMeasurementFrame(WELVALIX.Instrument.Models.SignatureCapture cap)
     {
+        if (_session.IsCalCaptureMode) return;
         _autoController.OnMeasurement(cap);
         // IsSettled is read after the frequency controller has consumed this frame, so the voltage
         // controller sees a settled state that already includes it.
