@@ -167,10 +167,12 @@ public sealed class WelvalixBasicReadoutView : UserControl, ILayoutToggleHost
         if (_latch.Latched)
         {
             _saveCompareSnapshots = LoadSaveCompareSnapshots();
-            // A manual hold and auto-freeze never run together; latching switches auto-freeze off.
+            // A manual hold and auto-freeze never run together; latching switches auto-freeze off
+            // and drops its frozen trace, so it is not shown as the compared DUT.
             if (_autoFreeze)
             {
                 _autoFreeze = false;
+                WelvalixBasicHoldStore.Instance.Clear(_instrumentId);
                 WelvalixAutoFreezeStore.Instance.SetActive(_instrumentId, false);
             }
         }

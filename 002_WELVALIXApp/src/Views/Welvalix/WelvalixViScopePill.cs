@@ -196,12 +196,14 @@ public class WelvalixViScopePill : UserControl
     private void ApplyHold()
     {
         var held = WelvalixBasicHoldStore.Instance.Get(_instrumentId);
+        // A trace the store no longer holds is dropped first, so a golden released by Auto
+        // Freeze does not stay drawn when a frozen test arrives before this posted refresh.
+        if (held.RefV is null || held.TestV is null)
+            _inner.ClearFrozen();
         if (held.RefV is not null && held.RefI is not null)
             _inner.ShowFrozenReference(held.RefV, held.RefI);
         if (held.TestV is not null && held.TestI is not null)
             _inner.ShowFrozenTest(held.TestV, held.TestI);
-        if (held.RefV is null && held.TestV is null)
-            _inner.ClearFrozen();
     }
 
     private void ApplyCurrentSelection()
