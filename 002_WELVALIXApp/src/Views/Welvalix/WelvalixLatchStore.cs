@@ -1,7 +1,7 @@
 /*
  * Tracks a latch stage per instrument id in a locked dictionary and passes on two kinds of notice.
  * Toggle requests change nothing here and are left to each device's handler. Stage changes are
- * raised after SetStage writes the new value. Ids never set read as Live.
+ * raised after SetStage writes the new value. Ids never set read as Unlatched.
  */
 using System;
 using System.Collections.Generic;
@@ -25,15 +25,14 @@ namespace WELVALIX.App.Views.Welvalix
 
         public void RequestToggle(string instrumentId) => ToggleRequested?.Invoke(instrumentId);
 
-        /// <summary>Raised when a device's stage changes: Live (tracking), Latched
-        /// (the instrument held a capture), or Locked (measurement held, plan and
-        /// probe locked).</summary>
+        /// <summary>Raised when a device's stage changes: Unlatched (live), WaitingGolden
+        /// (armed for the golden), or Tracking (golden held, signal controls locked).</summary>
         public event Action<string>? StageChanged;
 
         public WelvalixLatchStage GetStage(string instrumentId)
         {
             // The lock keeps reads and writes from different threads apart; an unknown id falls
-            // back to Live, so IsLatched and IsLocked are both false for it.
+            // back to Unlatched, so IsLatched and IsLocked are both false for it.
             lock (_lock)
                 return _stage.TryGetValue(instrumentId, out var s) ? s : WelvalixLatchStage.Unlatched;
         }
@@ -46,12 +45,12 @@ namespace WELVALIX.App.Views.Welvalix
             StageChanged?.Invoke(instrumentId);
         }
 
-        /// <summary>True when a view'd be holding the capture (Latched or Locked).</summary>
+        /// <summary>True when a view'd be holding the capture (WaitingGolden or Tracking).</summary>
         public bool IsLatched(string instrumentId) => GetStage(instrumentId) != WelvalixLatchStage.Unlatched;
         public bool IsLocked(string instrumentId) => GetStage(instrumentId) is WelvalixLatchStage.Tracking;
 
         /// <summary>
-        /// Drops every stage so all ids read as Live again, but raises no StageChanged, so
+        /// Drops every stage so all ids read as Unlatched again, but raises no StageChanged, so
         /// listeners are not told.
         /// </summary>
         public void Clear()
