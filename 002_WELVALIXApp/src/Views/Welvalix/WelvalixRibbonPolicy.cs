@@ -44,20 +44,23 @@ public static class WelvalixRibbonPolicy
     }
 
     /// <summary>Whether the active mode's runner owns the scope (decided by mode, never by pin
-    /// state): Capture and Cont/Once run it per pin. Auto Test stays manual-driven.</summary>
+    /// state): Capture, Auto Test, Manual Test and Cont/Once run it per pin, so a test runs at the
+    /// frequency of the pin's golden.</summary>
     public static bool AutoFrequencyRunnerOwned(WelvalixWorkspaceMode mode)
     {
-        // Auto Test is not in this set, so it returns false there even though it also tests pins.
         return mode == WelvalixWorkspaceMode.Capture
+            || mode == WelvalixWorkspaceMode.AutoTest
+            || mode == WelvalixWorkspaceMode.ManualTest
             || mode == WelvalixWorkspaceMode.Cont
             || mode == WelvalixWorkspaceMode.Once;
     }
 
-    /// <summary>Whether to re-arm after an applied edit: every auto mode except ManualTest.</summary>
+    /// <summary>Whether to re-arm after an applied edit: every auto mode except ManualCapture, the
+    /// amend's single-pin capture.</summary>
     public static bool RearmOnApply(WelvalixAutoMode current)
     {
-        // Only ManualTest returns false; every other auto mode re-arms.
-        return current != WelvalixAutoMode.ManualTest;
+        // Only ManualCapture returns false; every other auto mode re-arms.
+        return current != WelvalixAutoMode.ManualCapture;
     }
 
     /// <summary>
@@ -81,12 +84,13 @@ public static class WelvalixRibbonPolicy
     }
 
     /// <summary>
-    /// Previous Pin gate: enabled only while amend is not armed, in Capture or Cont.
+    /// Previous Pin gate: enabled only while amend is not armed, in Capture, Auto Test or Cont.
     /// </summary>
     public static bool BackPinEnabled(WelvalixWorkspaceMode mode, bool amendArmed)
     {
-        // Unarmed Capture gives true, armed Capture gives false, and Auto Test gives false.
-        return !amendArmed && (mode == WelvalixWorkspaceMode.Capture || mode == WelvalixWorkspaceMode.Cont);
+        // Unarmed Capture or Auto Test gives true, armed Capture gives false.
+        return !amendArmed && (mode == WelvalixWorkspaceMode.Capture || mode == WelvalixWorkspaceMode.AutoTest
+            || mode == WelvalixWorkspaceMode.Cont);
     }
 
     /// <summary>Cont/Once own the scope per pin, so manual scope widgets are isolated.</summary>
