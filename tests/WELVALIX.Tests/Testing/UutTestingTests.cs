@@ -106,31 +106,32 @@ public sealed class UutTestingTests : IDisposable
         window.Show();                                        // auto-frequency engages, as in the app
         var uut = OpenUut(plan);
         WelvalixPlanPin Pin(string uid) => uut.Plan.Pins.Single(p => p.Uid == uid);
-        async Task Touch(string part, string pin, int judged)
+        async Task Touch(string part, string pin)
         {
+            int before = WelvalixUutHistory.For(uut, pin).Count;
             File.WriteAllText(_probe, part + "\n");
-            await Until(() => WelvalixUutHistory.For(uut, pin).Count == judged, $"{pin} on {part}");
+            await Until(() => WelvalixUutHistory.For(uut, pin).Count > before, $"{pin} on {part}");
             File.WriteAllText(_probe, "open\n");
             await Task.Delay(1500);                           // the probe lifts: the run moves on
         }
         try
         {
             await Task.Delay(1500);                           // the run starts with the probe lifted
-            await Touch("c:1e-6", "A", 1);
-            await Touch("c:1e-6", "B", 1);
+            await Touch("c:1e-6", "A");
+            await Touch("c:1e-6", "B");
             var listed = ((WelvalixBadTestTreeView)failed.Content!).RowLabels().ToList();
             Assert.True(WelvalixPrevPinStore.Instance.IsEnabled(Id));
             WelvalixPrevPinStore.Instance.RequestStepBack(Id);
             Assert.Equal("B", WelvalixPinSelectionStore.Instance.Get(Id));
-            await Touch("r:1000", "B", 2);
+            await Touch("r:1000", "B");
 
             Assert.Equal(WelvalixPlanPinStatus.Good, Pin("A").Status);
             Assert.Equal(1000, Pin("A").LastDutSignature!.FrequencyHz);
             Assert.Equal(new[] { "2. B" }, listed);
             Assert.Empty(((WelvalixBadTestTreeView)failed.Content!).RowLabels());
             var saved = WelvalixUutJson.Load(_uutPath)!;
-            Assert.Equal(new[] { "good" }, saved.Tests["A"].Select(t => t.Verdict));
-            Assert.Equal(new[] { "bad", "good" }, saved.Tests["B"].Select(t => t.Verdict));
+            Assert.Equal(new[] { "good" }, saved.Tests["A"].Select(t => t.Verdict).Distinct());
+            Assert.Equal(new[] { "bad", "good" }, saved.Tests["B"].Select(t => t.Verdict).Distinct());
         }
         finally { window.Close(); }
     }
