@@ -144,7 +144,7 @@ public static class IconRecolor
         return new Bitmap(stream);
     }
 
-    private static string? FindGraphicsIconDir()
+    internal static string? FindGraphicsIconDir()
     {
         var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
         for (int i = 0; i < 10 && dir is not null; i++)

@@ -49,7 +49,7 @@ public static class StopIconVariants
             if (_loaded) return;
             try
             {
-                var dir = FindGraphicsIconDir();
+                var dir = IconRecolor.FindGraphicsIconDir();
                 if (dir == null) return;
 
                 var srcPath = Path.Combine(dir, "stop.png");
@@ -73,18 +73,5 @@ public static class StopIconVariants
                 _loaded = true;
             }
         }
-    }
-
-    /// <summary>Walks up from the runtime binary directory looking for a 'graphics' folder.</summary>
-    private static string? FindGraphicsIconDir()
-    {
-        var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-        for (int i = 0; i < 10 && dir is not null; i++)
-        {
-            var candidate = Path.Combine(dir.FullName, "graphics");
-            if (Directory.Exists(candidate)) return candidate;
-            dir = dir.Parent;
-        }
-        return null;
     }
 }
