@@ -1,6 +1,7 @@
 // Testing a UUT (jobs E1 to E5) through the app layer. E1 and E2 on the instrument stand-in with the
 // pills joined as the app joins them (signature generator, mode pill with its coordinator, failed
-// tests): a 1 µF pin passes at its golden's 1 kHz while auto-frequency is on, a different part fails
+// tests): a 1 µF pin passes at its golden's 1 kHz while auto-frequency is on, also when the drive was
+// moved elsewhere after the pin playback's last send, a different part fails
 // and is listed, Previous Pin steps back and retests; the verdicts reach the .uut on disk. E3 to E5
 // on a UUT with recorded results: a failed row selects its pin in the test tree, an amend through the
 // coordinator records the amendment and the pin is retested, the scope's history arrows step back;
@@ -117,6 +118,9 @@ public sealed class UutTestingTests : IDisposable
         try
         {
             await Task.Delay(1500);                           // the run starts with the probe lifted
+            session.SetFrequency(100);                        // moved elsewhere, as a capture hunt does
+            await Task.Delay(300);
+            WelvalixPinSelectionStore.Instance.Set(Id, "A");  // A clicked: tuned back to its golden
             await Touch("c:1e-6", "A");
             await Touch("c:1e-6", "B");
             var listed = ((WelvalixBadTestTreeView)failed.Content!).RowLabels().ToList();

@@ -2,8 +2,9 @@
  * Sends the selected pin's golden signature to the session as voltage, resistance and frequency
  * whenever the pin selection store changes for this instrument. Subscribe and Unsubscribe add and
  * remove a single handler, and repeated calls do nothing. The handler runs synchronously on the
- * thread that called Set. The last triple sent is kept and compared in rounded units, so selecting
- * another pin with the same signature sends nothing.
+ * thread that called Set. The triple the device last reported (or, until it replies, the last one
+ * sent) is kept and compared in rounded units, so selecting another pin whose signature the drive
+ * already has sends nothing.
  */
 using System;
 using System.Linq;
@@ -16,7 +17,7 @@ namespace WELVALIX.App.Views.Welvalix
     /// When a plan pin is clicked, <see cref="WelvalixPinSelectionStore"/> fires.
     /// This subscriber looks up the clicked pin's <see cref="WelvalixPlanSignature"/>
     /// and applies its voltage / resistance / frequency to the session, but
-    /// only if the values differ from what was last applied, to avoid
+    /// only if the values differ from what the drive is at, to avoid
     /// redundancy when the user clicks pins that share a signature.
     /// </summary>
     public sealed class WelvalixPinVrfPlayback
@@ -24,6 +25,7 @@ namespace WELVALIX.App.Views.Welvalix
         readonly string _instrumentId;
         readonly WelvalixSession _session;
         Action<string> _onPinSelectionChanged;
+    Action<WELVALIX.Instrument.Manager.WelvalixConfigReply> _onConfigReply;
         (int v, int r, int f)? _lastPublished;
 
         public WelvalixPinVrfPlayback(string instrumentId, WelvalixSession session)
@@ -41,6 +43,8 @@ namespace WELVALIX.App.Views.Welvalix
                 ApplyForSelectedPin();
             };
             WelvalixPinSelectionStore.Instance.Changed += _onPinSelectionChanged;
+            _onConfigReply = r => _lastPublished = (r.TestVoltageMv, r.ResistanceOhms, r.FrequencyHz);
+            _session.ConfigReplyReceived += _onConfigReply;
         }
 
         public void Unsubscribe()
@@ -48,6 +52,8 @@ namespace WELVALIX.App.Views.Welvalix
             if (_onPinSelectionChanged == null) return;
             WelvalixPinSelectionStore.Instance.Changed -= _onPinSelectionChanged;
             _onPinSelectionChanged = null;
+            _session.ConfigReplyReceived -= _onConfigReply;
+            _onConfigReply = null;
         }
 
         /// <summary>
@@ -71,15 +77,14 @@ namespace WELVALIX.App.Views.Welvalix
             int ohm = (int)System.Math.Round(sig.ResistanceOhms);
             int khz = (int)System.Math.Round(sig.FrequencyHz);
 
-            // Skip re-firing if nothing has changed since the last pin-click
-            // we published.
+            // Skip re-firing if the drive is already at this pin's signature.
             if (_lastPublished is var last && last.HasValue
                 && last.Value.v == mv && last.Value.r == ohm && last.Value.f == khz)
                 return;
 
             // The session receives the unrounded values, and the rounded triple serves only as the
-            // comparison key. Because the skip compares only against this object's last send,
-            // changes made to the session elsewhere are not seen here.
+            // comparison key. Every config reply replaces it with what the device reports, so
+            // changes made to the session elsewhere (a capture hunt, the knobs) are seen here.
             _lastPublished = (mv, ohm, khz);
             _session.SetVoltage(sig.TestVoltageV);
             _session.SetResistance(sig.ResistanceOhms);
