@@ -77,8 +77,9 @@ public static class WelvalixCalReport
             if (!zeroTarget)
             {
                 // The two-section format always shows a sign, so an error of 0.0312 prints as
-                // '+0.0312 %'.
-                errStr = err.ToString("+0.0000;-0.0000", CultureInfo.InvariantCulture) + " %";
+                // '+0.0312 %'. Adding 0.0 turns the negative zero of a reading exactly on a negative
+                // target into +0, which prints as '+0.0000 %'.
+                errStr = (err + 0.0).ToString("+0.0000;-0.0000", CultureInfo.InvariantCulture) + " %";
             }
             else
             {

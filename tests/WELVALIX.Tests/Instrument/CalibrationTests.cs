@@ -85,7 +85,8 @@ public class CalibrationTests
     public void Cal_report_marks_points_outside_the_threshold_as_fail()
     {
         var cal = new WelvalixCalibration { Serial = "A1 /7", DacAt10V = 28949 };
-        var points = new[] { new WelvalixCalVerifyPoint("+10 V", 10, 10.004), new WelvalixCalVerifyPoint("0 V", 0, 0.0004) };
+        var points = new[] { new WelvalixCalVerifyPoint("+10 V", 10, 10.004), new WelvalixCalVerifyPoint("0 V", 0, 0.0004),
+            new WelvalixCalVerifyPoint("-1 V", -1, -1) };
 
         var good = WelvalixCalReport.Build(cal, points, "DMM", "2025-09-14 10:00");
         var bad = WelvalixCalReport.Build(cal, points.Append(new("-10 V", -10, -10.01)).ToList(), "DMM", "d");
@@ -93,6 +94,8 @@ public class CalibrationTests
         Assert.Contains("| +10 V |    28949 |", good);
         Assert.Contains("+0.0400 % |", good);
         Assert.Contains("0.400 mV |", good);                       // a zero target reads in mV
+        Assert.Contains("+0.0000 % |", good);                      // exactly on a negative target
+        Assert.DoesNotContain("-+", good);
         Assert.Contains("**Result: PASS**", good);
         Assert.Contains("+0.1000 %  FAIL", bad);
         Assert.Contains("**Result: FAIL**", bad);

@@ -1,8 +1,9 @@
 // G1: Settings from the top-right toolbar opens WelvalixSettingsWindow on the main window's session;
 // it shows the current values, a change reaches settings/system_settings.json and the session's
 // thresholds, and the stores it feeds (time zone, compact strip) take the change. The session's
-// reload keeps its thresholds when the file is unreadable.
+// reload keeps its thresholds when the file is unreadable. The mini-scope cap is read back at the next start.
 using System.Reflection;
+using System.Runtime.Loader;
 using Avalonia.Controls;
 using WELVALIX.App.Views.Welvalix;
 using WELVALIX.App.Welvalix;
@@ -74,5 +75,16 @@ public sealed class SettingsWindowTests
         File.Delete(root.SettingsFile);
         session.ReloadWelvalixThresholds();
         Assert.Equal(2.5, Manager(session).GoldenMatchPercent);
+    }
+
+    [Fact]
+    public void MiniScopeCapSavedAs32IsReadBackAs32AtTheNextStart()
+    {
+        using var root = new TempRoot(s => s.Welvalix.MaxMiniScopes = 32);
+        // A fresh copy of the app assembly, so the store's statics initialise as at a start.
+        var app = new AssemblyLoadContext("next start", isCollectible: true)
+            .LoadFromAssemblyPath(typeof(WelvalixMiniScopePrefStore).Assembly.Location);
+        var store = app.GetType(typeof(WelvalixMiniScopePrefStore).FullName!)!.GetProperty("Instance")!.GetValue(null)!;
+        Assert.Equal(32, store.GetType().GetProperty("MaxCells")!.GetValue(store));
     }
 }

@@ -18,10 +18,10 @@ namespace WELVALIX.App.Views.Welvalix
     /// survives an app restart; read back once at startup.</summary>
     public sealed class WelvalixMiniScopePrefStore
     {
-        public static WelvalixMiniScopePrefStore Instance { get; } = new();
-
         /// <summary>The pill's allowed cap settings (the flyout shows exactly these).</summary>
         public static readonly int[] MaxOptions = { 8, 16, 32 };
+
+        public static WelvalixMiniScopePrefStore Instance { get; } = new();
 
         private WelvalixMiniScopeMode _mode;
         private int _maxCells;
