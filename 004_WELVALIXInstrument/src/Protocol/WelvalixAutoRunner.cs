@@ -147,7 +147,7 @@ public sealed class WelvalixAutoRunner
         _awaitingCommon = false;
         PendingCommonPinUid = null;
         // The walk list applies the same exclusions NextEligibleInPlan does. A preferred start pin
-        // is accepted if it exists anywhere in the plan, even a common or excluded pin, which
+        // is accepted if it exists in the plan and is not a common pin, even an excluded pin, which
         // leaves _walkPos at -1. Otherwise the first stop is chosen without raising RunComplete on
         // an empty plan, and a common pin placed before the first testable pin pauses the run
         // straight away.
@@ -155,7 +155,7 @@ public sealed class WelvalixAutoRunner
             if (!p.NoTest && !p.SkipShort && !_excluded.Contains(p.Uid) && p.Kind != WelvalixPlanPinKind.Common)
                 _walk.Add(p.Uid);
         // Resume from the persisted cursor (top-down continuation); fall back to the first entry.
-        if (!string.IsNullOrEmpty(preferredStartPin) && plan.Pins.Any(p => p.Uid == preferredStartPin))
+        if (!string.IsNullOrEmpty(preferredStartPin) && plan.Pins.Any(p => p.Uid == preferredStartPin && p.Kind != WelvalixPlanPinKind.Common))
         { CursorPinUid = preferredStartPin; _walkPos = _walk.IndexOf(CursorPinUid); }
         else
             MoveToNextStop(null, completeOnEmpty: false);

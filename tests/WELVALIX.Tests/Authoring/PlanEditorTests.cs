@@ -2,7 +2,8 @@
 // images/ folder and referenced; components placed with the wizard state the PCB view drives (two
 // pins from two clicks, a connector row by row, Escape drops the run); rename and delete; the
 // sequence sort; clear golden, no-test and skip shorts; a golden captured in Capture mode saved to
-// the .ept. Every edit is read back from the file the editor saved.
+// the .ept, and a capture started on a COMMON walks the other pins. Every edit is read back from
+// the file the editor saved.
 using WELVALIX.App.Views.Welvalix;
 using WELVALIX.Instrument.Models;
 using WELVALIX.Instrument.TestPlan;
@@ -211,5 +212,31 @@ public sealed class PlanEditorTests : IDisposable
         Assert.NotNull(golden);
         Assert.Equal(resistor.V, golden!.V);
         Assert.All(Saved().Pins.Where(p => p.Uid != "B"), p => Assert.Null(p.GoldenSignature));
+    }
+
+    [Fact]
+    public void Capture_started_with_a_common_selected_captures_every_other_pin_in_order()
+    {
+        var plan = Plans.Sample();
+        plan.Pins.ForEach(p => p.GoldenSignature = null);
+        Open(plan);
+        Place(_id, new(WelvalixComponentShape.Common, 1, "", ""), [(50, 50)]);
+        Assert.Equal(WelvalixPlanPinKind.Common, plan.Pins.Single(p => p.Uid == WelvalixPinSelectionStore.Instance.Get(_id)).Kind);
+        var coordinator = new WelvalixAutoTestCoordinator(_id,
+            () => (3, 1.5, 0, 0, 0.5, false, 0.15, false, 99.8, 98.5, 8));
+
+        coordinator.StartCapture();
+        foreach (var uid in new[] { "A", "B", "C" })
+        {
+            Assert.Equal(uid, coordinator.CursorPinUid);
+            foreach (var (activity, n) in new[] { ("OpenCircuit", 0), ("Stable", 1), ("Stable", 2), ("Stable", 3), ("OpenCircuit", 0) })
+            {
+                var frame = Curves.Frame(n > 0 ? Curves.Resistor() : Curves.Open());
+                (frame.Activity, frame.StableCount) = (activity, n);
+                coordinator.OnMeasurement(frame);
+            }
+        }
+
+        Assert.All(Saved().Pins, p => Assert.Equal(p.Kind != WelvalixPlanPinKind.Common, p.GoldenSignature != null));
     }
 }
