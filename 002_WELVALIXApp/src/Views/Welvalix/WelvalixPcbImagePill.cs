@@ -237,8 +237,9 @@ public class WelvalixPcbImagePill : UserControl
         WelvalixComponentSelectionStore.Instance.Changed += _onComponentSelectionChanged;
 
         // Force a render pass now that the view is attached and visible so the
-        // selected component appears immediately when returning to the tab.
-        Dispatcher.UIThread.Post(ApplyCurrentComponentSelection, DispatcherPriority.Loaded);
+        // selected component appears immediately when returning to the tab, if a component was
+        // the last selection; otherwise the pin applied above stands.
+        if (_lastSelectionWasComponent) Dispatcher.UIThread.Post(ApplyCurrentComponentSelection, DispatcherPriority.Loaded);
 
         // Forward inner-view lasso / click → store.
         _onInnerPinClicked = pinUid => WelvalixPinSelectionStore.Instance.Set(_instrumentId, pinUid);
