@@ -616,7 +616,6 @@ public partial class WelvalixEditTestpointsView : UserControl
                 break;
         }
 
-        // The name is resolved before the field is cleared below.
         var name = _nameField.ResolveCreateName();
         var notes = (NotesBox.Text ?? "").Trim();
 
@@ -624,9 +623,8 @@ public partial class WelvalixEditTestpointsView : UserControl
             _selectedShape, pinCount, name, notes,
             rows, cols);
 
+        // The name field and boxes are kept until ClearNameAfterCreate runs, so a cancelled
+        // create keeps the user's entry.
         CreateRequested?.Invoke(req);
-        // Only the name field's state is cleared here; the NameBox and NotesBox text stay until
-        // ClearNameAfterCreate runs.
-        _nameField.Clear();
     }
 }
