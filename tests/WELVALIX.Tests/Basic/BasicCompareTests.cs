@@ -3,7 +3,6 @@
 // DUT, the scope reads the match and every compare saves a PNG snapshot that the Recent Compares
 // strip lists. Auto Freeze holds the last stable trace while the probe is lifted and releases it;
 // entered from a compare it drops the golden, and Compare entered from it starts without its trace.
-using System.Runtime.InteropServices;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -23,10 +22,6 @@ namespace WELVALIX.Tests.Basic;
 [Collection(StandIn.Collection)]
 public sealed class BasicCompareTests : IDisposable
 {
-    // The stand-in reads its probe file name from the native environment when the device opens.
-    [DllImport("libc")] static extern int setenv(string name, string value, int overwrite);
-    [DllImport("libc")] static extern int unsetenv(string name);
-
     const string Id = WelvalixSession.InstrumentId;
     readonly TempRoot _root = new();
     readonly string _probe;
@@ -36,14 +31,14 @@ public sealed class BasicCompareTests : IDisposable
     {
         _probe = Path.Combine(_root.Path, "probe.txt");
         Probe("r:1000");
-        setenv("WELVALIX_STUB_DUT_FILE", _probe, 1);
+        StandIn.setenv("WELVALIX_STUB_DUT_FILE", _probe, 1);
     }
 
     public void Dispose()
     {
         _main?.Close();
         WelvalixWorkspaceModeStore.Instance.Clear();
-        unsetenv("WELVALIX_STUB_DUT_FILE");
+        StandIn.unsetenv("WELVALIX_STUB_DUT_FILE");
         _root.Dispose();
     }
 

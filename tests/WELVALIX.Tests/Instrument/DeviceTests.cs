@@ -1,6 +1,7 @@
 // The stand-in device (jobs B1, B2, B4, L8): enumeration and auto-assignment to an experiment row;
 // WelvalixManager connecting, adopting the EEPROM calibration and streaming the default 1 kΩ part.
 using System.Collections.Concurrent;
+using System.Runtime.InteropServices;
 using WELVALIX.Core.Comms;
 using WELVALIX.Core.Experiments;
 using WELVALIX.Instrument.Bootstrap;
@@ -16,6 +17,10 @@ namespace WELVALIX.Tests.Instrument;
 public sealed class StandIn
 {
     public const string Collection = "Instrument stand-in";
+
+    // The stand-in reads its probe file name from the native environment when the device opens.
+    [DllImport("libc")] public static extern int setenv(string name, string value, int overwrite);
+    [DllImport("libc")] public static extern int unsetenv(string name);
 }
 
 [Collection(StandIn.Collection)]

@@ -4,7 +4,6 @@
 // ADC counts whatever frequency was set before, the sine and its operating point come back after,
 // and the generator's auto loops leave the DC output alone while the calibration holds the device.
 using System.Collections.Concurrent;
-using System.Runtime.InteropServices;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using WELVALIX.App.Views.Welvalix;
@@ -19,10 +18,6 @@ namespace WELVALIX.Tests.Session;
 [Collection(StandIn.Collection)]
 public sealed class SessionDeviceTests : IDisposable
 {
-    // The stand-in reads its probe file name from the native environment when the device opens.
-    [DllImport("libc")] static extern int setenv(string name, string value, int overwrite);
-    [DllImport("libc")] static extern int unsetenv(string name);
-
     readonly string _root = Directory.CreateTempSubdirectory("welvalix-session-").FullName;
     readonly string _probe;
     readonly WelvalixSession _session;
@@ -33,7 +28,7 @@ public sealed class SessionDeviceTests : IDisposable
     {
         _probe = Path.Combine(_root, "probe.txt");
         File.WriteAllText(_probe, "r:1000\n");
-        setenv("WELVALIX_STUB_DUT_FILE", _probe, 1);
+        StandIn.setenv("WELVALIX_STUB_DUT_FILE", _probe, 1);
         _session = new WelvalixSession(WelvalixVariantTag.WELVALIX100, settingsDir: _root, marshal: a => a());
         _session.MeasurementReceived += _frames.Enqueue;
         _session.ConfigReplyReceived += r => _reply = r;
@@ -42,7 +37,7 @@ public sealed class SessionDeviceTests : IDisposable
     public void Dispose()
     {
         _session.Dispose();
-        unsetenv("WELVALIX_STUB_DUT_FILE");
+        StandIn.unsetenv("WELVALIX_STUB_DUT_FILE");
         Directory.Delete(_root, true);
     }
 

@@ -7,7 +7,6 @@
 // coordinator records the amendment and the pin is retested, the scope's history arrows step back;
 // leaving Manual Test is applied at once (only the amend's capture defers a mode change).
 using System.Collections.Concurrent;
-using System.Runtime.InteropServices;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
@@ -25,9 +24,6 @@ namespace WELVALIX.Tests.Testing;
 [Collection(StandIn.Collection)]
 public sealed class UutTestingTests : IDisposable
 {
-    [DllImport("libc")] static extern int setenv(string name, string value, int overwrite);
-    [DllImport("libc")] static extern int unsetenv(string name);
-
     /// <summary>An instrument id of its own, so no other window's pills share these stores.</summary>
     const string Id = "uut-testing";
     readonly string _root = Directory.CreateTempSubdirectory("welvalix-uut-").FullName;
@@ -47,7 +43,7 @@ public sealed class UutTestingTests : IDisposable
         WelvalixUutStore.Instance.Set(Id, null, "");
         WelvalixPlanStore.Instance.Set(Id, null, "");
         WelvalixPinSelectionStore.Instance.Set(Id, null!);
-        unsetenv("WELVALIX_STUB_DUT_FILE");
+        StandIn.unsetenv("WELVALIX_STUB_DUT_FILE");
         Directory.Delete(_root, true);
     }
 
@@ -78,7 +74,7 @@ public sealed class UutTestingTests : IDisposable
     [AvaloniaFact]
     public async Task Auto_test_on_the_stand_in_passes_a_capacitor_at_its_goldens_frequency_lists_a_different_part_and_steps_back()
     {
-        setenv("WELVALIX_STUB_DUT_FILE", _probe, 1);
+        StandIn.setenv("WELVALIX_STUB_DUT_FILE", _probe, 1);
         using var session = new WelvalixSession(WelvalixVariantTag.WELVALIX100, settingsDir: _root);
         var frames = new ConcurrentQueue<SignatureCapture>();
         session.MeasurementReceived += frames.Enqueue;
