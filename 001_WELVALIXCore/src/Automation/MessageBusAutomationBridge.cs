@@ -18,8 +18,8 @@ public sealed class MessageBusAutomationBridge : IAutomationBus
 {
     private readonly IBus _bus;
     /// <summary>
-    /// One entry per consumer: subscribing the same consumer again replaces its entry, so
-    /// Unsubscribe removes only the wrapper stored last.
+    /// One entry per consumer: subscribing the same consumer again stores the new wrapper linked
+    /// to the earlier ones, so Unsubscribe removes every wrapper of that consumer.
     /// </summary>
     private readonly Dictionary<IAutomationConsumer, BridgeConsumer> _subscriptions = new();
     private readonly object _lock = new();
@@ -49,6 +49,10 @@ public sealed class MessageBusAutomationBridge : IAutomationBus
         var bridge = new BridgeConsumer(type, consumer);
         lock (_lock)
         {
+            if (_subscriptions.TryGetValue(consumer, out var previous))
+            {
+                bridge.Previous = previous;
+            }
             _subscriptions[consumer] = bridge;
         }
         // A null srcFilter becomes "*", so the wrapper sees every source; the bus registration
@@ -69,13 +73,18 @@ public sealed class MessageBusAutomationBridge : IAutomationBus
         }
         // Runs outside the lock once the map entry is gone; an unknown consumer returns early
         // without touching the bus.
-        _bus.Unsubscribe(bridge);
+        for (var b = bridge; b != null; b = b.Previous)
+        {
+            _bus.Unsubscribe(b);
+        }
     }
 
     private sealed class BridgeConsumer : IMessageConsumer
     {
         private readonly string _type;
         private readonly IAutomationConsumer _inner;
+
+        public BridgeConsumer? Previous { get; set; }
 
         public BridgeConsumer(string type, IAutomationConsumer inner)
         {
