@@ -213,6 +213,8 @@ public sealed class ConnectionRouter
         }
         catch (Exception ex)
         {
+            if (_adapters.Remove(connectionId, out var failedAdapter))
+                failedAdapter.Dispose();
             PublishStatus(config, false, ex.Message);
             return false;
         }
@@ -229,6 +231,8 @@ public sealed class ConnectionRouter
         }
         else
         {
+            if (_adapters.Remove(connectionId, out var failedAdapter))
+                failedAdapter.Dispose();
             PublishStatus(config, false, "Connection failed");
         }
 
@@ -236,13 +240,15 @@ public sealed class ConnectionRouter
     }
 
     /// <summary>
-    /// For an ID with no live session this only publishes a Disconnected status, and only when the
-    /// config exists, so a repeated call does no further cleanup.
+    /// For an ID with no live session this only disposes any adapter and publishes a Disconnected
+    /// status, the latter only when the config exists, so a repeated call does no further cleanup.
     /// </summary>
     public void Disconnect(string connectionId)
     {
         if (!_sessions.TryGetValue(connectionId, out var session))
         {
+            if (_adapters.Remove(connectionId, out var idleAdapter))
+                idleAdapter.Dispose();
             var config = _connections.Find(c => c.Id == connectionId);
             if (config is not null)
                 PublishStatus(config, false, "Disconnected");
