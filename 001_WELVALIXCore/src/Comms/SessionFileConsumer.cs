@@ -83,7 +83,15 @@ public sealed class SessionFileConsumer : IMessageConsumer, IDisposable
             _writer.Flush();
             _writer.Close();
             // The writer is closed first so the file is not held open during the move.
-            File.Move(_currentPath, newPath);
+            try
+            {
+                File.Move(_currentPath, newPath);
+            }
+            catch
+            {
+                _writer = new StreamWriter(_currentPath, append: true) { AutoFlush = true };
+                throw;
+            }
             _currentPath = newPath;
             _writer = new StreamWriter(newPath, append: true) { AutoFlush = true };
         }
