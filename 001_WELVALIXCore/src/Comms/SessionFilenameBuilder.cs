@@ -4,6 +4,7 @@
  */
 namespace WELVALIX.Core.Comms;
 
+using System.Globalization;
 using System.Linq;
 
 /// <summary>
@@ -21,7 +22,7 @@ public static class SessionFilenameBuilder
     {
         // For example, 2026-04-30 14:30:22 formats as 20260430T143022Z; the Z is written whatever
         // the DateTime's Kind is.
-        var stamp = utcNow.ToString("yyyyMMdd'T'HHmmss'Z'");
+        var stamp = utcNow.ToString("yyyyMMdd'T'HHmmss'Z'", CultureInfo.InvariantCulture);
         var device = IsValidSerial(serialId) ? serialId! : $"COM{comPort}";
         return $"{instrument}_{device}_{stamp}.jsonl";
     }

@@ -472,7 +472,7 @@ public partial class MainWindow : Window
     /// start.
     /// </summary>
     private string AllocateSystemSessionFile() =>
-        System.IO.Path.Combine(_sessionDir, $"system_{DateTime.UtcNow:yyyyMMdd'T'HHmmss'Z'}.jsonl");
+        System.IO.Path.Combine(_sessionDir, $"system_{DateTime.UtcNow.ToString("yyyyMMdd'T'HHmmss'Z'", System.Globalization.CultureInfo.InvariantCulture)}.jsonl");
 
     // ===== Button state visual refresh =====
 

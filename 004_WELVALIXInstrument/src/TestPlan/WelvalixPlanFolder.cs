@@ -116,7 +116,7 @@ public static class WelvalixPlanFolder
             if (!File.Exists(alt)) return alt;
         }
         // Should never happen in practice; timestamp fallback ("-YYYYMMDDTHHMMSS", UTC).
-        return Path.Combine(dir, $"{stem}-{DateTime.UtcNow:yyyyMMddTHHmmss}{PlanExt}");
+        return Path.Combine(dir, $"{stem}-{DateTime.UtcNow.ToString("yyyyMMddTHHmmss", System.Globalization.CultureInfo.InvariantCulture)}{PlanExt}");
     }
 
     /// <summary>
