@@ -249,6 +249,7 @@ public sealed class MultiTraceBufferStore
             _rangeMarkers.Clear();
             _lastRange.Clear();
             _latestFields.Clear();
+            _parametric.Clear();
             _sessionStartUtcMicros = null;
             _recordingEndedAtUtcMicros = null;
         }
