@@ -71,9 +71,8 @@ public sealed class DmmClient : IDisposable
         // Configure range only when the mode changes
         if (mode != _currentMode)
         {
-            // The mode is recorded before sending. An unrecognised mode therefore sends no
-            // configuration and is not retried on the next call.
-            _currentMode = mode;
+            // The mode is recorded after sending, so a failed write is configured again on the
+            // next call. An unrecognised mode sends no configuration and is not retried.
             switch (mode)
             {
                 case "1000V":  Send("CONFigure:VOLTage:DC\n"); Send("VOLTage:DC:RANGe 1000V\n"); break;
@@ -91,6 +90,7 @@ public sealed class DmmClient : IDisposable
                 case "1uA":    Send("CONFigure:CURRent:DC\n"); Send("CURRent:DC:RANGe 1uA\n"); break;
                 case "4W":     Send("CONF:FRES\n"); Send("FRES:NPLC 10\n"); break;
             }
+            _currentMode = mode;
             // Gives the meter time to apply the new function and range before the first READ?.
             Thread.Sleep(500);
         }
@@ -98,8 +98,8 @@ public sealed class DmmClient : IDisposable
         Send("READ?\n");
         Thread.Sleep(500);
         var response = Receive();
-        // A timeout or socket error in Receive gives an empty string, which parses to null. A
-        // write failure in Send still throws to the caller.
+        // A timeout or socket error in Receive drops the connection and gives an empty string,
+        // which parses to null. A write failure in Send still throws to the caller.
         LastReading = ParseScpiNumber(response);
         return LastReading;
     }
@@ -120,6 +120,7 @@ public sealed class DmmClient : IDisposable
         }
         catch
         {
+            Disconnect();
             return "";
         }
     }

@@ -110,6 +110,28 @@ public sealed class ClientsTests
     }
 
     [Fact]
+    public async Task DmmClientDropsTheLinkWhenAReadingTimesOut()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        try
+        {
+            var accept = listener.AcceptTcpClientAsync();
+            using var dmm = new DmmClient();
+            Assert.True(dmm.Connect("127.0.0.1", Port(listener)));
+            using var server = await accept.WaitAsync(Wait);
+
+            // No reply within the receive timeout: a late one would pass for the next reading.
+            Assert.Null(dmm.Read("10V"));
+            Assert.False(dmm.IsConnected);
+        }
+        finally
+        {
+            listener.Stop();
+        }
+    }
+
+    [Fact]
     public void ClientsReportAClosedPortAsNotConnected()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
