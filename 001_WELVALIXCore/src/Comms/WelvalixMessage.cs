@@ -53,7 +53,7 @@ public sealed class WelvalixMessage
             }
             return msg;
         }
-        catch (JsonException)
+        catch (Exception e) when (e is JsonException or InvalidOperationException)
         {
             return null;
         }

@@ -38,20 +38,21 @@ public static class JsonlSessionLoader
         using (doc)
         {
             JsonElement root = doc.RootElement;
+            if (root.ValueKind != JsonValueKind.Object) return null;
             // A line counts only if "type" is exactly "measurement" and ch1_current is numeric.
             // Everything else below is optional.
-            if (!root.TryGetProperty("type", out JsonElement t) || t.GetString() != "measurement") return null;
-            if (!root.TryGetProperty("ch1_current", out JsonElement cur) || !cur.TryGetDouble(out double ch1Cur)) return null;
+            if (!root.TryGetProperty("type", out JsonElement t) || t.ValueKind != JsonValueKind.String || t.GetString() != "measurement") return null;
+            if (!root.TryGetProperty("ch1_current", out JsonElement cur) || cur.ValueKind != JsonValueKind.Number || !cur.TryGetDouble(out double ch1Cur)) return null;
 
             // A missing t, or one that is not a whole number (for example 1.5), becomes 0.
-            long ts = root.TryGetProperty("t", out JsonElement tEl) && tEl.TryGetInt64(out long tsVal) ? tsVal : 0L;
-            int ch1Range = root.TryGetProperty("ch1_range", out JsonElement rEl) && rEl.TryGetInt32(out int rVal) ? rVal : 0;
+            long ts = root.TryGetProperty("t", out JsonElement tEl) && tEl.ValueKind == JsonValueKind.Number && tEl.TryGetInt64(out long tsVal) ? tsVal : 0L;
+            int ch1Range = root.TryGetProperty("ch1_range", out JsonElement rEl) && rEl.ValueKind == JsonValueKind.Number && rEl.TryGetInt32(out int rVal) ? rVal : 0;
             // Only a JSON literal true counts as stable. The string "true" or the number 1 gives
             // false.
             bool ch1Stable = root.TryGetProperty("ch1_stable", out JsonElement sEl) && sEl.ValueKind == JsonValueKind.True;
 
-            double? ch2Cur = root.TryGetProperty("ch2_current", out JsonElement c2El) && c2El.TryGetDouble(out double c2Val) ? c2Val : null;
-            int? ch2Range = root.TryGetProperty("ch2_range", out JsonElement r2El) && r2El.TryGetInt32(out int r2Val) ? r2Val : null;
+            double? ch2Cur = root.TryGetProperty("ch2_current", out JsonElement c2El) && c2El.ValueKind == JsonValueKind.Number && c2El.TryGetDouble(out double c2Val) ? c2Val : null;
+            int? ch2Range = root.TryGetProperty("ch2_range", out JsonElement r2El) && r2El.ValueKind == JsonValueKind.Number && r2El.TryGetInt32(out int r2Val) ? r2Val : null;
             // Unlike ch1_stable, a key that is present gives true or false, while an absent key
             // gives null. This keeps "not reported" apart from "not stable".
             bool? ch2Stable = root.TryGetProperty("ch2_stable", out JsonElement s2El) ? (s2El.ValueKind == JsonValueKind.True) : null;

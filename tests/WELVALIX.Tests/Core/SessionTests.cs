@@ -28,6 +28,23 @@ public sealed class SessionTests
         Assert.Empty(JsonlSessionLoader.LoadFile(tmp.Sub("missing.jsonl")));
     }
 
+    [Fact]
+    public void JsonlLoadersSkipALineOfAnotherShapeAndKeepTheRest()
+    {
+        using var tmp = new TempDir();
+        var path = tmp.Sub("system_2.jsonl");
+        File.WriteAllLines(path,
+        [
+            "[1]",
+            """{"t":1,"type":5}""",
+            """{"t":"2","type":"measurement","ch1_current":0.5}""",
+            """{"t":3,"type":"measurement","ch1_current":0.25}""",
+        ]);
+
+        Assert.Equal([new SpaReplayPoint(0, 0.5, 0, false), new SpaReplayPoint(3, 0.25, 0, false)], JsonlSessionLoader.LoadFile(path));
+        Assert.Equal([3L], JsonlWelvalixMessageLoader.LoadFile(path).Select(m => m.T));
+    }
+
     [Theory]
     [InlineData(0, 2, FileNavAction.Next, -1)]
     [InlineData(5, -1, FileNavAction.First, 0)]
