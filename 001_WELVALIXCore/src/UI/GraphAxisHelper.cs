@@ -117,13 +117,13 @@ public static class GraphAxisHelper
         if (effectiveMin == 0 && effectiveMax == 0)
             effectiveMax = 1;
 
-        // Single-sided data: anchor the axis at zero.
-        if (effectiveMin < 0 && effectiveMax <= 0)
+        // Single-sided data: anchor the axis at zero when includeZero is set.
+        if (includeZero && effectiveMin < 0 && effectiveMax <= 0)
             return (effectiveMin, 0);
-        else if (effectiveMax > 0 && effectiveMin >= 0)
+        else if (includeZero && effectiveMax > 0 && effectiveMin >= 0)
             return (0, effectiveMax);
 
-        // Reached only when data span zero on both sides. Example: [-37, 379] gives (-40, 400).
+        // Reached when data span zero on both sides or zero is not included. Example: [-37, 379] gives (-40, 400).
         return (effectiveMin, effectiveMax);
     }
 
