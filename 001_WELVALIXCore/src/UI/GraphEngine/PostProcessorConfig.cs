@@ -47,6 +47,7 @@ public class PostProcessorPipeline
         bool hasFFT = false;
         bool hasWindowing = false;
         bool hasCalibration = false;
+        bool fftBeforeWindowing = false;
 
         foreach (var stage in _stages)
         {
@@ -55,6 +56,7 @@ public class PostProcessorPipeline
             if (stage.Name == "FFT")
             {
                 hasFFT = true;
+                if (!hasWindowing) fftBeforeWindowing = true;
                 // Because the list is sorted, reaching FFT before any Calibration while one exists
                 // means Calibration has a higher Priority than FFT, which is rejected.
                 if (!hasCalibration)
@@ -65,7 +67,7 @@ public class PostProcessorPipeline
             }
         }
 
-        if (hasFFT && !hasWindowing)
+        if (hasFFT && fftBeforeWindowing)
         {
             if (_stages.Any(s => s.Name == "Windowing"))
                 throw new InvalidOperationException("Windowing (priority 400) must come before FFT (priority 500)");
@@ -93,7 +95,7 @@ public class PostProcessorPipeline
             WindowType.Rectangular => 1.0,
             WindowType.Hann => 2.0,
             WindowType.Hamming => 1.85,
-            WindowType.Blackman => 2.8,
+            WindowType.Blackman => 2.38,
             WindowType.FlatTop => 4.18,
             _ => 1.0
         };
