@@ -193,6 +193,7 @@ public static class PresetRegistry
             p.YAxis.BaseUnit = "V";
             p.YAxis.UnitMode = UnitMode.Locked;
             p.YAxis.LockedPrefix = "";
+            p.YAxis.CursorAutoUnit = "V";
         }));
 
         // VBE-IB: base characteristic curve
@@ -392,6 +393,7 @@ public static class PresetRegistry
             p.YAxis.BaseUnit = "V";
             p.YAxis.UnitMode = UnitMode.Locked;
             p.YAxis.LockedPrefix = "";
+            p.YAxis.CursorAutoUnit = "V";
         }));
 
         // -------------------------------------------------------------------
