@@ -38,6 +38,8 @@ public static class YLogUpperLadder
     {
         if (!current.HasValue)
             return _fixed[_fixed.Length - 1];
+        if (current.Value > _fixed[_fixed.Length - 1] + 1e-20)
+            return _fixed[_fixed.Length - 1];
         for (int i = _fixed.Length - 1; i > 0; i--)
         {
             // A value above the top rung, such as 1, steps down to 1e-2. At 1e-13 no lower rung
