@@ -49,7 +49,7 @@ public static class GraphTitleHelper
             if (lines.Length < 2)
                 return;
 
-            var headerColumns = lines[0].Split(',');
+            var headerColumns = SplitCsvLine(lines[0]);
             // The column is found by exact, case-sensitive match on a header cell, so a header
             // spelled differently or padded with spaces counts as absent.
             int titleColIdx = System.Array.IndexOf(headerColumns, "GraphTitle");
@@ -58,12 +58,14 @@ public static class GraphTitleHelper
 
             for (int i = 1; i < lines.Length; i++)
             {
-                var parts = lines[i].Split(',');
+                var parts = SplitCsvLine(lines[i]);
                 // Rows with fewer cells than the column index keep their content. Every other row
                 // gets the same title, replacing any earlier value.
                 if (titleColIdx < parts.Length)
                 {
-                    parts[titleColIdx] = title;
+                    parts[titleColIdx] = title.IndexOfAny(new[] { ',', '"', '\r', '\n' }) >= 0
+                        ? "\"" + title.Replace("\"", "\"\"") + "\""
+                        : title;
                     lines[i] = string.Join(",", parts);
                 }
             }
@@ -76,5 +78,27 @@ public static class GraphTitleHelper
         {
             // Non-fatal: failures are silently swallowed.
         }
+    }
+
+    /// <summary>
+    /// Splits a CSV line on commas outside quoted cells, keeping each cell's raw text.
+    /// </summary>
+    private static string[] SplitCsvLine(string line)
+    {
+        var cells = new List<string>();
+        int start = 0;
+        bool inQuotes = false;
+        for (int i = 0; i < line.Length; i++)
+        {
+            if (line[i] == '"')
+                inQuotes = !inQuotes;
+            else if (line[i] == ',' && !inQuotes)
+            {
+                cells.Add(line.Substring(start, i - start));
+                start = i + 1;
+            }
+        }
+        cells.Add(line.Substring(start));
+        return cells.ToArray();
     }
 }

@@ -110,4 +110,16 @@ public sealed class SettingsTests
         Assert.Equal(["Time,GraphTitle,Ic", "0,Lab Param 00042,1", "1,Lab Param 00042,2", "x"], File.ReadAllLines(path));
         Assert.Equal(["Time,Ic", "0,1"], File.ReadAllLines(plain));
     }
+
+    [Fact]
+    public void CsvTitleStampKeepsQuotedCellsAndQuotesACommaInTheTitle()
+    {
+        using var tmp = new TempDir();
+        var path = tmp.Sub("run.csv");
+        File.WriteAllLines(path, ["Time,Note,GraphTitle,Ic", "0,\"pin 1, pin 2\",old,1"]);
+
+        GraphTitleHelper.WriteTitleToCsvFile(path, "Lab, bench 2");
+
+        Assert.Equal(["Time,Note,GraphTitle,Ic", "0,\"pin 1, pin 2\",\"Lab, bench 2\",1"], File.ReadAllLines(path));
+    }
 }
