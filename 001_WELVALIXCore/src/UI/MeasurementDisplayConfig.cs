@@ -181,6 +181,8 @@ public MeasurementDisplayConfig(string name) => Name = name;
         }
 
         var index = 0;
+        try
+        {
         foreach (var elem in jsonArr.EnumerateArray())
         {
             // For each string field, the default is used both when the key is missing and when its
@@ -199,6 +201,11 @@ public MeasurementDisplayConfig(string name) => Name = name;
             };
             result.Add(cfg);
             index++;
+        }
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or FormatException)
+        {
+            return new List<MeasurementDisplayConfig>();
         }
         return result;
     }
