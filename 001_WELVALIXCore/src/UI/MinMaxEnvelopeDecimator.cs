@@ -86,7 +86,7 @@ public static class MinMaxEnvelopeDecimator
                 if (v[i] > v[maxIdx]) maxIdx = i;
             }
 
-            if (minIdx == maxIdx)
+            if (minIdx == maxIdx || maxOutputPoints < 2)
             {
                 return (new[] { t[minIdx] }, new[] { v[minIdx] });
             }
@@ -138,8 +138,8 @@ public static class MinMaxEnvelopeDecimator
             if (minIdx < 0) continue;       // empty bucket — skip
 
             // A bucket with one sample, or whose extremes fall on the same sample, contributes a
-            // single point.
-            if (minIdx == maxIdx)
+            // single point, as does every bucket when the bound allows only one point.
+            if (minIdx == maxIdx || maxOutputPoints < 2)
             {
                 outT.Add(t[minIdx]);
                 outV.Add(v[minIdx]);
