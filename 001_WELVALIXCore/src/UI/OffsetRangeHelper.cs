@@ -7,7 +7,7 @@ namespace WELVALIX.Core.UI;
 public static class OffsetRangeHelper
 {
     public const int MaxCurrentSteps = 20;
-    public const int MaxVoltageSteps = 30;
+    public const int MaxVoltageSteps = 20;
 
     /// <summary>Firmware offset ranges, ordered lowest to highest.</summary>
     public static readonly (string Label, double Multiplier)[] CurrentOffsetRanges =
@@ -36,8 +36,8 @@ public static class OffsetRangeHelper
         // An unknown range id gives a full scale of 0, so ValidateOffset then accepts only an
         // offset of exactly zero.
         if (rangeId < 0 || rangeId >= ranges.Length) return 0.0;
-        // For example, current range 2 gives 20 × 1e-6 = 2e-5, and voltage range 4 gives 30 × 0.25
-        // = 7.5.
+        // For example, current range 2 gives 20 × 1e-6 = 2e-5, and voltage range 4 gives 20 × 0.25
+        // = 5.
         return maxSteps * ranges[rangeId].Multiplier;
     }
 
