@@ -52,7 +52,7 @@ public static class ValueParser
         // while "0.5" stays 0.5.
         if (input.Contains("mA", StringComparison.OrdinalIgnoreCase))
             a /= 1000.0;
-        else if (a > 1.0)
+        else if (a > 1.0 && !input.Contains("A", StringComparison.OrdinalIgnoreCase))
             a /= 1000.0;
         return a;
     }
