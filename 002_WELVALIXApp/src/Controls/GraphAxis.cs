@@ -110,7 +110,7 @@ public sealed class GraphAxis
             if (Min == Max)
             {
                 if (Min >= 0) Max = Min + 1.0;
-                else Min = Max + 1.0;
+                else Min = Max - 1.0;
             }
             UpdateActivePrefix();
             return;
