@@ -114,7 +114,7 @@ public static class IconRecolor
         using var original = SKBitmap.Decode(path);
         if (original is null) return null;
 
-        var recolored = new SKBitmap(original.Width, original.Height, false);
+        using var recolored = new SKBitmap(original.Width, original.Height, false);
         for (int y = 0; y < original.Height; y++)
         {
             for (int x = 0; x < original.Width; x++)
@@ -171,7 +171,7 @@ public static class IconRecolor
         // palette map onto the same new colour pair.
         var oldBg = DetectBackgroundColor(original);
         var oldFg = DetectForegroundColor(original, oldBg);
-        var recolored = ChangeColors(original, oldBg, oldFg, newBackground, newForeground, threshold);
+        using var recolored = ChangeColors(original, oldBg, oldFg, newBackground, newForeground, threshold);
 
         using var data = recolored.Encode(SKEncodedImageFormat.Png, 100);
         using var stream = new MemoryStream(data.ToArray());
@@ -208,7 +208,10 @@ public static class IconRecolor
         // adds dimmed copies.
         foreach (var file in Directory.GetFiles(iconDir, "*_on.png"))
         {
-            var offKey = Path.GetFileNameWithoutExtension(file).Replace("_on", "_off");
+            var baseName = Path.GetFileNameWithoutExtension(file);
+            var offKey = baseName.EndsWith("_on", StringComparison.OrdinalIgnoreCase)
+                ? baseName[..^3] + "_off"
+                : baseName.Replace("_on", "_off");
             // A real *_off.png loaded in the first pass takes precedence over the generated one.
             if (!result.ContainsKey(offKey))
             {
