@@ -354,7 +354,7 @@ public class WelvalixHelpPanel : UserControl
                         items.Add(t.Substring(2));
                         i++;
                     }
-                    else if (t.StartsWith("  ") && items.Count > 0)
+                    else if (lines[i].StartsWith("  ") && items.Count > 0)
                     {
                         items[items.Count - 1] += " " + t.Trim();
                         i++;
@@ -377,7 +377,7 @@ public class WelvalixHelpPanel : UserControl
                         items.Add(m.Groups[2].Value);
                         i++;
                     }
-                    else if (lines[i].TrimStart().StartsWith("  ") && items.Count > 0)
+                    else if (lines[i].StartsWith("  ") && items.Count > 0)
                     {
                         items[items.Count - 1] += " " + lines[i].Trim();
                         i++;
@@ -631,12 +631,16 @@ public class WelvalixHelpPanel : UserControl
     private static List<string> ParseTableRow(string line)
     {
         var cells = new List<string>();
-        // Only non-empty trimmed pieces are kept, so the outer pipes add no cells: "| A | B |"
-        // gives ["A", "B"].
-        foreach (var cell in line.Split('|'))
+        // The outer pipes are removed first so they add no cells, and inner empty cells are kept
+        // in place: "| A | B |" gives ["A", "B"].
+        string row = line.Trim();
+        if (row.StartsWith('|')) row = row.Substring(1);
+        if (row.EndsWith('|')) row = row.Substring(0, row.Length - 1);
+        if (row.Trim().Length == 0) return cells;
+        foreach (var cell in row.Split('|'))
         {
             string trimmed = cell.Trim();
-            if (!string.IsNullOrEmpty(trimmed)) cells.Add(trimmed);
+            cells.Add(trimmed);
         }
         return cells;
     }
@@ -759,6 +763,7 @@ public class WelvalixHelpPanel : UserControl
                 {
                     string linkText = m.Groups[1].Value;
                     string url = m.Groups[2].Value;
+                    int linkStart = tb.Inlines.OfType<Run>().Sum(r => r.Text?.Length ?? 0);
                     var run = new Run { Text = linkText, Foreground = LinkColor };
                     tb.Inlines.Add(run);
                     // Only targets starting with "http" become clickable; other link targets show
@@ -767,7 +772,10 @@ public class WelvalixHelpPanel : UserControl
                     if (url.StartsWith("http"))
                     {
                         tb.Cursor = new Cursor(StandardCursorType.Hand);
-                        tb.PointerPressed += (_, _) => {
+                        tb.PointerPressed += (_, e) => {
+                            var hit = tb.TextLayout.HitTestPoint(e.GetPosition(tb));
+                            int pos = hit.CharacterHit.FirstCharacterIndex;
+                            if (!hit.IsInside || pos < linkStart || pos >= linkStart + linkText.Length) return;
                             // The URL is opened through the operating system shell. A failed
                             // launch is ignored.
                             try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }

@@ -63,4 +63,20 @@ public sealed class HelpTests
             Assert.DoesNotContain("No help available", Text(section));
         }
     }
+
+    [AvaloniaFact]
+    public void TableCellsKeepTheirColumnsAndIndentedLinesContinueTheirListItem()
+    {
+        using var dir = new TempDir();
+        File.WriteAllLines(dir.Sub("page.md"), ["# Page", "| A | B | C |", "|---|---|---|", "| 1 |   | 3 |", "",
+            "- first", "  continued", "1. one", "  more"]);
+        var panel = new WelvalixHelpPanel();
+        panel.LoadMarkdown(dir.Sub("page.md"), dir.Path);
+        var section = new StackPanel();
+        panel.RenderSectionInto("page", section);
+
+        var cell = section.GetLogicalDescendants().OfType<Border>().Single(b => Grid.GetRow(b) == 1 && Grid.GetColumn(b) == 2);
+        Assert.Equal("3", string.Concat(((TextBlock)cell.Child!).Inlines!.OfType<Run>().Select(r => r.Text)));
+        Assert.Equal(["• first continued", "1. one more"], section.Children.OfType<StackPanel>().Select(Text));
+    }
 }
