@@ -704,10 +704,9 @@ public class WelvalixPlot : Control
     /// </summary>
     public void ZoomReset()
     {
-        // The popped limits are always applied as Locked, even if the view before the first zoom
-        // was auto-ranged. After the last pop the axes keep those numbers instead of following new
-        // data; only a call with an empty stack returns them to Auto.
-        if (_zoomStack.Count > 0)
+        // Popped limits are applied as Locked while deeper levels remain. Undoing the first zoom
+        // discards the last saved limits and returns the axes to Auto.
+        if (_zoomStack.Count > 1)
         {
             var (oldMinX, oldMaxX, oldMinY, oldMaxY) = _zoomStack.Pop();
             XAxis.RangeMode = GraphEngine.RangeMode.Fixed;
@@ -720,6 +719,7 @@ public class WelvalixPlot : Control
         }
         else
         {
+            _zoomStack.Clear();
             XAxis.RangeMode = GraphEngine.RangeMode.Auto;
             YAxis.RangeMode = GraphEngine.RangeMode.Auto;
             _isZoomed = false;
@@ -1244,6 +1244,13 @@ public class WelvalixPlot : Control
                     bool first = true;
                     for (int i = 0; i < trace.X.Length; i++)
                     {
+                        if (double.IsNaN(trace.X[i]) || double.IsNaN(trace.Y[i]) ||
+                            double.IsInfinity(trace.X[i]) || double.IsInfinity(trace.Y[i]))
+                        {
+                            first = true;
+                            continue;
+                        }
+
                         double normX = XAxis.Normalize(trace.X[i]);
                         double normY = YAxis.Normalize(trace.Y[i]);
 
@@ -1377,7 +1384,7 @@ public class WelvalixPlot : Control
         // Each visible pause gets a dashed full-height line; the label is optional.
         var pen = new Pen(new SolidColorBrush(PauseMarkerColor), 1, DashStyle.Dash);
         var textBrush = new SolidColorBrush(PauseMarkerColor);
-        double minX = XAxis.Min, maxX = XAxis.Max;
+        double minX = Math.Min(XAxis.Min, XAxis.Max), maxX = Math.Max(XAxis.Min, XAxis.Max);
         double fontSize = 9 * TextSizeMultiplier;
         foreach (var (pauseX, label) in PauseMarkers)
         {
@@ -2220,6 +2227,7 @@ public class WelvalixPlot : Control
             var (gx, gy, gw, gh) = GetGraphArea();
             if (gw > 0 && gh > 0)
             {
+                _zoomEnd = new Point(Math.Clamp(_zoomEnd.X, gx, gx + gw), Math.Clamp(_zoomEnd.Y, gy, gy + gh));
                 double dataX1 = PixelToDataX(_zoomStart.X, gx, gw);
                 double dataX2 = PixelToDataX(_zoomEnd.X, gx, gw);
                 double dataY1 = PixelToDataY(_zoomStart.Y, gy, gh);
@@ -2498,10 +2506,10 @@ public class WelvalixPlot : Control
 
     private double PixelToDataX(double px, double gx, double gw)
     {
-        // Linear mapping between the current axis limits. For example, gx 35, gw 355, pixel 212.5
-        // and an axis of 0..10 give 5. A pixel outside the plot gives a value outside the range.
+        // Maps through the axis's own scale. For example, gx 35, gw 355, pixel 212.5 and a linear
+        // axis of 0..10 give 5.
         double frac = (px - gx) / gw;
-        return XAxis.Min + frac * (XAxis.Max - XAxis.Min);
+        return XAxis.Denormalize(frac);
     }
 
     private double PixelToDataY(double py, double gy, double gh)
@@ -2509,7 +2517,7 @@ public class WelvalixPlot : Control
         // The pixel fraction is flipped, so the plot top maps to YAxis.Max and the bottom to
         // YAxis.Min.
         double frac = 1 - (py - gy) / gh;
-        return YAxis.Min + frac * (YAxis.Max - YAxis.Min);
+        return YAxis.Denormalize(frac);
     }
 
     /// <summary>
