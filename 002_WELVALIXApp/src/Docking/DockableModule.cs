@@ -28,6 +28,7 @@ public sealed class DockableModule : Tool
         // This assigns the get-only typed Content property declared below, which can only be set
         // here. BuildContent is called once per DockableModule.
         Content = module.BuildContent();
+        base.Content = Content;
     }
 
     public IInstrumentModule Module => _module;
