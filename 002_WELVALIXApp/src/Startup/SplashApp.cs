@@ -250,6 +250,7 @@ public static class StartupSplashProcess
             // shutdown. The Kill runs straight after, if the child has not exited by then.
             try { _proc?.StandardInput.Close(); } catch { }
             try { if (_proc?.HasExited == false) _proc.Kill(); } catch { }
+            try { _proc?.Dispose(); } catch { }
             // With the fields cleared, calling Stop again has no further effect.
             _proc = null;
         }
