@@ -26,6 +26,12 @@ public sealed class ColourOverrideStore
 
     public Dictionary<string, string> Overrides { get; private set; } = new();
 
+    /// <summary>
+    /// Each brush's colour from before an override first changed it in this process, keyed by
+    /// brush name; the colours window resets to these.
+    /// </summary>
+    public static Dictionary<string, Color> OriginalColours { get; } = new();
+
     public ColourOverrideStore(string path)
     {
         _path = path;
@@ -86,7 +92,10 @@ public sealed class ColourOverrideStore
             if (!Overrides.TryGetValue(key, out var hex))
                 continue;
             if (TryParseColor(hex, out var color))
+            {
+                OriginalColours.TryAdd(key, brush.Color);
                 brush.Color = color;
+            }
         }
     }
 

@@ -34,8 +34,9 @@ public partial class ColoursWindow : Window
 {
 	private readonly ColourOverrideStore _store;
 	/// <summary>
-	/// Colours as they were when the window was built, keyed by brush name. Only these keys can be
-	/// reset, so a brush that joins the registry later has no default here.
+	/// Colours as they were before a stored override or a colours window first changed each brush,
+	/// keyed by brush name. Only these keys can be reset, so a brush that joins the registry later
+	/// has no default here.
 	/// </summary>
 	private readonly System.Collections.Generic.Dictionary<string, Color> _defaults = new();
 	/// <summary>
@@ -52,9 +53,10 @@ public partial class ColoursWindow : Window
 		// Snapshot defaults + build the row model list.
 		foreach (var (key, brush) in WelvalixBrushRegistry.Discover())
 		{
-			// If Discover yields a key twice, the later colour wins in the dictionary but both
+			// If Discover yields a key twice, the first colour seen is kept as the default but both
 			// occurrences get a row.
-			_defaults[key] = brush.Color;
+			ColourOverrideStore.OriginalColours.TryAdd(key, brush.Color);
+			_defaults[key] = ColourOverrideStore.OriginalColours[key];
 			_allRows.Add(new BrushRow(key, brush, store));
 		}
 

@@ -1,7 +1,7 @@
 // G2: the colours window filters the brush list, edits a brush by hex, saves the override to
 // settings/colours.json, and the next start's store applies it to the brush registry; Reset and
-// Reset All put the colour back and drop the override. The store keeps a legacy key under its
-// current name and skips a value it cannot parse.
+// Reset All put the colour back and drop the override, also after a start that applied it. The
+// store keeps a legacy key under its current name and skips a value it cannot parse.
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
@@ -53,6 +53,32 @@ public sealed class ColoursTests
 
             row.HexText = "#102010";
             TempRoot.Click(win.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, "Reset All to Defaults")));
+            Assert.Equal(original, brush.Color);
+            Assert.Empty(new ColourOverrideStore(path).Overrides);
+        }
+        finally
+        {
+            brush.Color = original;
+            win.Close();
+        }
+    }
+
+    [AvaloniaFact]
+    public void ResetAfterAStartWithAnOverrideGoesBackToTheThemeColour()
+    {
+        using var tmp = new TempDir();
+        var path = tmp.Sub("colours.json");
+        File.WriteAllText(path, "{ \"overrides\": { \"colourRibbonBg\": \"#405060\" } }");
+        var brush = WelvalixBrushRegistry.Find(BrushKey)!;
+        var original = brush.Color;
+        var store = new ColourOverrideStore(path);
+        store.ApplyTo(WelvalixBrushRegistry.Discover());
+        var win = new ColoursWindow(store);
+        try
+        {
+            win.Show();
+            Dispatcher.UIThread.RunJobs();
+            TempRoot.Click(RowButton(win, "Reset"));
             Assert.Equal(original, brush.Color);
             Assert.Empty(new ColourOverrideStore(path).Overrides);
         }
