@@ -62,6 +62,7 @@ public sealed class UiMeasurementConsumer : IMessageConsumer
     public void OnMessage(WelvalixMessage message)
     {
         if (message.Type != "measurement") return;
+        if (message.Fields.TryGetValue("success", out var okV) && okV is bool ok && !ok) return;
 
         var channels = new List<MeasurementChannelSample>(2);
         AppendChannel(message, 1, channels);
