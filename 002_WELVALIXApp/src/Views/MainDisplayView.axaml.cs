@@ -48,6 +48,7 @@ public partial class MainDisplayView : UserControl
     /// never stack more handlers.
     /// </summary>
     private bool           _compactStripSubscribed;
+    private Action?        _compactStripHandler;
     private Action<Experiment>? _onLayoutChanged;
     private Func<string, InstrumentDescriptor?>? _descriptorLookup;
     private Func<string, IReadOnlyDictionary<string, object?>?>? _snapshotLookup;
@@ -144,8 +145,9 @@ public partial class MainDisplayView : UserControl
             _compactStripSubscribed = true;
             // Posting to the UI thread defers the rebuild, so it runs on the dispatcher whichever
             // thread raises Changed.
-            WELVALIX.App.Views.Welvalix.WelvalixCompactStripStore.Instance.Changed += () =>
+            _compactStripHandler ??= () =>
                 Avalonia.Threading.Dispatcher.UIThread.Post(RebuildActionStrip);
+            WELVALIX.App.Views.Welvalix.WelvalixCompactStripStore.Instance.Changed += _compactStripHandler;
         }
 
         RebuildInfoStrip();
@@ -238,9 +240,25 @@ public partial class MainDisplayView : UserControl
         }
     }
 
+    protected override void OnAttachedToVisualTree(Avalonia.VisualTreeAttachmentEventArgs e)
+    {
+        base.OnAttachedToVisualTree(e);
+        if (_compactStripHandler != null && !_compactStripSubscribed)
+        {
+            _compactStripSubscribed = true;
+            WELVALIX.App.Views.Welvalix.WelvalixCompactStripStore.Instance.Changed += _compactStripHandler;
+            RebuildActionStrip();
+        }
+    }
+
     protected override void OnDetachedFromVisualTree(Avalonia.VisualTreeAttachmentEventArgs e)
     {
         base.OnDetachedFromVisualTree(e);
+        if (_compactStripHandler != null && _compactStripSubscribed)
+        {
+            WELVALIX.App.Views.Welvalix.WelvalixCompactStripStore.Instance.Changed -= _compactStripHandler;
+            _compactStripSubscribed = false;
+        }
         // Unsubscribing and clearing the field lets a later WireTopRightToolbar subscribe again
         // when the view is reattached.
         if (_notifChangedHandler != null)
@@ -662,7 +680,8 @@ public partial class MainDisplayView : UserControl
                     {
                         Width = 1,
                         BorderThickness = new Avalonia.Thickness(0),
-                        Background = (Avalonia.Media.IBrush?)Avalonia.Application.Current?.Resources["colourBackdrop"]
+                        Background = (Avalonia.Application.Current?.Resources.TryGetValue("colourBackdrop", out var backdrop) == true
+                                        ? backdrop as Avalonia.Media.IBrush : null)
                                      ?? new Avalonia.Media.SolidColorBrush(Avalonia.Media.Color.Parse("#363636")),
                         Margin = new Avalonia.Thickness(0, 4)
                     });

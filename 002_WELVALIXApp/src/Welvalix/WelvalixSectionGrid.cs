@@ -460,7 +460,7 @@ public sealed class WelvalixSectionGrid : UserControl
         };
         // The FontXS resource is used only when it holds a double; otherwise the TextBlock keeps
         // its default size.
-        if (Application.Current?.Resources["FontXS"] is double fs) header.FontSize = fs;
+        if (Application.Current?.Resources.TryGetValue("FontXS", out var fontXs) == true && fontXs is double fs) header.FontSize = fs;
         Control head = header;
 
         // Layout-capable sections wear a glyph in their heading: three bars,
