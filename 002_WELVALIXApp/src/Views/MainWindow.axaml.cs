@@ -1988,9 +1988,11 @@ public partial class MainWindow : Window
         }
         // Otherwise the field is set for the length of RunAll, so Escape and Ctrl+T can find the
         // running harness.
-        _activeTestHarness = new WELVALIX.App.Testing.UiTestHarness(this);
-        await WELVALIX.App.Testing.UiTestSuite.RunAll(_activeTestHarness);
-        _activeTestHarness = null;
+        var harness = new WELVALIX.App.Testing.UiTestHarness(this);
+        _activeTestHarness = harness;
+        await WELVALIX.App.Testing.UiTestSuite.RunAll(harness);
+        if (ReferenceEquals(_activeTestHarness, harness))
+            _activeTestHarness = null;
     }
 
     private void TryCancelTest()
