@@ -80,10 +80,10 @@ public partial class UnitEditPanel : UserControl
         UnitPanel.IsVisible = true;
 
         // Picks the starting unit from the shown text by ordinal match. Small is tested first, so
-        // if both names appear, small wins.
+        // if both names appear, small wins, unless the large name itself contains the small name.
         bool displayHasSmallUnit = currentDisplayText.Contains(smallUnitName, StringComparison.Ordinal);
         bool displayHasLargeUnit = currentDisplayText.Contains(largeUnitName, StringComparison.Ordinal);
-        if (displayHasSmallUnit)
+        if (displayHasSmallUnit && !(displayHasLargeUnit && largeUnitName.Contains(smallUnitName, StringComparison.Ordinal)))
             _isSmallUnit = true;
         else if (displayHasLargeUnit)
             _isSmallUnit = false;
