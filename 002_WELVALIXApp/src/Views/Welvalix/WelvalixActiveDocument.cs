@@ -80,6 +80,9 @@ namespace WELVALIX.App.Views.Welvalix
         {
             switch (WelvalixActiveDocument.Select(WelvalixWorkspaceModeStore.Instance.Get(instrumentId)))
             {
+                case WelvalixActiveDocKind.None:
+                    ClearActive(instrumentId);
+                    break;
                 case WelvalixActiveDocKind.Master:
                     {
                         // A Master document with no loaded plan empties the active entry instead
