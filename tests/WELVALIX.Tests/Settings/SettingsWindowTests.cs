@@ -2,9 +2,12 @@
 // it shows the current values, a change reaches settings/system_settings.json and the session's
 // thresholds, and the stores it feeds (time zone, compact strip) take the change. The session's
 // reload keeps its thresholds when the file is unreadable. The mini-scope cap is read back at the next start.
+// The calibration window's report fails a 0 V point that was never read.
 using System.Reflection;
 using System.Runtime.Loader;
 using Avalonia.Controls;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
 using WELVALIX.App.Views.Welvalix;
 using WELVALIX.App.Welvalix;
 using WELVALIX.Core.Settings;
@@ -75,6 +78,38 @@ public sealed class SettingsWindowTests
         File.Delete(root.SettingsFile);
         session.ReloadWelvalixThresholds();
         Assert.Equal(2.5, Manager(session).GoldenMatchPercent);
+    }
+
+    [AvaloniaFact]
+    public void CalibrationReportPassesOnlyOnceTheZeroPointIsMeasured()
+    {
+        using var root = new TempRoot();
+        using var session = new WelvalixSession(default, 0, root.Path, marshal: a => a());
+        var win = new WelvalixCalibrateWindow(session);
+        try
+        {
+            win.Show();
+            win.FindControl<TextBox>("SerialEntry")!.Text = "SN1";
+            var boxes = win.GetLogicalDescendants().OfType<TextBox>().ToList();
+            // Each endpoint's verify box is the second one under its watermark.
+            foreach (var (mark, volts) in new[] { ("meas +10 V", "10"), ("meas -10 V", "-10"), ("meas +1 V", "1"), ("meas -1 V", "-1") })
+                boxes.Last(b => b.Watermark == mark).Text = volts;
+            string Report()
+            {
+                // TextChanged, which records each reading, is posted to the dispatcher.
+                Dispatcher.UIThread.RunJobs();
+                TempRoot.Click(win.FindControl<Button>("CreateBtn")!);
+                return File.ReadAllText(Directory.GetFiles(Path.Combine(root.Path, "settings", "cal"), "*_report.md").Single());
+            }
+
+            Assert.Contains("**Result: FAIL**", Report());
+            boxes.Single(b => b.Watermark == "meas 0 V").Text = "0.0004";
+            Assert.Contains("**Result: PASS**", Report());
+        }
+        finally
+        {
+            win.Close();
+        }
     }
 
     [Fact]

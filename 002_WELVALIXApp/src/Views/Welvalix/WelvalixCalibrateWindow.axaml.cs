@@ -1232,7 +1232,7 @@ public partial class WelvalixCalibrateWindow : Window
         /// Signed volts from the latest parsed reading; becomes the 0 V report row and the AUTO
         /// pass test.
         /// </summary>
-        public double MeasuredZero { get; private set; }
+        public double MeasuredZero { get; private set; } = double.NaN;
 
         public Border Root { get; }
 
