@@ -47,6 +47,7 @@ namespace WELVALIX.App.Views.Welvalix
         /// null, so that file is not decoded again at that size.
         /// </summary>
         private readonly Dictionary<string, Bitmap> _cache = new();
+        private int _cacheSide;   // pixel side of the bitmaps currently held in _cache
         private int _start;      // index of the newest card shown; 0 = newest page
         /// <summary>
         /// Whole cards that fit the width, at least 1; Relayout recomputes it before the row is
@@ -260,8 +261,14 @@ namespace WELVALIX.App.Views.Welvalix
         private Control Card(WelvalixCompareLog.Entry entry, double side)
         {
             // The key uses the rounded pixel side, so a resize that changes the side decodes new
-            // thumbnails while the older sizes stay cached.
+            // thumbnails and the older sizes are released.
             int target = Math.Max(1, (int)Math.Round(side));
+            if (target != _cacheSide)
+            {
+                foreach (var b in _cache.Values) { b?.Dispose(); }
+                _cache.Clear();
+                _cacheSide = target;
+            }
             string key = entry.Path + "@" + target;
             if (!_cache.TryGetValue(key, out Bitmap? bmp))
             {
