@@ -106,7 +106,7 @@ public static class WelvalixCompareSnapshot
             root.Arrange(new Rect(size));
             // At 96 DPI one layout unit is one pixel, so the 512-unit layout fills the 512-pixel
             // bitmap exactly.
-            var bmp = new RenderTargetBitmap(new PixelSize(Px, Px), new Vector(96, 96));
+            using var bmp = new RenderTargetBitmap(new PixelSize(Px, Px), new Vector(96, 96));
             bmp.Render(root);
             using var ms = new MemoryStream();
             bmp.Save(ms);
