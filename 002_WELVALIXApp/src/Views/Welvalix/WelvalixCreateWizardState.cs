@@ -81,6 +81,7 @@ public sealed class WelvalixCreateWizardState
         // For fixed shapes, undoing after completion makes the run incomplete again and reopens
         // clicking.
         _collected.RemoveAt(_collected.Count - 1);
+        _finished = false;
     }
 
     public void Cancel()
