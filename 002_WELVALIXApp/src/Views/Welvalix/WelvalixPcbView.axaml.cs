@@ -994,7 +994,7 @@ public partial class WelvalixPcbView : UserControl
         {
             _loadedImageFull = null;
             PcbPlaceholderText.IsVisible = true;
-            PcbBitmapImage.Source = null;
+            ReplaceBitmap(null);
             MarkerCanvas.Children.Clear();
             return;
         }
@@ -1007,7 +1007,7 @@ public partial class WelvalixPcbView : UserControl
                 // the current zoom, pan and history.
                 if (WelvalixPcbImageLoadDecision.ShouldReload(full, _loadedImageFull, PcbBitmapImage.Source != null))
                 {
-                    PcbBitmapImage.Source = new Bitmap(full);
+                    ReplaceBitmap(new Bitmap(full));
                     _loadedImageFull = full;
                     PcbPlaceholderText.IsVisible = false;
                     // A new image resets the zoom to the fit for the current rotation and empties
@@ -1025,7 +1025,7 @@ public partial class WelvalixPcbView : UserControl
                 _loadedImageFull = null;
                 PcbPlaceholderText.Text = "PCB image not found: " + relativePath;
                 PcbPlaceholderText.IsVisible = true;
-                PcbBitmapImage.Source = null;
+                ReplaceBitmap(null);
                 MarkerCanvas.Children.Clear();
             }
         }
@@ -1036,9 +1036,16 @@ public partial class WelvalixPcbView : UserControl
             _loadedImageFull = null;
             PcbPlaceholderText.Text = "PCB image load failed: " + ex.GetType().Name;
             PcbPlaceholderText.IsVisible = true;
-            PcbBitmapImage.Source = null;
+            ReplaceBitmap(null);
             MarkerCanvas.Children.Clear();
         }
+    }
+
+    private void ReplaceBitmap(Bitmap? next)
+    {
+        var old = PcbBitmapImage.Source as Bitmap;
+        PcbBitmapImage.Source = next;
+        if (old != null && !ReferenceEquals(old, next)) old.Dispose();
     }
 
     public void SetPlan(WelvalixPlanFile plan, string imageRef = "", IReadOnlyCollection<string>? orphanedPinUids = null, IReadOnlyCollection<string>? amendedPinUids = null)
