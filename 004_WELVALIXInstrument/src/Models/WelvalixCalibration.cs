@@ -249,7 +249,7 @@ public sealed class WelvalixCalibration
             // Property names match the ones SaveToJsonFile writes; a missing or non-integer value
             // reads as 0.
             int ReadInt(string name) =>
-                root.TryGetProperty(name, out var v) && v.TryGetInt32(out var n) ? n : 0;
+                root.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out var n) ? n : 0;
 
             var cal = new WelvalixCalibration();
 
@@ -286,7 +286,7 @@ public sealed class WelvalixCalibration
                 foreach (var prop in trElem.EnumerateObject())
                 {
                     if (int.TryParse(prop.Name, out var ohms) &&
-                        prop.Value.TryGetDouble(out var v))
+                        prop.Value.ValueKind == JsonValueKind.Number && prop.Value.TryGetDouble(out var v))
                     {
                         cal.TrueResistances[ohms] = v;
                     }

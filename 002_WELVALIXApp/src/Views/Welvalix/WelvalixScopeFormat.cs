@@ -32,7 +32,7 @@ public static class WelvalixScopeFormat
             {
                 // A numeric item for which TryGetDouble reports false becomes 0. For example, [1,
                 // 2.5] yields {1.0, 2.5}.
-                result[i++] = item.TryGetDouble(out double d) ? d : 0.0;
+                result[i++] = item.ValueKind == JsonValueKind.Number && item.TryGetDouble(out double d) ? d : 0.0;
             }
             return result;
         }
