@@ -122,6 +122,10 @@ public partial class WelvalixScopeView : UserControl
     // sized (see ResizeSquarePlot below).
     private Size _container;
 
+    // True once the parent-resize and chrome-layout handlers are hooked, so a
+    // repeated attach does not hook them again.
+    private bool _squareHooked;
+
     // The limit-check percentage used by the match readout, pushed in by
     // SetMatchLimit.
     private double _matchLimitPercent = 1.5;
@@ -264,14 +268,18 @@ public partial class WelvalixScopeView : UserControl
             // the host keeps whatever size it already has.
             if (ViScopeHost.GetVisualParent() is not Control cardContent)
                 return;
-            cardContent.SizeChanged += (_, e) =>
+            if (!_squareHooked)
             {
-                // Stores the parent's new size, so the LayoutUpdated calls below size against it
-                // too.
-                _container = e.NewSize;
-                ResizeSquarePlot();
-            };
-            ChromeGrid.LayoutUpdated += (_, _) => ResizeSquarePlot();
+                _squareHooked = true;
+                cardContent.SizeChanged += (_, e) =>
+                {
+                    // Stores the parent's new size, so the LayoutUpdated calls below size against it
+                    // too.
+                    _container = e.NewSize;
+                    ResizeSquarePlot();
+                };
+                ChromeGrid.LayoutUpdated += (_, _) => ResizeSquarePlot();
+            }
             // Seeds the size from the parent's current bounds. Before layout these can be zero, in
             // which case ResizeSquarePlot returns without change.
             _container = cardContent.Bounds.Size;
@@ -291,7 +299,9 @@ public partial class WelvalixScopeView : UserControl
         if (string.IsNullOrEmpty(path) || !File.Exists(path))
         {
             RecalledCompareImage.IsVisible = false;
+            var hidden = RecalledCompareImage.Source as IDisposable;
             RecalledCompareImage.Source = null;
+            hidden?.Dispose();
             // Restores the colour captured in the constructor after ConfigureScope.
             ViScope.BackgroundColor = _scopeBgColor;
             ViScope.InvalidateVisual();
@@ -302,7 +312,9 @@ public partial class WelvalixScopeView : UserControl
         {
             // Constructing the Bitmap reads the file. A read or decode failure lands in the catch,
             // which hides the image.
+            var previous = RecalledCompareImage.Source as IDisposable;
             RecalledCompareImage.Source = new Bitmap(path);
+            previous?.Dispose();
             RecalledCompareImage.IsVisible = true;
             ViScope.BackgroundColor = Colors.Transparent;
             ViScope.InvalidateVisual();
@@ -310,6 +322,11 @@ public partial class WelvalixScopeView : UserControl
         catch
         {
             RecalledCompareImage.IsVisible = false;
+            var stale = RecalledCompareImage.Source as IDisposable;
+            RecalledCompareImage.Source = null;
+            stale?.Dispose();
+            ViScope.BackgroundColor = _scopeBgColor;
+            ViScope.InvalidateVisual();
         }
     }
 
