@@ -208,10 +208,13 @@ namespace WELVALIX.App.Views.Welvalix
                     });
                 }
             }
-            catch
+            catch (Exception ex)
             {
                 // Never let a failed save of the capture-timing section
                 // break the open view.
+                _ = WelvalixUutPromptWindow.ShowMessageAsync(this, "Settings not saved",
+                    "The capture-timing settings could not be written to the setup file: " + ex.Message,
+                    "OK");
             }
             // The null-conditional call makes this a no-op when the window was opened without a
             // session.
