@@ -171,6 +171,25 @@ public sealed class FileServiceTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task New_plan_with_the_board_name_typed_then_cleared_continues_as_unknown()
+    {
+        var owner = Owner();
+        _pick = _dir.File("unknown.ept");
+        var task = WelvalixTestPlanFileService.NewAsync(owner, Id);
+        var ask = Prompt(owner);
+        ask.FindControl<TextBox>("InputBox")!.Text = "A";
+        ask.FindControl<TextBox>("InputBox")!.Text = "";
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(ask.FindControl<Button>("PrimaryBtn")!.IsEnabled);    // blank is a valid answer
+        Press(ask, "PrimaryBtn");
+        await task;
+
+        Assert.Equal("unknown.ept", ((FilePickerSaveOptions)_pickerOptions!).SuggestedFileName);
+        Assert.Equal("unknown", WelvalixPlanReader.Load(_pick)!.PlanName);
+        owner.Close();
+    }
+
+    [AvaloniaFact]
     public async Task Open_plan_loads_a_legacy_ept_in_Edit_and_refuses_a_uut_with_its_message()
     {
         var owner = Owner();

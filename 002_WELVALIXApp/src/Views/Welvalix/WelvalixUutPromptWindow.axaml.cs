@@ -28,6 +28,7 @@ public partial class WelvalixUutPromptWindow : Window
     /// read as cancel by every helper.
     /// </summary>
     private int _result; // 1 primary, 2 secondary, 0 cancel
+    private bool _allowBlank; // set by dialogs whose text field may be left empty
 
     public WelvalixUutPromptWindow()
     {
@@ -39,10 +40,10 @@ public partial class WelvalixUutPromptWindow : Window
         Opened += (_, _) => { if (InputPanel.IsVisible) InputBox.Focus(); };
         InputBox.TextChanged += (_, _) =>
         {
-            // In text-entry dialogs the primary button follows the field and is enabled only while
-            // the field holds a non-whitespace character: "  " disables it and " A" enables it. In
-            // other dialogs the panel is hidden and the button is left as the helper set it.
-            if (InputPanel.IsVisible)
+            // In text-entry dialogs that require text the primary button follows the field and is
+            // enabled only while the field holds a non-whitespace character: "  " disables it and
+            // " A" enables it. In other dialogs the button is left as the helper set it.
+            if (InputPanel.IsVisible && !_allowBlank)
                 PrimaryBtn.IsEnabled = !string.IsNullOrWhiteSpace(InputBox.Text);
         };
     }
@@ -165,6 +166,7 @@ public partial class WelvalixUutPromptWindow : Window
         win.InputPanel.IsVisible = true;
         win.InputLabel.Text = "Board name";
         win.PrimaryBtn.Content = "Continue";
+        win._allowBlank = true;
         // The primary button is not disabled at the start here, so Continue can be pressed while
         // the field is still empty.
         int r = await win.RunAsync(owner);
