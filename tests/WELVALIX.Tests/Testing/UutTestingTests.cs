@@ -168,6 +168,13 @@ public sealed class UutTestingTests : IDisposable
             view.FindControl<Button>("HistPrevBtn")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             Assert.StartsWith("1/2", label.Text);
             Assert.EndsWith("GOOD", label.Text);
+            // Basic hides the pin's history; leaving Basic shows it again.
+            WelvalixWorkspaceModeStore.Instance.Set(Id, WelvalixWorkspaceMode.Basic);
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal("", label.Text);
+            WelvalixWorkspaceModeStore.Instance.Set(Id, WelvalixWorkspaceMode.AutoTest);
+            Dispatcher.UIThread.RunJobs();
+            Assert.StartsWith("2/2", label.Text);
 
             // E4: amend B's golden for this UUT, the coordinator captures the short, then re-arms the
             // Auto Test, which retests B against its new golden.

@@ -182,15 +182,19 @@ public class WelvalixViScopePill : UserControl
     private void ApplyModeOverlays()
     {
         var mode = WelvalixWorkspaceModeStore.Instance.Get(_instrumentId);
-        // This only clears; in a mode where pin overlays apply it returns and leaves the overlays
-        // as they are.
+        // In a mode where pin overlays apply, the selected pin's overlays are drawn again;
+        // otherwise they are cleared.
         if (WelvalixRibbonPolicy.PinOverlaysApplyIn(mode))
+        {
+            ApplyCurrentSelection();
             return;
+        }
 
         _inner.ClearGoldenOverlay();
         _inner.ClearDutOverlay();
         _inner.ClearHistoryOverlay();
         _inner.SetHistoryReadout(null);
+        _inner.SetStoredMatchReadout(null);
     }
 
     private void ApplyHold()
@@ -247,6 +251,8 @@ public class WelvalixViScopePill : UserControl
         // with none it is -1 and ApplyHistory clears.
         _histIdx = _history.Count - 1;
         ApplyHistory();
+        if (!WelvalixRibbonPolicy.PinOverlaysApplyIn(WelvalixWorkspaceModeStore.Instance.Get(_instrumentId)))
+            ApplyModeOverlays();
     }
 
     private void OnHistoryStep(int delta)
