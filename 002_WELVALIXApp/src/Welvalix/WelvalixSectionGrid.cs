@@ -157,17 +157,29 @@ public sealed class WelvalixSectionGrid : UserControl
         {
             // Capture the live splitter positions and save them before the layout goes away.
             PersistLayout();
-            // Each handler is nulled after removal, so a second detach does not try to unsubscribe
-            // it again.
+            // Each handler is kept after removal, so a later attach can subscribe it again;
+            // removing a handler that is not subscribed does nothing.
             if (_onModeChanged != null)
             {
                 WelvalixWorkspaceModeStore.Instance.Changed -= _onModeChanged;
-                _onModeChanged = null;
             }
             if (_onRecentComparesChanged != null)
             {
                 WelvalixRecentComparesStore.Instance.Changed -= _onRecentComparesChanged;
-                _onRecentComparesChanged = null;
+            }
+        };
+        AttachedToVisualTree += (_, _) =>
+        {
+            // Removing first keeps a single subscription when the constructor already added it.
+            if (_onModeChanged != null)
+            {
+                WelvalixWorkspaceModeStore.Instance.Changed -= _onModeChanged;
+                WelvalixWorkspaceModeStore.Instance.Changed += _onModeChanged;
+            }
+            if (_onRecentComparesChanged != null)
+            {
+                WelvalixRecentComparesStore.Instance.Changed -= _onRecentComparesChanged;
+                WelvalixRecentComparesStore.Instance.Changed += _onRecentComparesChanged;
             }
         };
     }
