@@ -263,6 +263,9 @@ public sealed class AutomationEngine
                     // Reset before waiting, so the Wait below blocks until Resume sets the event
                     // again.
                     _resumeSignal.Reset();
+                    // A Resume that ran between the flag check and the reset has already cleared
+                    // the flag; reopen the event so its signal is not lost.
+                    if (!_pauseRequested) _resumeSignal.Set();
                     TransitionTo(AutomationState.Paused, src);
                     // atStepIndex names the step that will run after resuming. For example, a
                     // pause requested during step 2 reports 3. A pause after the last step still
@@ -301,11 +304,12 @@ public sealed class AutomationEngine
         // not stop the loop or change this outcome.
         TransitionTo(AutomationState.Done, src);
         bus.Publish(AutomationBusMessages.Complete(src));
+        await SafeShutdownQuietlyAsync(context).ConfigureAwait(false);
     }
 
     /// <summary>
     /// Call <see cref="IAutomationContext.SafeShutdownAsync"/> from the
-    /// engine's failure path. Wraps the call in <c>try/catch</c> so a
+    /// engine's terminal exit paths. Wraps the call in <c>try/catch</c> so a
     /// throwing safe-shutdown does not mask the original failure — that
     /// would violate AUTOMATION.md §4.5 by letting a secondary failure
     /// inherit the safe-idle requirement of the primary one. The
