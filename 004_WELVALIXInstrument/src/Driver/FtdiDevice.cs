@@ -312,10 +312,10 @@ public sealed class FtdiDevice : IDisposable
     {
         lock (_writeLock)
         {
-            // A closed device makes this a no-op. An FT failure throws, which stops
+            // A closed device or an FT failure throws, which stops
             // EepromTextWriter partway through its range.
             if (!_isOpen)
-                return;
+                throw new IOException("FT_WriteEE on a closed FT230X handle");
             uint status = FtdiDriver.FT_WriteEE(_handle, address, data);
             if (status != FtdiDriver.FT_OK)
             {
@@ -338,7 +338,7 @@ public sealed class FtdiDevice : IDisposable
     {
         lock (_writeLock)
         {
-            if (!_isOpen)
+            if (_handle == IntPtr.Zero)
                 return;
             // Resetting the handle while holding the lock keeps a waiting Write or WriteBatches
             // from using it.

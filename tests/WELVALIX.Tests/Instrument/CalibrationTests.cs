@@ -36,6 +36,8 @@ public class CalibrationTests
             ftdi.WriteEepromText(factory);
         }
         Assert.Equal(factory, Read());
+        ftdi.Close();
+        Assert.Throws<IOException>(() => ftdi.WriteEepromText(factory));
     }
 
     [Fact]
