@@ -43,6 +43,9 @@ public sealed partial class WelvalixManager
 
         try
         {
+            StopKeepAlive();
+            StopReadThread();
+            try { _ftdi?.Dispose(); } catch { }
             _ftdi = new FtdiDevice();
             _ftdi.Open(FtdiDeviceIndex);
             Connected?.Invoke();

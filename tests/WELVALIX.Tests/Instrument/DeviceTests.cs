@@ -99,6 +99,18 @@ public class DeviceTests
     }
 
     [Fact]
+    public async Task Manager_connects_again_while_connected()
+    {
+        using var manager = new WelvalixManager { Variant = WelvalixVariantTag.WELVALIX100, FtdiDeviceIndex = 0 };
+
+        Assert.True(await manager.ConnectAsync());
+        Assert.True(await manager.ConnectAsync());
+
+        Assert.True(manager.IsConnected);
+        manager.Disconnect();
+    }
+
+    [Fact]
     public async Task Manager_connect_to_an_absent_device_fails_and_offers_retry()
     {
         using var manager = new WelvalixManager { Variant = WelvalixVariantTag.WELVALIX100, FtdiDeviceIndex = 1 };
