@@ -326,7 +326,7 @@ public sealed partial class WelvalixManager : IDisposable
     {
         var ftdi = _ftdi;
         if (ftdi == null || !ftdi.IsOpen) return "";
-        return _ftdi!.ReadEepromText(128u, 1023u);
+        return ftdi.ReadEepromText(128u, 1023u);
     }
 
     /// <summary>
