@@ -199,6 +199,8 @@ public sealed class WelvalixAutoRunner
         _walk.Clear();
         _walkPos = -1;
         _visited.Clear();
+        _awaitingCommon = false;
+        PendingCommonPinUid = null;
         CursorPinUid = pinUid;
         // The manual starts raise CursorChanged themselves because they do not go through
         // MoveToNextStop.
@@ -222,6 +224,8 @@ public sealed class WelvalixAutoRunner
         _walk.Clear();
         _walkPos = -1;
         _visited.Clear();
+        _awaitingCommon = false;
+        PendingCommonPinUid = null;
         CursorPinUid = pinUid;
         CursorChanged?.Invoke(CursorPinUid);
     }

@@ -85,6 +85,23 @@ public class AutoTestTests
     }
 
     [Fact]
+    public void Manual_test_started_while_the_walk_waits_on_a_common_pin_tests_its_pin()
+    {
+        var (runner, uut, log) = OnUut();
+        uut.Plan.Pins[1].Kind = WelvalixPlanPinKind.Common;
+        runner.Start(WelvalixAutoMode.Test, uut.Plan, T.SettleDelayDefaultCycles, T.GoldenVsLiveDefaultPercent);
+        var probe = new Probe(runner);
+        probe.Touch(Curves.Resistor());
+        Assert.Equal("B", runner.PendingCommonPinUid);
+
+        runner.StartManualTest(uut.Plan, "C", T.SettleDelayDefaultCycles, T.GoldenVsLiveDefaultPercent);
+        probe.Touch(Curves.Short());
+
+        Assert.Equal(new[] { "A:good", "C:bad" }, log);
+        Assert.Null(runner.PendingCommonPinUid);
+    }
+
+    [Fact]
     public void Capture_walk_skips_no_test_and_skip_short_pins_and_pauses_on_a_common_pin()
     {
         var plan = new WelvalixPlanFile

@@ -100,8 +100,8 @@ namespace WELVALIX.App.Views.Welvalix
             // and wait for the operator's acknowledgement.
             _runner.CommonReached += pinUid =>
             {
-                // The halt is latched in the shared store so other views can show it; only
-                // AcknowledgeCommon or Stop clear it.
+                // The halt is latched in the shared store so other views can show it;
+                // AcknowledgeCommon, Stop or a single-pin start clear it.
                 WelvalixCommonHaltStore.Instance.SetHalted(_instrumentId, pinUid);
                 CommonHalt?.Invoke(pinUid);
                 Changed?.Invoke();
@@ -153,6 +153,7 @@ namespace WELVALIX.App.Views.Welvalix
             var th = _thresholds();
             _runner.StartManualTest(plan, pin,
                 th.waitMs, th.minContrast, th.retestNoHit);
+            WelvalixCommonHaltStore.Instance.SetHalted(_instrumentId, null);
             Changed?.Invoke();
         }
 
@@ -171,6 +172,7 @@ namespace WELVALIX.App.Views.Welvalix
             // from the thresholds.
             _runner.StartManualCapture(plan, pin,
                 th.waitMs, th.minContrast, HuntActive(th.huntSetting), th.gainFraction);
+            WelvalixCommonHaltStore.Instance.SetHalted(_instrumentId, null);
             Changed?.Invoke();
         }
 
@@ -225,6 +227,7 @@ namespace WELVALIX.App.Views.Welvalix
             _amendRearm = true;   // run end != operator Stop: retest resumes
             _runner.StartManualCapture(plan, pinUid,
                 th0.waitMs, th0.minContrast, HuntActive(th0.huntSetting), th0.gainFraction);
+            WelvalixCommonHaltStore.Instance.SetHalted(_instrumentId, null);
             WelvalixAmendArmedStore.Instance.SetArmed(_instrumentId, pinUid);
             Changed?.Invoke();
         }
