@@ -63,9 +63,9 @@ public static class WelvalixProtocol
 
         // An averager of zero or less is treated as 1, so samples are not divided by zero.
         double avg = averager > 0 ? averager : 1.0;
-        ushort falony0 = ReadBE16(data, 0);
-        ushort falony1 = ReadBE16(data, 2);
-        ushort falony2 = ReadBE16(data, 4);
+        ushort house0 = ReadBE16(data, 0);
+        ushort house1 = ReadBE16(data, 2);
+        ushort house2 = ReadBE16(data, 4);
 
         var raw = new WelvalixRawSamples
         {
@@ -73,14 +73,14 @@ public static class WelvalixProtocol
             Adc1 = new double[SamplesPerCycle],
             RawAdc0 = new double[SamplesPerCycle],
             RawAdc1 = new double[SamplesPerCycle],
-            House0 = falony0,
-            House1 = falony1,
-            House2 = falony2,
+            House0 = house0,
+            House1 = house1,
+            House2 = house2,
         };
 
         // The packet checksum starts with the three header words and is completed by the sample
         // words in the loop below.
-        int sum = falony0 + falony1 + falony2;
+        int sum = house0 + house1 + house2;
 
         int sampleOffset = HeaderBytes;
         for (int i = 0; i < SamplesPerCycle; i++)
