@@ -72,7 +72,7 @@ public static class WelvalixUutRebase
                 New++;
                 continue;
             }
-            var Reseted = false;
+            var GoldenChanged = false;
             if (OldPin.GoldenSignature is null && NewPin.GoldenSignature is not null)
                 GoldensAdded++;
             // Each old history entry joins unless an equal one, compared by serialised JSON, is
@@ -100,7 +100,7 @@ public static class WelvalixUutRebase
                 GoldensArchived++;
                 // The master's golden changed: a verdict recorded against the old golden
                 // cannot stand against the new one.
-                Reseted = true;
+                GoldenChanged = true;
             }
             // NewPin was reset above, so it is Untested unless master holds another status; that
             // status wins and the old Good/Bad counts as dropped. Old Good with a changed golden
@@ -109,7 +109,7 @@ public static class WelvalixUutRebase
             switch (OldPin.Status)
             {
                 case WelvalixPlanPinStatus.Good or WelvalixPlanPinStatus.Bad when NewPin.Status == WelvalixPlanPinStatus.Untested:
-                    if (Reseted)
+                    if (GoldenChanged)
                     {
                         NewPin.LastDutSignature = OldPin.LastDutSignature;
                         Reset++;
