@@ -92,10 +92,10 @@ public sealed class WelvalixRawCountAverager
 
         lock (_gate)
         {
-            int frames2 = _frames;
+            int frameCount = _frames;
             // No frames gives FrameCount 0, which the caller reads as a timeout.
-            return frames2 > 0
-                ? new WelvalixRawCountSample(_sum0 / frames2, _sum1 / frames2, frames2)
+            return frameCount > 0
+                ? new WelvalixRawCountSample(_sum0 / frameCount, _sum1 / frameCount, frameCount)
                 : new WelvalixRawCountSample(0, 0, 0);
         }
     }
