@@ -94,11 +94,11 @@ public sealed class WelvalixRollingRawCountAverager
 {
     private readonly int _window;
     /// <summary>
-    /// _m0 and _m1 form a ring buffer of per-message means. _head is the next slot to overwrite and
+    /// _adc0Means and _adc1Means form a ring buffer of per-message means. _head is the next slot to overwrite and
     /// _count is the number of filled slots, capped at _window.
     /// </summary>
-    private readonly double[] _m0;
-    private readonly double[] _m1;
+    private readonly double[] _adc0Means;
+    private readonly double[] _adc1Means;
     private int _count;
     private int _head;
     /// <summary>
@@ -110,8 +110,8 @@ public sealed class WelvalixRollingRawCountAverager
     public WelvalixRollingRawCountAverager(int window)
     {
         _window = window < 1 ? 1 : window;
-        _m0 = new double[_window];
-        _m1 = new double[_window];
+        _adc0Means = new double[_window];
+        _adc1Means = new double[_window];
     }
 
     public void Reset()
@@ -133,8 +133,8 @@ public sealed class WelvalixRollingRawCountAverager
         var mean1 = Mean(raw?.RawAdc1);
         lock (_gate)
         {
-            _m0[_head] = mean0;
-            _m1[_head] = mean1;
+            _adc0Means[_head] = mean0;
+            _adc1Means[_head] = mean1;
             // Wraps to slot 0 after the last slot, so once the buffer is full each Add replaces
             // the oldest mean.
             _head = (_head + 1) % _window;
@@ -162,8 +162,8 @@ public sealed class WelvalixRollingRawCountAverager
                 // adding means 2, 4, 6, 8 leaves slots 8, 4, 6 and a result of 6.
                 for (var i = 0; i < _count; i++)
                 {
-                    s0 += _m0[i];
-                    s1 += _m1[i];
+                    s0 += _adc0Means[i];
+                    s1 += _adc1Means[i];
                 }
                 return new WelvalixRawCountSample(s0 / _count, s1 / _count, _count);
             }
