@@ -1,5 +1,5 @@
 /*
- * The rule 17 startup check behind MainWindow.RunRule17AssemblyHashCheck: hashes the
+ * The startup check behind MainWindow.RunAssemblyHashCheck: hashes the
  * WELVALIX.Core.dll the app loaded and the copies of that assembly built under the repository, and
  * stops startup when none of them has the same bytes, so the app never runs against a core built
  * from other sources.

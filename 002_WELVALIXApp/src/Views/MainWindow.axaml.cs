@@ -278,11 +278,11 @@ public partial class MainWindow : Window
         _welvalixVariant = welvalixVariant;
         _welvalixSettingsRoot = welvalixSettingsRoot;
 
-        // Rule 17: runtime hash check. If the loaded WELVALIX.Core.dll does not
+        // Runtime hash check. If the loaded WELVALIX.Core.dll does not
         // match at least one build output under the repo tree, abort startup
         // before any window renders. Wrapped so unrelated tooling issues do
         // not stop launches.
-        RunRule17AssemblyHashCheck();
+        RunAssemblyHashCheck();
 
         InitializeComponent();
         Closing += OnMainWindowClosing;
@@ -1100,12 +1100,12 @@ public partial class MainWindow : Window
     {
     }
 
-    /// <summary>Rule 17 — refuses to start when the loaded <c>WELVALIX.Core.dll</c>
+    /// <summary>Refuses to start when the loaded <c>WELVALIX.Core.dll</c>
     /// does not match a build output of <c>WELVALIX.Core.dll</c> anywhere under the
     /// repository tree. Failure is <c>InvalidOperationException</c>, which is
     /// rethrown to the host. Skipped silently if the assembly path or repo root
     /// cannot be resolved; other errors are logged and ignored.</summary>
-    private static void RunRule17AssemblyHashCheck()
+    private static void RunAssemblyHashCheck()
     {
         // Runs before InitializeComponent, so a mismatch stops startup before any control exists.
         // Only InvalidOperationException escapes; any other error is written to standard error.
