@@ -10,7 +10,7 @@ using Avalonia.Threading;
 namespace WELVALIX.App.Views.Welvalix;
 
 /// <summary>
-/// Legacy standalone caster Options window.
+/// The instrument's settings window.
 /// </summary>
 public partial class WelvalixSettingsWindow : Window
 {
