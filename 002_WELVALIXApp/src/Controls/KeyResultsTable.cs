@@ -14,7 +14,6 @@ using WELVALIX.Core.UI.Cursors;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
-using AvMath = System.Math;
 
 namespace WELVALIX.App.Controls;
 
@@ -161,7 +160,7 @@ public partial class KeyResultsTable : UserControl
         AddCell(grid, 0, row.Step.ToString(), fontSize, HorizontalAlignment.Left);
 
         // Colour swatch
-        double swatch = AvMath.Min(10, fontSize);
+        double swatch = Math.Min(10, fontSize);
         // The swatch is capped at 10 pixels but shrinks with smaller fonts, so size 8 gives an
         // 8-pixel square. Color.Parse fails if ColourHex is not a valid colour string.
         grid.Children.Add(new Border
