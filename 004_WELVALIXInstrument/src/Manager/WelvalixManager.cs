@@ -410,7 +410,7 @@ public sealed partial class WelvalixManager : IDisposable
         }
         // Uses the calibrated true resistance for the selected range when one is present.
         // Otherwise it uses the enum's own integer value, which BuildReply also reports as ohms.
-        double rInt = cal.TrueResistances.TryGetValue((int)resistanceSnapshot, out var rv) ? rv : (double)(int)resistanceSnapshot;
+        double rInt = cal.TrueResistances.TryGetValue((int)resistanceSnapshot, out var rv) ? rv : (int)resistanceSnapshot;
         var cap = WelvalixProtocol.ConvertToSignature(raw, rInt, voltageSnapshot, resistanceSnapshot, frequencySnapshot, 0);
         var activity = _activityDetector.Update(
             cap,

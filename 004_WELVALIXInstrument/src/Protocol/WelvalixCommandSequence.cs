@@ -111,18 +111,18 @@ public static class WelvalixCommandSequence
         // 100 and then 1000.
         var writes = new[]
         {
-            ((byte)WelvalixProtocol.RegControl, control5),
+            (WelvalixProtocol.RegControl, control5),
             ((byte)4, (uint)dacAmp),
-            ((byte)WelvalixProtocol.RegDacOffset, (uint)dacOff),
+            (WelvalixProtocol.RegDacOffset, (uint)dacOff),
             ((byte)14, 10u),
-            ((byte)WelvalixProtocol.RegResistance, 100u),
-            ((byte)WelvalixProtocol.RegTestVoltage, 200u),
+            (WelvalixProtocol.RegResistance, 100u),
+            (WelvalixProtocol.RegTestVoltage, 200u),
             ((byte)6, 5000u),
-            ((byte)WelvalixProtocol.RegSampleSize, 64u),
-            ((byte)WelvalixProtocol.RegSamplesPerPt, 10u),
-            ((byte)WelvalixProtocol.RegCyclesPerMsg, 8u),
+            (WelvalixProtocol.RegSampleSize, 64u),
+            (WelvalixProtocol.RegSamplesPerPt, 10u),
+            (WelvalixProtocol.RegCyclesPerMsg, 8u),
             ((byte)14, 100u),
-            ((byte)WelvalixProtocol.RegResistance, 1000u),
+            (WelvalixProtocol.RegResistance, 1000u),
         };
 
         var list = new List<byte[]>(writes.Length);

@@ -163,7 +163,7 @@ public static class WelvalixProtocol
 
             // Sum of the seed, the address word and the two value words, kept to 16 bits. Example:
             // address 0x06 with value 1000 adds 0x8006, 0x0000 and 0x03E8 to the seed.
-            int checksum = (int)((CommandChecksumSeed + ((addrHi << 8) | addrLo) + ((b0 << 8) | b1) + ((b2 << 8) | b3)) & 0xFFFF);
+            int checksum = (CommandChecksumSeed + ((addrHi << 8) | addrLo) + ((b0 << 8) | b1) + ((b2 << 8) | b3)) & 0xFFFF;
 
             int off = i * 8;
             buf[off] = addrHi;
