@@ -1347,13 +1347,13 @@ public partial class MainWindow : Window
         int hvState = _buttonState.GetHvState();
         if (hvState == 1)
         {
-            ((IInstrumentBusPublisher)_messageBus).PublishConfigRequest(_activeConnectionId,
+            _messageBus.PublishConfigRequest(_activeConnectionId,
                 new Dictionary<string, object> { ["action"] = "hvStart" });
             return;
         }
         if (hvState == 2)
         {
-            ((IInstrumentBusPublisher)_messageBus).PublishConfigRequest(_activeConnectionId,
+            _messageBus.PublishConfigRequest(_activeConnectionId,
                 new Dictionary<string, object> { ["action"] = "hvStop" });
         }
     }

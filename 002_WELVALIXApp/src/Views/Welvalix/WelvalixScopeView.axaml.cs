@@ -190,7 +190,7 @@ public partial class WelvalixScopeView : UserControl
         // lookup runs on every property access, so a changed brush shows from the next redraw on.
         var app = Application.Current;
         if (app != null
-            && ((IDictionary<object, object>)app.Resources).TryGetValue(key, out var resource)
+            && app.Resources.TryGetValue(key, out var resource)
             && resource is SolidColorBrush brush)
             return brush.Color;
         return fallback;
