@@ -440,8 +440,6 @@ public partial class MainDisplayView : UserControl
             Cursor              = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Hand),
             Child               = _logoBadgeText,
         };
-        // Capture before wiring
-        var logoBadge = _logoBadge;
         // Marking the press handled stops the logo button from also acting on it, so a badge click
         // runs onBadge and not onClick.
         _logoBadge.PointerPressed += (_, e) => { onBadge(); e.Handled = true; };
@@ -450,7 +448,7 @@ public partial class MainDisplayView : UserControl
         // corner.
         var overlay = new Grid { ClipToBounds = false };
         overlay.Children.Add(img);
-        overlay.Children.Add(logoBadge);
+        overlay.Children.Add(_logoBadge);
 
         var btn = new Button
         {

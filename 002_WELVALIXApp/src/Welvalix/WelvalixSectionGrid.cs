@@ -556,8 +556,7 @@ public sealed class WelvalixSectionGrid : UserControl
     private static Control Clip(Control inner)
     {
         // ClipToBounds keeps the wrapped control's rendering within the border's bounds.
-        var b = new Border { ClipToBounds = true, Child = inner };
-        return b;
+        return new Border { ClipToBounds = true, Child = inner };
     }
 
     /// <summary>Every section splitter saves the layout when a drag completes.</summary>

@@ -320,10 +320,9 @@ public sealed class WelvalixAutoRunner
 
         // The pin's own settle override is resolved against the global count on every frame.
         int settle = WelvalixThresholdResolver.ResolveSettleCycles(pin.StabilityCyclesOverride, _globalSettle);
-        double openCircuit = _openCircuitPct;
         // The tight detector sees every sequenced frame, hunt frames included, so its stable count
         // is current when the sequencer reads it.
-        _tightDetector.Update(frame, openCircuit, _captureStablePct);
+        _tightDetector.Update(frame, _openCircuitPct, _captureStablePct);
         // Capture rungs get the extra post-settle hold; Test rungs settle at the plain projection.
         int holding = (_mode == WelvalixAutoMode.Capture || _mode == WelvalixAutoMode.ManualCapture) ? _captureHoldCycles : 0;
         // Hunting needs the hunt switch, a Capture mode and a setter; Test modes never hunt.
