@@ -112,16 +112,16 @@ public static class WelvalixCommandSequence
         var writes = new[]
         {
             (WelvalixProtocol.RegControl, control5),
-            ((byte)4, (uint)dacAmp),
+            (WelvalixProtocol.RegDacAmplitude, (uint)dacAmp),
             (WelvalixProtocol.RegDacOffset, (uint)dacOff),
-            ((byte)14, 10u),
+            (WelvalixProtocol.RegFrequency, 10u),
             (WelvalixProtocol.RegResistance, 100u),
             (WelvalixProtocol.RegTestVoltage, 200u),
-            ((byte)6, 5000u),
+            (WelvalixProtocol.RegTestVoltage, 5000u),
             (WelvalixProtocol.RegSampleSize, 64u),
             (WelvalixProtocol.RegSamplesPerPt, 10u),
             (WelvalixProtocol.RegCyclesPerMsg, 8u),
-            ((byte)14, 100u),
+            (WelvalixProtocol.RegFrequency, 100u),
             (WelvalixProtocol.RegResistance, 1000u),
         };
 
