@@ -90,7 +90,7 @@ public sealed class FtdiDevice : IDisposable
     public const uint BAUD_RATE = 250000;
 
     // EEPROM user-area bounds used for the calibration text.
-    public const uint CalUserAreaStart = 0x80;
+    public const uint CalUserAreaStart = EepromTextWriter.UserAreaStart;
     /// <summary>
     /// 0x80..0x3FF inclusive is 896 words, which is room for 1792 characters of calibration text.
     /// The start equals EepromTextWriter.UserAreaStart, so the writer's guard accepts it.

@@ -3,6 +3,8 @@
  * packets. The leftover tail stays buffered, so a packet split across reads is rejoined on the
  * next Append.
  */
+using WELVALIX.Instrument.Protocol;
+
 namespace WELVALIX.Instrument.Driver;
 
 /// <summary>
@@ -12,7 +14,7 @@ namespace WELVALIX.Instrument.Driver;
 /// </summary>
 public sealed class WelvalixPacketBuffer
 {
-    private const int PacketSize = 520;
+    private const int PacketSize = WelvalixProtocol.PacketSize;
 
     /// <summary>
     /// Starts with room for two packets; _count is the number of valid bytes at the front of _buf.
