@@ -6,7 +6,7 @@
 namespace WELVALIX.Core.UI;
 
 /// <summary>
-/// Dictionary-based action dispatcher for tile button handlers (Stage 7).
+/// Dictionary-based action dispatcher for tile button handlers.
 ///
 /// Replaces the growing if/else chain in MainWindow.xaml.cs with
 /// a registry that maps action type strings to handler delegates.

@@ -22,7 +22,7 @@ namespace WELVALIX.App.Views.SystemPills;
 
 /// <summary>
 /// Per-instrument connect/disconnect pill for the Live tab's top row —
-/// the "phase 5.5" companion to <see cref="SystemRpsPill"/>. Mirrors
+/// the companion to <see cref="SystemRpsPill"/>. Mirrors
 /// the Python <a href="PythonApp/welvalix_app/ui/status_bar.py">StatusBar</a>'s
 /// <c>_build_instrument_connect_pill</c> + <c>_on_connect_pill_clicked</c>
 /// 1:1 — same 7 icons, same 5 foreground colours, same "publish
@@ -78,7 +78,7 @@ public sealed class WelvalixInstrumentConnectPill : UserControl
 
     // Mirror Python's reduced status-bar pill surface (status_bar.py
     // _INSTRUMENT_CONNECT_PILL_WIDTH=86 + icon 72×48 inside an 18px inset).
-    // Cosmetic polish round 2026-06-02 (sibling of SystemRpsPill).
+    // Sibling of SystemRpsPill.
     private const double ButtonWidth  = 86;
     /// <summary>
     /// Button is 86×78 and the icon 72×48; the icon plus the 11 px label must fit inside the button
@@ -151,7 +151,7 @@ public sealed class WelvalixInstrumentConnectPill : UserControl
     /// The instrument's configHandler looks up the action, resets its
     /// own state / button text to "connecting…", and re-dispatches to
     /// <c>connectToInstrument</c> (the same path the Settings pane's
-    /// Connect button takes). Phase-5-style pill-as-publisher — never
+    /// Connect button takes). Pill-as-publisher — never
     /// inline-callback dispatch (that runs on the UI thread).
     /// </summary>
     public void HandleClick()
@@ -178,7 +178,7 @@ public sealed class WelvalixInstrumentConnectPill : UserControl
     private void OnAttach() { SeedFromSnapshot(); Subscribe(); }
 
     /// <summary>
-    /// Phase 2.B 2026-06-02 — pill state seed. Reads the live instrument's
+    /// Pill state seed. Reads the live instrument's
     /// lastFields snapshot via the constructor-injected lookup and applies
     /// it before the bus subscriber goes live. Without this the pill paints
     /// the InstrumentStates registry's initial "idle" placeholder over the
@@ -259,7 +259,7 @@ public sealed class WelvalixInstrumentConnectPill : UserControl
     public static Bitmap? PickIcon(string? state) => ConnectPillVisuals.PickIcon(state);
 
     /// <summary>
-    /// Slice 18 — delegates to the shared <see cref="ConnectPillVisuals"/>
+    /// Delegates to the shared <see cref="ConnectPillVisuals"/>
     /// label-colour table (kept as a converter for the legacy API surface).
     /// </summary>
     public static Avalonia.Media.IBrush PickLabelBrush(string? state) => ConnectPillVisuals.PickLabelBrush(state);

@@ -15,7 +15,7 @@ using WELVALIX.Instrument.TestPlan;
 namespace WELVALIX.App.Views.Welvalix
 {
     /// <summary>
-    /// (§4.6 R.6) Pill that hosts an WelvalixBadTestTreeView. Subscribes to
+    /// Pill that hosts an WelvalixBadTestTreeView. Subscribes to
     /// WelvalixPlanStore.Changed for the bound instrument and re-scans the
     /// tree on each mutation, so the tree refreshes without the panel
     /// remounting.

@@ -618,7 +618,7 @@ public sealed class WelvalixPlanEditor
     }
 
     // -----------------------------------------------------------------
-    // Images (Stage B1): add / remove / set-active. Same edit pipeline.
+    // Images: add / remove / set-active. Same edit pipeline.
     // -----------------------------------------------------------------
 
     /// <summary>

@@ -17,7 +17,7 @@ using WELVALIX.Instrument.TestPlan;
 namespace WELVALIX.App.Views.Welvalix;
 
 /// <summary>
-/// Workspace-tab-bar drift-indicator button (item 5). Always occupies its slot;
+/// Workspace-tab-bar drift-indicator button. Always occupies its slot;
 /// chromatic and disabled while the UUT already matches the plan, lit and
 /// clickable as soon as <see cref="WelvalixTestPlanFileService.CheckDrift"/> reports
 /// new pins. Clicking opens the same acknowledge-and-ignore dialogue that the
