@@ -13,7 +13,7 @@ using WELVALIX.Core.UI;
 namespace WELVALIX.App.Views.Welvalix
 {
     /// <summary>
-    /// (§20i) Process-wide memory of the auto-test lineup's SET FREQUENCY
+    /// Process-wide memory of the auto-test lineup's SET FREQUENCY
     /// gain — persisted (WELVALIX.Core.Settings.WelvalixSettings.AutoFreqGainPercent).
     /// Only the percentages in GainOptions are accepted.
     /// </summary>

@@ -30,7 +30,7 @@ namespace WELVALIX.App.Views.Welvalix
         public event Action? Changed;
         public event Action<string>? CommonHalt;
 
-        // §20i amend: the pending run's operator note and evidence-history
+        // Amend: the pending run's operator note and evidence-history
         // signature, held until the single-pin capture's PinUpdated.
         // One amend at a time; Stop / run switch / document swap /
         // selection move all abandon it.
@@ -39,7 +39,7 @@ namespace WELVALIX.App.Views.Welvalix
 
         public string? AmendPinUid => _pendingAmend?.PinUid;
 
-        // RESTORE after an amend run ends (§20i): the run ending was
+        // RESTORE after an amend run ends: the run ending was
         // never an operator Stop — re-arm the lineup that was running.
         private bool _amendRearm;
 
@@ -158,7 +158,7 @@ namespace WELVALIX.App.Views.Welvalix
         }
 
         /// <summary>
-        /// Re-hunt one pin WITHOUT an automatic verdict — single pin (§20i).
+        /// Re-hunt one pin WITHOUT an automatic verdict — single pin.
         /// </summary>
         public void StartManualCapture()
         {
@@ -177,7 +177,7 @@ namespace WELVALIX.App.Views.Welvalix
         }
 
         /// <summary>
-        /// Drop any §20i amend that can no longer be honored — the run
+        /// Drop any amend that can no longer be honored — the run
         /// started for something else, the operator hit Stop, or the
         /// selection moved. Clears the armed flag.
         /// </summary>
@@ -203,7 +203,7 @@ namespace WELVALIX.App.Views.Welvalix
 
         /// <summary>
         /// Own an amend capture as a watchable, operator-stoppable
-        /// single-pin run (§20i).
+        /// single-pin run.
         /// </summary>
         /// <param name="pinUid">Amend target grid key.</param>
         /// <param name="note">Operator note, logged and credited on
@@ -292,7 +292,7 @@ namespace WELVALIX.App.Views.Welvalix
                 Changed?.Invoke();
                 return;
             }
-            // §20i: clicking a different pin during an amend capture
+            // Clicking a different pin during an amend capture
             // cancels the amend instead of silently re-targeting the
             // single-pin run.
             if (_runner.Mode == WelvalixAutoMode.ManualCapture)
@@ -351,7 +351,7 @@ namespace WELVALIX.App.Views.Welvalix
             Changed?.Invoke();
         }
 
-        /// <summary>(§20i) Does this instrument's SET FREQUENCY auto-hunt
+        /// <summary>Does this instrument's SET FREQUENCY auto-hunt
         /// apply to the run about to start?</summary>
         private bool HuntActive(bool huntSetting)
             => huntSetting && WelvalixAutoFreqEngagedStore.Instance.Get(_instrumentId);

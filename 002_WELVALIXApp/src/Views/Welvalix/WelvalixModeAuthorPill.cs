@@ -185,7 +185,7 @@ public sealed class WelvalixModeAuthorPill : UserControl
     /// </summary>
     private void ApplyMode(WelvalixWorkspaceMode mode)
     {
-        // §20i amend re-arm: while an amend capture is in flight, a mode change is recorded but
+        // Amend re-arm: while an amend capture is in flight, a mode change is recorded but
         // does NOT switch / restart / stop the capture. WelvalixRibbonPolicy.RearmOnApply decides.
         if (!WelvalixRibbonPolicy.RearmOnApply(_coord.Mode))
         {
@@ -241,7 +241,7 @@ public sealed class WelvalixModeAuthorPill : UserControl
 
         WelvalixPrevPinStore.Instance.SetEnabled(_instrumentId, WelvalixRibbonPolicy.BackPinEnabled(mode, armed));
 
-        // The document kind decides whether Edit and Capture are available; while the §20i amend
+        // The document kind decides whether Edit and Capture are available; while the amend
         // window is armed, Capture stays addressable for the amend's golden re-learn.
         _editBtn.IsInteractionEnabled = WelvalixRibbonPolicy.ModeEnabled(WelvalixWorkspaceMode.Edit, kind);
         _captureBtn.IsInteractionEnabled = armed || WelvalixRibbonPolicy.ModeEnabled(WelvalixWorkspaceMode.Capture, kind);
@@ -308,7 +308,7 @@ public sealed class WelvalixModeAuthorPill : UserControl
         };
         WelvalixUutStore.Instance.Changed += _onUutChanged;
 
-        // §20i amend: a request stages the pin's golden re-learn on the coordinator.
+        // Amend: a request stages the pin's golden re-learn on the coordinator.
         _onAmendRequested = (id, pinUid, note) =>
         {
             if (!string.Equals(id, _instrumentId, StringComparison.OrdinalIgnoreCase)) return;
