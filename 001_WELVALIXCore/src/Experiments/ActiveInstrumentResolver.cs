@@ -7,7 +7,7 @@ using WELVALIX.Core.Experiments;
 namespace WELVALIX.Core.Experiments;
 
 /// <summary>
-/// Resolves the single active instrument for the connection-scoped right panel (J.3, ADR-0006): the
+/// Resolves the single active instrument for the connection-scoped right panel (ADR-0006): the
 /// first experiment instrument row - the same rule <c>EditorWindow.OnStart</c> uses to pick the
 /// instrument panel - or <c>""</c> when the experiment has no instruments yet. One-line helper, no DI.
 /// </summary>

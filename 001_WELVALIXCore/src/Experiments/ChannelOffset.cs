@@ -14,14 +14,14 @@ using WELVALIX.Core.Instruments;
 namespace WELVALIX.Core.Experiments;
 
 /// <summary>
-/// F44: Pure-logic helpers backing the "channel offset" feature on an experiment instrument row.
+/// Pure-logic helpers backing the "channel offset" feature on an experiment instrument row.
 /// An instrument can be offset so its channels start at <c>FirstChannelNumber</c> (default 1); the
 /// N6700 family (N6700 / N6784A / N6785A) shares one global channel-number space across physical
 /// slots, so the second module of a family is auto-assigned the first free global number (4/5/6->1/2/3
 /// becomes 7/8/9; an N6785A alone in an N6700 becomes Ch.10-13). Every function here handles one
 /// label at a time; none allocate paths, touch WPF, or reach Application - keeping the unit tests
 /// free of WPF type-init. <see cref="ApplyChannelOffset"/> is the single seam that qualifies a
-/// catalogue-served dynamic pill label per instrument; design doc F44 § Boundary.
+/// catalogue-served dynamic pill label per instrument.
 /// </summary>
 public static class ChannelOffset
 {

@@ -45,7 +45,7 @@ public sealed class Experiment
     [JsonPropertyName("workspace")]
     public WorkspaceLayout? Workspace { get; set; }
 
-    /// <summary>F5: Central pill directory. Replaces per-instrument Layout field (F5 legacy shape).</summary>
+    /// <summary>Central pill directory. Replaces per-instrument Layout field (legacy shape).</summary>
     [JsonPropertyName("pillDirectory")]
     public PillDirectory PillDirectory { get; set; } = new();
 }
@@ -89,7 +89,7 @@ public sealed class LogEntry
 }
 
 /// <summary>
-/// F2: Helpers for <see cref="Experiment"/> mutation commands. Pure logic; no WPF.
+/// Helpers for <see cref="Experiment"/> mutation commands. Pure logic; no WPF.
 /// </summary>
 public static class ExperimentCalPathUpdater
 {

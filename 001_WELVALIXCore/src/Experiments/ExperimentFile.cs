@@ -28,7 +28,7 @@ public static class ExperimentFile
         if (string.IsNullOrWhiteSpace(json)) return new Experiment();
         var exp = JsonSerializer.Deserialize<Experiment>(json, _options) ?? new Experiment();
 
-        // F26: assign palette slots to instruments that loaded without one. The same type
+        // Assign palette slots to instruments that loaded without one. The same type
         // appearing twice gets two distinct slots.
         var takenSlots = exp.Instruments.Select(i => i.PaletteSlot).ToList();
         // The slot list is filled in place and copied back by index, so it must stay aligned

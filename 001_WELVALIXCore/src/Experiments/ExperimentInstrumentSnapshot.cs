@@ -9,7 +9,7 @@ using System.Linq;
 namespace WELVALIX.Core.Experiments;
 
 /// <summary>
-/// F13 interim fix: Off-thread rebuilds wipe in-memory instrument rows until disk reloads. Capture/compare
+/// Interim fix: Off-thread rebuilds wipe in-memory instrument rows until disk reloads. Capture/compare
 /// <see cref="Experiment.Instruments"/> to skip invalidating editor state on spurious mtime bumps.
 /// </summary>
 public static class ExperimentInstrumentSnapshot

@@ -11,7 +11,7 @@ namespace WELVALIX.Core.Experiments;
 /// Resolves an instrument's COM port from the experiment's connection-config rows. Duckling regen
 /// must write the instrument's PORT into the ChanConfigs <c>:PORT</c>/<c>:Pin</c> props, because the
 /// renderer connects on the device's strap-port (G3SMU COM04), while EA103/EA1000 straps default to
-/// their SCPI port (COM03) - omitting it auto-opens only the wrong port. (E2E G3SMU 2026-06-13)
+/// their SCPI port (COM03) - omitting it auto-opens only the wrong port.
 /// </summary>
 public static class ExperimentPortResolver
 {
@@ -29,7 +29,7 @@ public static class ExperimentPortResolver
         return null;
     }
 
-    // COMn (1-999): the shared transport COM-address guard (F46/F47; mirrors the shell's
+    // COMn (1-999): the shared transport COM-address guard (mirrors the shell's
     // PanelRegenEngine.TryParseComAddress). Only the "COM" prefix, never a digit loop - lsusb emits
     // "bus 001 device 004".
     private static bool TryParseComAddress(string address, out int port)

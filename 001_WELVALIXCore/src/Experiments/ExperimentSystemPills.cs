@@ -11,11 +11,11 @@ using WELVALIX.Core.Layouts;
 
 namespace WELVALIX.Core.Experiments;
 
-/// <summary>F-J2: idempotent targeted ensure that the per-experiment system-anchor pills -
+/// <summary>Idempotent targeted ensure that the per-experiment system-anchor pills -
 /// the <c>.Experiment</c> identity pill (<c>epic.experiment</c> slot) and the singleton
 /// <c>.DotNet</c> quit pill (<c>epic.dotnet</c> slot) - exist in the Action Strip. Runs on every
 /// experiment load, so existing experiments gain the pills on next open. The wipe-gated seeding
-/// lives only in the File &gt; New path (design doc 2026-06-18 - no runtime system-pill
+/// lives only in the File &gt; New path (no runtime system-pill
 /// reconstruction); this helper adds pills only - it never removes pre-existing ones.</summary>
 public static class ExperimentSystemPills
 {

@@ -12,14 +12,14 @@ using WELVALIX.Core.Layouts;
 
 namespace WELVALIX.Core.Experiments;
 
-/// <summary>F5: Experiment-instrument bookkeeping. Owns auto-placement of identity + Duckling
+/// <summary>Experiment-instrument bookkeeping. Owns auto-placement of identity + Duckling
 /// pills on Add and pill-directory cascade on Remove. Decoupled from WPF; pure logic against
 /// <see cref="Experiment"/> + <see cref="PillDirectory"/>.</summary>
 public static class InstrumentLibrary
 {
     public static void AddInstrument(Experiment experiment, string instrumentType)
     {
-        // F5: generated ID keyed by instrument type, e.g. "g3smu.178424". Copy-paste safe, unique across instruments.
+        // Generated ID keyed by instrument type, e.g. "g3smu.178424". Copy-paste safe, unique across instruments.
         var id = WELVALIX.Core.Comms.UniqueIdGenerator.Generate(instrumentType.ToLowerInvariant());
         AddInstrument(experiment, instrumentType, id);
     }
@@ -72,7 +72,7 @@ public static class InstrumentLibrary
         if (index < 0 || index >= experiment.Instruments.Count) return;
         var removed = experiment.Instruments[index];
         experiment.Instruments.RemoveAt(index);
-        // F5: cascade - remove every pill owned by this instrument and the matching placements.
+        // Cascade - remove every pill owned by this instrument and the matching placements.
         foreach (var pill in experiment.PillDirectory.PillsForInstrument(removed.Id))
         {
             experiment.Workspace?.ActionStrip?.Clear(pill.UniqueId);

@@ -67,6 +67,6 @@ public sealed class CatalogueEntry
     /// <summary>The renderer assumed docked by default: <c>"Left"</c>/<c>"Right"</c>/<c>"Centre"</c>; <c>""</c> = undockable.</summary>
     [JsonPropertyName("defaultBias")] public string? DefaultBias { get; set; }
 
-    /// <summary>The F1 deep-link anchor slug; <c>null</c> falls back to <see cref="Id"/>. F99.</summary>
+    /// <summary>The F1 deep-link anchor slug; <c>null</c> falls back to <see cref="Id"/>.</summary>
     [JsonPropertyName("helpAnchor")] public string? HelpAnchor { get; set; }
 }
