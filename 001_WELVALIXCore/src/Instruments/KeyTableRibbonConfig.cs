@@ -16,7 +16,7 @@ namespace WELVALIX.Core.Instruments
 {
     /// <summary>
     /// Typed config for the <c>rightControlsRibbon-tabstrip</c> template. Built from
-    /// a <see cref="RightRibbonDef"/> by the renderer (plan §5.0a-b): the xml carries
+    /// a <see cref="RightRibbonDef"/> by the renderer: the xml carries
     /// <c>showHfeSetpoint</c> and a <c>tables</c> list of
     /// <c>{id, title, columns, columnWidths, defaultVisible}</c> maps. The one table
     /// template instantiated N times is this record's per-table shape.
@@ -28,7 +28,7 @@ namespace WELVALIX.Core.Instruments
         /// Read from the ribbon's <c>showHfeSetpoint</c> config entry
         /// (<c>PanelXml.ReadPanel</c>'s mirror). The <c>hfe-setpoint-header</c>
         /// template's value row is patched by the name-filtered
-        /// <c>system.hfeSetpoint.changed</c> subscription (plan §5.0d), never
+        /// <c>system.hfeSetpoint.changed</c> subscription, never
         /// here.
         /// </summary>
         public bool ShowHfeSetpoint { get; init; }
@@ -37,14 +37,14 @@ namespace WELVALIX.Core.Instruments
         /// One entry per key-table tab, in ribbon order
         /// (<c>keyA</c>-then-<c>keyB</c>, or just <c>keyA</c>):
         /// <c>id</c> '<c>keyA</c>'/'<c>keyB</c>' binds the
-        /// <c>KEY:&lt;letter&gt;</c> model (plan §5.0e); <c>defaultVisible</c>
-        /// is first-show-only content, never a live gate (plan §5.0j).
+        /// <c>KEY:&lt;letter&gt;</c> model; <c>defaultVisible</c>
+        /// is first-show-only content, never a live gate.
         /// </summary>
         public IReadOnlyList<KeyTableConfig> Tables { get; init; } = Array.Empty<KeyTableConfig>();
 
         /// <summary>
         /// Builds the typed config from a ribbon definition — the renderer's
-        /// single entry point (plan §5.0a). Reads <c>ribbon.Config</c>’s
+        /// single entry point. Reads <c>ribbon.Config</c>’s
         /// <c>showHfeSetpoint</c> and <c>tables</c> entries (the renderer
         /// duck-types the same keys in <c>PaintRightRibbon</c> today — this is
         /// their typed twin) without mutating the ribbon. Missing/malformed
@@ -119,9 +119,9 @@ namespace WELVALIX.Core.Instruments
         };
 
         /// <summary>
-        /// The shared comma-separated-int colWidth parser (plan §5.0g — the
+        /// The shared comma-separated-int colWidth parser (the
         /// single implementation both the ribbon reader and the per-section
-        /// header factory, ZZ-7 step 2, use). Each segment is
+        /// header factory use). Each segment is
         /// <c>int.TryParse</c>'d; the first segment that does not parse returns
         /// an empty array (equal-column fallback); an empty/whitespace input
         /// likewise returns empty. Pure parsing — the zero sentinel is applied

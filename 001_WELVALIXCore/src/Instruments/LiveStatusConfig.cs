@@ -14,9 +14,9 @@ using System.Text.Json;
 namespace WELVALIX.Core.Instruments
 {
     // ---------------------------------------------------------------------------
-    // Typed config records for the librarised UI templates (tabbed-key-panel
-    // plan, Step B). Each record carries exactly the placeholders its embedded
-    // template declares — no more, no less (plan §5.0 NE-2). They are pure
+    // Typed config records for the librarised UI templates.
+    // Each record carries exactly the placeholders its embedded
+    // template declares — no more, no less. They are pure
     // data carriers with a static FromSection/FromRibbon reader; the renderer
     // binds the .text files, never these classes.
     // ---------------------------------------------------------------------------
@@ -32,14 +32,14 @@ namespace WELVALIX.Core.Instruments
     /// <param name="Source">Dot-path into TargetState ("engine.state",
     /// "engine.monitor.rotationRPM", …) — the renderer binds via
     /// TargetState.GetValue and drives a single Signal compound whose value is
-    /// the right-cell text (Py-1 retrigger model, model-lib.md §4.5a).</param>
+    /// the right-cell text (retrigger model, model-lib.md §4.5a).</param>
     /// <param name="Format">Display-format hint; "auto" render path. Optional —
     /// omitted in the sidecar means "auto".</param>
     public sealed record LiveStatusField(string Label, string Source, string Format = "auto");
 
     /// <summary>
-    /// Typed config for the <c>liveStatus</c> template (tabbed-key-panel plan,
-    /// Step B part 2): an N-row label/value grid with an optional level-driven
+    /// Typed config for the <c>liveStatus</c> template:
+    /// an N-row label/value grid with an optional level-driven
     /// banner. Built from a <see cref="TileDef"/> by the renderer — the typed
     /// twin of
     /// <c>PanelXml.ReadSectionConfig</c>’s <c>fields</c> list.
@@ -49,12 +49,12 @@ namespace WELVALIX.Core.Instruments
         /// <summary>Banner text above the grid (e.g. "ENGINE MONITOR") — empty =
         /// no banner row. The template renders a banner element only when
         /// <c>BannerColour</c> is non-empty; the text is the same row in plain
-        /// text-not-a-colour form (plan §5.0, ZZ-3 rule 1).</summary>
+        /// text-not-a-colour form.</summary>
         public string Title { get; init; } = "";
 
         /// <summary>WELVALIX banner name ("banner/normal"…) from the renderer's named
         /// colour table; empty = no banner row (colour omitted like every
-        /// banner, ZZ-3 invariant 1). Set when <c>banner.*</c> is the only
+        /// banner). Set when <c>banner.*</c> is the only
         /// live-status template parameter the .welvalix overrides.</summary>
         public string BannerColour { get; init; } = "";
 
@@ -63,7 +63,7 @@ namespace WELVALIX.Core.Instruments
 
         /// <summary>
         /// Builds the typed config from a section definition — the renderer's
-        /// single entry point (plan §5.0a mirror). Reads
+        /// single entry point. Reads
         /// <c>section.Config["fields"]</c>’s list of per-row maps plus the
         /// section title/banner. Missing/malformed entries leave the defaults
         /// (empty).
