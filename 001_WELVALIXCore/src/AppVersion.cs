@@ -3,7 +3,7 @@ using System.Reflection;
 namespace WELVALIX.Core;
 
 /// <summary>
-/// Single source of truth for the running WELVALIX version (T-412).
+/// Single source of truth for the running WELVALIX version.
 ///
 /// <c>Current</c> is the human version (e.g. <c>"26.602.9"</c>) parsed from
 /// the assembly <see cref="AssemblyInformationalVersionAttribute"/>, whose

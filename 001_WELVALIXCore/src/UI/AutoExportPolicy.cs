@@ -6,8 +6,8 @@
 namespace WELVALIX.Core.UI;
 
 /// <summary>
-/// Pure decision policy for the auto-export trigger (T-328, v23.420.184):
-/// the settings panel shipped in T-208 (v23.413.56) persisted
+/// Pure decision policy for the auto-export trigger:
+/// the settings panel persisted
 /// <c>auto_export_on_stop</c> in <c>settings.json</c> but the MainWindow
 /// outer Stop handler never wired the call to
 /// <c>ExportLogFile(_currentDescription)</c>. This policy formalises the

@@ -40,7 +40,7 @@ public readonly record struct TileRect(double X, double Y, double Width, double 
 }
 
 /// <summary>
-/// T-205 (v23.413.50): landscape auto-pairing tile layout math.
+/// Landscape auto-pairing tile layout math.
 ///
 /// Computes per-tile column / row positions inside a grid container given
 /// the user's configured tiles (with WIDE / NARROW preference per tile) and

@@ -77,7 +77,7 @@ public static class WelvalixColourConstants
     public const string WELVALIX_TRACE_DGREEN = "#008800";
 
     /// <summary>
-    /// Per-step trace colour (T-321; updated v23.420.178 / T-258 — 8-step schedule).
+    /// Per-step trace colour (8-step schedule).
     /// Order per spec §13.11: White / Red / Green / Blue / Light Grey / Pink /
     /// Yellow / Dark Green repeating, 000 → 007 → 000 ... Per-step colour
     /// makes consecutive traces hard to melt together.
@@ -142,11 +142,11 @@ public static class WelvalixColourConstants
     public const string COL_NUMERIC_ARROW = WELVALIX_LIGHT_GREY;
     /// <summary>Section banner top-bar background.</summary>
     public const string COL_SECTION_BANNER_BG = WELVALIX_POPUP_HOVER;
-    /// <summary>Value-edit focus border + corner circle indicator (Yellow) — v23.413.7 / Bug H.</summary>
+    /// <summary>Value-edit focus border + corner circle indicator (Yellow).</summary>
     public const string COL_VALUE_EDIT_BORDER = WELVALIX_YELLOW;
     /// <summary>Warning text in popups (Red per §3.2 / §10.2).</summary>
     public const string COL_WARNING_TEXT = WELVALIX_RED;
-    /// <summary>Amber warning text — soft warnings, computed-not-applied state (v23.413.2 / C1b; UUT min-breakdown-voltage indicator T-448).</summary>
+    /// <summary>Amber warning text — soft warnings, computed-not-applied state (UUT min-breakdown-voltage indicator).</summary>
     public const string COL_WARNING_AMBER = WELVALIX_AMBER;
     /// <summary>Discard icon tint (Red per §7.1) — fill on download_icon_disc.svg.</summary>
     public const string COL_ICON_TINT_RED = WELVALIX_RED;
@@ -160,7 +160,7 @@ public static class WelvalixColourConstants
     public const string COL_SCROLLBAR_THUMB = WELVALIX_OLIVE_THUMB;
     /// <summary>Scrollbar track (Dark Olive).</summary>
     public const string COL_SCROLLBAR_TRACK = WELVALIX_DARK_OLIVE;
-    // v23.413.18 / B19 + v23.413.94 / B29 EDIT 7: graticule + cursor + watermark strokes.
+    // Graticule + cursor + watermark strokes.
     /// <summary>Graticule major gridline + frame (Trace Green per §3.5.6).</summary>
     public const string COL_GRATICULE_MAJOR = WELVALIX_TRACE_DGREEN;
     /// <summary>Graticule minor gridline (Trace Green faint per §3.5.6).</summary>
@@ -170,7 +170,7 @@ public static class WelvalixColourConstants
     /// <summary>Watermark plus marks (Blue).</summary>
     public const string COL_WATERMARK_PLUS = WELVALIX_BLUE;
 
-    // v23.413.152 / T-250: graph-title palette consolidated to STD §3.7.7 / §5.3.2
+    // Graph-title palette consolidated to STD §3.7.7 / §5.3.2
     // (STD v0.9.12). fill ← §3.7.1 Black 50% overlay (#80000000); border ← §3.5 Graticule green (#008800);
     // empty-state ← §3.2 Grey (#757575); coloured state ← §2.1 White (#FFFFFF).
     /// <summary>Graph title band background (Black 50% overlay per STD v0.9.12 §3.7.1 / §5.3.2).</summary>

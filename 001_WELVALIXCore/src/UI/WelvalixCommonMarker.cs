@@ -1,7 +1,7 @@
 namespace WELVALIX.Core.UI;
 
 /// <summary>
-/// T-329 (v23.420.185) — click-target extension factor for the common-marker
+/// Click-target extension factor for the common-marker
 /// cursor toggle. The visible diamond is small (6% of host width) but a
 /// mouse-down anywhere inside a fatter diamond toggles visibility — the
 /// fat band gives an effective click target of ~1.8× the visible marker

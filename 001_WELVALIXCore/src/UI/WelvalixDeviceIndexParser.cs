@@ -5,7 +5,7 @@
 namespace WELVALIX.Core.UI;
 
 /// <summary>
-/// T-212 (v23.413.59): card tiles now display "Device M" / "Ch N" using the
+/// Card tiles now display "Device M" / "Ch N" using the
 /// USER's halves-grouping from settings.json, not a fixed offset 0 / 10
 /// adder. This parser converts the numeric portion of an Address
 /// into its zero-based numeric index so MainWindow can hand it off to

@@ -6,13 +6,13 @@
 namespace WELVALIX.Core.UI;
 
 /// <summary>
-/// Detects WELVALIX-family instrument types (v23.413.163 / Bug D). The WELVALIX family
+/// Detects WELVALIX-family instrument types. The WELVALIX family
 /// is identified by an exact match against a finite variant list — never by
 /// prefix.
 ///
-/// History: v23.413.162 caused the regression by matching the prefix "WELVALIX1" /
+/// History: an earlier release caused the regression by matching the prefix "WELVALIX1" /
 /// "WELVALIX2", which silently captured Agilent 286xx and similar third-party
-/// instruments. v23.413.163 replaced that with the <see cref="WelvalixVariants"/>
+/// instruments. The fix replaced that with the <see cref="WelvalixVariants"/>
 /// list below.
 ///
 /// Variant inventory (confirmed against the live <c>%LOCALAPPDATA%\SyntheticInstruments</c>
@@ -20,7 +20,7 @@ namespace WELVALIX.Core.UI;
 /// New WELVALIX variants that should display as precision cards must be added to
 /// this list in source — the install-layout seed copy alone is NOT sufficient.
 ///
-/// History: pre-v23.413.234 this lived in <c>RelayInstrumentItem.IsWelvalixTypeName</c>
+/// History: this lived in <c>RelayInstrumentItem.IsWelvalixTypeName</c>
 /// as a public static. The RelayInstrumentItem class was retired and its
 /// EndStation row VM extracted as <c>EndstationRow</c>, so the helper
 /// was promoted to its own static class — callers (MainWindow.axaml.cs,

@@ -9,12 +9,12 @@
 namespace WELVALIX.Core.UI;
 
 /// <summary>
-/// Shared resolver for the WELVALIX repo/install root path. v23.413.163 (Bug E fix)
+/// Shared resolver for the WELVALIX repo/install root path. A fix
 /// extracted this from MainWindow.ResolveRoot so LogBrowserWindow,
 /// AlarmLog.GetLogDirectory, and FolderBrowse.CurrentMode can all agree on
-/// the same root. Prior to v23.413.163 those three helpers either used a
+/// the same root. Before that, those three helpers either used a
 /// single hardcoded <c>..\..\..\..</c> (step-8 fallback) or missed the
-/// <c>..\..\..</c> step entirely — that's the bug-E split-storage root cause.
+/// <c>..\..\..</c> step entirely — that's the split-storage root cause.
 ///
 /// Resolver rules (same as ResolveRoot):
 ///   1. Walk up 10 ancestors looking for all three repo markers
@@ -74,17 +74,17 @@ public static class WelvalixRootResolver
         && Directory.Exists(Path.Combine(root, "instruments"));
 
     /// <summary>
-    /// Bug F armour (v23.413.163): walks 3 parents up from <c>baseDir</c>
+    /// Walks 3 parents up from <c>baseDir</c>
     /// (matching the <c>..\..\..</c> resolution used by
     /// <c>FolderBrowse.CurrentMode</c>) and throws if a stray
     /// <c>settings/</c> directory exists there.
     ///
-    /// Context: v23.413.163 incident log showed that WELVALIX.App.exe was
+    /// Context: an incident log showed that WELVALIX.App.exe was
     /// successfully stamped 17:52:19 into <c>bin\Debug</c> / <c>bin\Release</c>,
     /// but the user was launching <c>src\WELVALIX.App\bin\Debug</c> /
     /// <c>src\WELVALIX.App\bin\Release</c> — a WPF artifact from intermediate
     /// history (predates current source; the executable no longer exists).
-    /// T-287 cleaned both directories. This armour prevents future occurrences:
+    /// Both directories were cleaned. This armour prevents future occurrences:
     /// any process bootstrapping the app calls this method first, and a stray
     /// <c>settings/</c> directory in <c>src\WELVALIX.App\</c> causes an immediate
     /// fail-fast with an explanation.

@@ -12,12 +12,12 @@ namespace WELVALIX.Core.UI;
 /// - Voltage prefixes: uV / mV / V
 /// - Up to 6 significant decimal places (e.g. "1.234568 uA")
 ///
-/// v23.413.23: the graph-mode readouts (RelayUI top-right live readout +
+/// The graph-mode readouts (RelayUI top-right live readout +
 /// bottom-right marker strip) previously used display-module helpers
 /// (FormatCurrentDisplay / FormatSigned) that ran a Log-Display-decade
 /// bucket algorithm, emitting strings like "0.000 nA" or "1.000 µA" — wrong
 /// against the standard, and inconsistent with respect to each other (live
-/// emitted "0.000", marker emitted "0"). v23.413.23 introduces this single
+/// emitted "0.000", marker emitted "0"). This is the single
 /// canonical formatter that BOTH readouts route through.
 /// </summary>
 public static class WelvalixValueFormat
@@ -58,7 +58,7 @@ public static class WelvalixValueFormat
     }
 
     /// <summary>
-    /// Inverse of <see cref="Current(double, string)"/> for the T-425
+    /// Inverse of <see cref="Current(double, string)"/> for the
     /// click-to-edit flow: strips a trailing <c>A</c> / <c>V</c> /
     /// <c>W</c> plus any SI prefix (<c>nA</c> / <c>uA</c> / <c>mA</c>;
     /// <c>uV</c> / <c>mV</c>; <c>mW</c>) so the operator can edit the
