@@ -11,7 +11,7 @@ namespace WELVALIX.Core.Settings;
 /// Read-modify-write for the System Settings JSON file — Avalonia-free and
 /// headlessly testable. Loads the existing file (or a fresh
 /// <see cref="SystemSettings"/> when absent — first-ever write), applies a
-/// mutation, then saves through the atomic temp+move helper.
+/// mutation, then saves through the atomic temp+move helper.
 /// </summary>
 public static class SettingsMutator
 {

@@ -101,14 +101,14 @@ public sealed class SystemSettings
 
     /// <summary>
     /// Bar-chart showcase rings enabled state, keyed by RingKeys constants (e.g. "M10").
-    /// Persists which rings the user has enabled so they survive app restarts.
+    /// Persists which rings the user has enabled so they survive app restarts.
     /// </summary>
     [JsonPropertyName("ringStates")]
     public Dictionary<string, bool> RingStates { get; set; } = new();
 
     /// <summary>
     /// Bar-chart showcase ring placement states, keyed by RingKeys constants (e.g. "M10").
-    /// Each value is a placement-state name ("Host", "Slideout", "Window").
+    /// Each value is a placement-state name ("Host", "Slideout", "Window").
     /// </summary>
     [JsonPropertyName("placementStates")]
     public Dictionary<string, string> PlacementStates { get; set; } = new();
@@ -132,7 +132,7 @@ public sealed class InstrumentLayoutOverride
 {
     /// <summary>
     /// Keyed by the hosting control column's name (e.g. "BlockHost"); value is a
-    /// star-ratio string like "5.5*".
+    /// star-ratio string like "5.5*".
     /// </summary>
     [JsonPropertyName("tileWidths")]
     public Dictionary<string, string> TileWidths { get; set; } = new();
@@ -175,13 +175,12 @@ public sealed class CpaSettings : IGraphTitleSettings
     public int ComPort { get; set; } = 1;
 
     /// <summary>
-    /// CPA sync_src wire token: "U1" = Pin 1, the default, or "U2" = Clock A/E
-    /// (pass 035).
+    /// CPA sync_src wire token: "U1" = Pin 1, the default, or "U2" = Clock A/E.
     /// </summary>
     [JsonPropertyName("syncSrc")]
     public string SyncSrc { get; set; } = "U1";
 
-    /// <summary>Trigger Voltage in volts (default 15 mV = 0.015 V). A-035.</summary>
+    /// <summary>Trigger Voltage in volts (default 15 mV = 0.015 V).</summary>
     [JsonPropertyName("triggerAvg")]
     public double TriggerAvg { get; set; } = 0.015;
 
@@ -190,7 +189,7 @@ public sealed class CpaSettings : IGraphTitleSettings
     public double TriggerLevel { get; set; }
 
     /// <summary>
-    /// Custom scope-plot title template — dynamic tags, see GraphTitles.cs.
+    /// Custom scope-plot title template — dynamic tags, see GraphTitles.cs.
     /// </summary>
     [JsonPropertyName("graphTitle")]
     public string GraphTitle { get; set; } = "";
