@@ -12,7 +12,7 @@ namespace WELVALIX.Core.UI.Cursors
 {
     /// <summary>
     /// One column of the Results Grid: a measurand summarised by all 4 stats
-    /// (Avg/Min/Max/SD) for the selected step range. A1 (A-026 bb).
+    /// (Avg/Min/Max/SD) for the selected step range.
     /// </summary>
     /// <param name="Label">Column header text (e.g. "Pin", "I peak").</param>
     /// <param name="ValueKey">MeasurementStats.Values key to look up. Use "{n}" as the step index placeholder.</param>
@@ -26,16 +26,15 @@ namespace WELVALIX.Core.UI.Cursors
         ResultsGridFormat Format,
         CursorAxis? AxisInfo = null);
 
-    /// <summary>One row of the Results Grid — a sweep step. A1 (A-026 bb).</summary>
+    /// <summary>One row of the Results Grid — a sweep step.</summary>
     public sealed record ResultsGridRow(int StepIndex, string StepLabel, string SwatchHex);
 
-    /// <summary>A single formatted cell. A1 (A-026 bb).</summary>
+    /// <summary>A single formatted cell.</summary>
     public sealed record ResultsGridCell(string Text, string ColourHex);
 
     /// <summary>
     /// The finished N × M matrix handed to the renderer. Headers holds one label
     /// per column; <c>Cells[row][col]</c> indexes the body.
-    /// A1 (A-026 bb).
     /// </summary>
     public sealed record ResultsGridMatrix(
         IReadOnlyList<string> Headers,
@@ -43,7 +42,7 @@ namespace WELVALIX.Core.UI.Cursors
 
     /// <summary>
     /// Pure statistics matrix computation for the Results Grid. No UI, no Avalonia
-    /// dependency. A1 (A-026 bb).
+    /// dependency.
     /// </summary>
     public static class ResultsGridBuilder
     {

@@ -9,7 +9,7 @@
 namespace WELVALIX.Core.UI.Cursors
 {
     /// <summary>
-    /// Pure placement rules for the Y-cursor value labels (A-026 ac — spec rule P3):
+    /// Pure placement rules for the Y-cursor value labels (spec rule P3):
     /// one label per placed cursor, pinned to that cursor's own y. When the two
     /// cursors are nearly co-level the labels would overlap, so one is offset on
     /// screen. Deterministic: the freshly-moved cursor keeps its spot, the other

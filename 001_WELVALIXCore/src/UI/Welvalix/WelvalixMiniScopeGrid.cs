@@ -6,7 +6,7 @@
 namespace WELVALIX.Core.UI.Welvalix
 {
     /// <summary>
-    /// Pure mini-scope grid geometry. Arranges the multi-scope view's 1-32
+    /// Pure mini-scope grid geometry. Arranges the multi-scope view's 1-32
     /// independent scope cells into a grid — up to 4 rows × 8 columns — and
     /// computes a uniform square cell side so every scope is the same square.
     /// No Avalonia / drawing types: trivially unit-testable.

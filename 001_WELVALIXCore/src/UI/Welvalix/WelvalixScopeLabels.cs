@@ -10,14 +10,14 @@ namespace WELVALIX.Core.UI.Welvalix;
 
 /// <summary>
 /// Compact SI formatting for the scope view's export labels and per-cell readouts —
-/// pure, Avalonia-free, unit-testable in isolation (A-038, pass 068 + 069 done-2).
+/// pure, Avalonia-free, unit-testable in isolation.
 /// </summary>
 public static class WelvalixScopeLabels
 {
     /// <summary>
     /// Current in the most natural SI unit for its magnitude: Amps for
     /// |value| &gt;= 1 A, else mA (>= 1 mA), else µA (>= 1 µA), else nA (>= 1 nA),
-    /// else pA (pass 069 done-2).
+    /// else pA.
     /// </summary>
     public static string FormatCurrent(double amps)
     {

@@ -7,7 +7,7 @@ namespace WELVALIX.Core.UI.Welvalix;
 
 /// <summary>
 /// One instrument's scope square size from the host's available space — pure,
-/// host-agnostic, Avalonia-free, unit-testable with no UI host (pass 069).
+/// host-agnostic, Avalonia-free, unit-testable with no UI host.
 ///
 /// For BOTH the multi-scope cell AND the single/maximised scope (1x1).
 /// </summary>
