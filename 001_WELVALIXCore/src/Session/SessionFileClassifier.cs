@@ -6,8 +6,8 @@
 namespace WELVALIX.Core.Session;
 
 /// <summary>
-/// FRA-029 classifier. Scans a session .jsonl line window for unique instrumentType
-/// values and derives a folder name per FRA-029 Decisions table:
+/// Session file classifier. Scans a session .jsonl line window for unique instrumentType
+/// values and derives a folder name per this decisions table:
 ///   [SingleType] → {InstrumentType}_default
 ///   [Multiple / 0 / errors] → _unsorted
 /// </summary>
