@@ -6,7 +6,7 @@ namespace WELVALIX.Instrument.TestPlan;
 
 
 /// <summary>
-/// Project-level active-image resolver (SYDEBUG-004 / ADR_AI_0004 — multi-image plans).
+/// Project-level active-image resolver (ADR_AI_0004 — multi-image plans).
 ///
 /// An .asaplan v=2 may carry several <see cref="WelvalixPlanImage"/> photos of the
 /// same DUT; exactly one is <see cref="WelvalixPlanFile.ActiveImageId"/>-active and

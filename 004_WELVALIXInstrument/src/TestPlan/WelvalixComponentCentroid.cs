@@ -8,7 +8,7 @@ using System.Linq;
 
 /// <summary>
 /// Centroid of a component's placed pins in underlay-pixel space — the point the
-/// Edit Component auto-scroll centers the viewport on (reuse of the SYDEBUG-002
+/// Edit Component auto-scroll centers the viewport on (reuse of the
 /// <c>CenterViewportTo</c> single honoring method; no new honoring path).
 ///
 /// Returns <c>null</c> when the component has no placed pins (nothing to center

@@ -122,7 +122,7 @@ public static class WelvalixComponentInterpolator
     }
 
     /// <summary>
-    /// Interpolate a possibly-UNEQUAL-sides 4-sided rect IC (the LAYOUT-AVATAR-006
+    /// Interpolate a possibly-UNEQUAL-sides 4-sided rect IC (the
     /// .75 / 1.25 size-variant path). <paramref name="totalPins"/> total; the sides
     /// alternate <paramref name="firstSideCount"/> and
     /// <c>totalPins/2 − firstSideCount</c> pins.

@@ -50,18 +50,16 @@ public static class WelvalixComponentSizeCatalogue
             // Every listed QFP count divides by 4, which AnchorPins needs in order to split the
             // pins evenly over four sides.
             case WelvalixComponentShape.QFP:
-                // SYDEBUG-005 added 44 (hole 2026-05-28-a, USER_WELVALIX_0006 §2.2).
                 return new[] { 32, 44, 48, 52, 64, 80, 100, 128, 144, 160, 176, 208 };
             case WelvalixComponentShape.IcRect:
-                // USER_ASAPLAN_0011/0012: the FULL rect-IC palette — every factory-
+                // The FULL rect-IC palette — every factory-
                 // producible rectangular IC (SOIC / TSSOP / SOT-23-5 / SOT-23-6 /
                 // TSOT-23-8 / MSOP / SON / QSOP). The wizard must accept each of
                 // these or the user physically cannot author the new avatar via the
-                // GUI. LAYOUT-AVATAR-006 widened this set to add 10 (SOT-23-5 /
+                // GUI. This set was widened to add 10 (SOT-23-5 /
                 // SOT-23-6, the .75 size-variant path) and 12 (SOT-23-8 / TSOT-23-8,
-                // the 1.25 size-variant path); SYDEBUG-005 added 14 and 28 — closing
-                // the userguide-documented SYDEBUG-003 list gap (hole 2026-05-28-b,
-                // USER_WELVALIX_0006 §2.2).
+                // the 1.25 size-variant path), then 14 and 28 — closing
+                // the userguide-documented list gap.
                 return new[] { 8, 10, 12, 14, 16, 20, 24, 28, 32, 40, 44, 48, 52, 56, 64, 80, 100, 128, 144, 160, 176, 208 };
             case WelvalixComponentShape.Connector:
             {

@@ -13,7 +13,7 @@ using System;
 /// <summary>
 /// Per-shape clickable-point sets for the Add-Component wizard.
 ///
-/// ADR_AF_0008 §3 (SUPERSEDED LAYOUT-AVATAR-001 §3) shrank each multi-pin shape's
+/// ADR_AF_0008 §3 shrank each multi-pin shape's
 /// click set to the verified set of non-collinear anchors the
 /// <see cref="WelvalixComponentInterpolator"/> then expands linearly into the full
 /// per-pin layout. The user clicks 2 anchor points per side (DIP: 4 anchors —
@@ -42,7 +42,7 @@ public static class WelvalixComponentTemplate
     ///
     /// Numbering is strict CCW from Pin 1, anchored at the physical first pin
     /// (matches the canvas's pinOrigin anchor + ApplyPixelsToState orientation
-    /// funnel — the user's REWORK-002 / USER_WELVALIX_0003 contract: Pin 1 sits at the
+    /// funnel — the user's contract: Pin 1 sits at the
     /// component's pin-1 marker and the numbering flows CCW from there).
     /// DIP intermediate pins live ALONG the side's line; QFP intermediate pins ride
     /// the side's linear segment too. Connector follows the same linear-along-line
@@ -153,7 +153,7 @@ public static class WelvalixComponentTemplate
     /// its first and last pin.
     ///
     /// The general routine the wizard awaits for the <c>.75</c> / <c>1.25</c>
-    /// size-variant rects (LAYOUT-AVATAR-006): when all sides are equal
+    /// size-variant rects: when all sides are equal
     /// (<paramref name="firstSideCount"/> == totalPins / 4) it matches the square
     /// QFP anchor bank.
     /// </summary>
@@ -186,8 +186,8 @@ public static class WelvalixComponentTemplate
 
     /// <summary>
     /// The 2N clickable anchor pins for a ROW-MAJOR <paramref name="rows"/> ×
-    /// <paramref name="cols"/> rectangular matrix (the atlas auto-pack manifest
-    /// DWM-GRID-001). <paramref name="rows"/> >= 1 (1 = a plain <paramref name="cols"/>-pin
+    /// <paramref name="cols"/> rectangular matrix (the atlas auto-pack manifest).
+    /// <paramref name="rows"/> >= 1 (1 = a plain <paramref name="cols"/>-pin
     /// strip); <paramref name="cols"/> >= 2. Totals 2*R.
     ///
     /// Click order: row 0 takes anchors [0]=(pin 1, top-left) then [1]=(pin cols, top-right);

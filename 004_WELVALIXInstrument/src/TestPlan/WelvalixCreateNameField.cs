@@ -10,7 +10,7 @@ namespace WELVALIX.Instrument.TestPlan;
 
 /// <summary>
 /// Live-name state for the ADD/EDIT component dialogs' Name TextBox
-/// (USER_WELVALIX_0003 manual-override semantic — auto-fills until the user types
+/// (manual-override semantic — auto-fills until the user types
 /// into it, then never overwrites their entry).
 ///
 /// The field is left blank until the user gives it a name (ADR_AF_0020): no
@@ -41,7 +41,7 @@ namespace WELVALIX.Instrument.TestPlan;
 /// that wires Loaded / SelectionChanged / TextChanged to these calls.
 ///
 /// SRS ref: [WELVALIX.CREATE-WIZARD.001] for the WPF wiring; the state machine
-/// itself has no SRS item — it's the FEATURE-BUG-FIX USER_WELVALIX_0003 mechanism.
+/// itself has no SRS item — it's the manual-override mechanism.
 /// </summary>
 public sealed class WelvalixCreateNameField
 {

@@ -8,13 +8,13 @@ namespace WELVALIX.Instrument.TestPlan;
 using System;
 
 /// <summary>
-/// Pan-invariant crosshair stroke sizing (REWORK-002 §1.4).
+/// Pan-invariant crosshair stroke sizing.
 ///
 /// A crosshair is a screen-space construction marker: its stroke thickness
 /// must read identically at every zoom and Zoom-to-Panel. The crosshair
 /// renders INSIDE the ScaleTransform that carries the panel and the zoom
 /// (a crosshair must land under the panel's actual contact — Zoom-to-Panel
-/// QA — so it CANNOT be a panel-excluded layer like the WELVALIX.LOUPE-001
+/// QA — so it CANNOT be a panel-excluded layer like the loupe
 /// indicator), so its stroke gets counter-compensated by the visual's actual
 /// combined linear scale: stroke = baseDip / linearScale,
 /// linearScale = sqrt(|ScaleX * ScaleY|).

@@ -11,7 +11,7 @@ using System.Linq;
 
 /// <summary>
 /// The add-pin tool's domain-picker model
-/// ([WELVALIX.INTERACTION-PALETTE.001], supersedes LOCATION-TASK-002 §1.1):
+/// ([WELVALIX.INTERACTION-PALETTE.001]):
 /// domain switching is a Common-plate operation via this picker, nothing else.
 /// </summary>
 /// <param name="Visible">Shown only while at least one Common component exists and

@@ -14,7 +14,7 @@ using System.Linq;
 /// <summary>
 /// Domain membership: a pin's domain comes from its component's
 /// CommonDomain (a Common component's own Uid domain) — the per-pin BatchGroupId
-/// mirror is retired ([WELVALIX.DOMAIN-MEMBERSHIP.001], [WELVALIX.DATA.002], BUG 2026-07-28):
+/// mirror is retired ([WELVALIX.DOMAIN-MEMBERSHIP.001], [WELVALIX.DATA.002]):
 /// the <c>"BatchGroup"</c> admission path, the singleton migration, and the
 /// settle-time rehome are gone. Free of WPF; shared by the canvas (colouring),
 /// DomainColorCanvasHarness (assertions), and the test-cycle (success gates).

@@ -13,7 +13,7 @@ namespace WELVALIX.Instrument.TestPlan;
 /// component selection routes to <see cref="Target"/>=
 /// <see cref="WelvalixEditTarget.Component"/>; deselect to
 /// <see cref="Target"/>=<see cref="WelvalixEditTarget.None"/>. Carried forward
-/// unchanged per ADR_AF_0020 — SYDEBUG-001's component-pick path reuses this
+/// unchanged per ADR_AF_0020 — the component-pick path reuses this
 /// exact state-machine verbatim for shape:connector freeform, only the WPF
 /// <see cref="WELVALIX.Instrument.WelvalixInstrumentCanvas"/> resolver picks up on a pin
 /// vs. a component uid at the click point.

@@ -8,7 +8,7 @@ namespace WELVALIX.Instrument.TestPlan;
 using System.Linq;
 
 /// <summary>
-/// SYDEBUG-002: "Last-clicked component" resolution for the Create
+/// "Last-clicked component" resolution for the Create
 /// Footprint combo's current-index cursor.
 ///
 /// Returns the component uid the canvas's last primary-button LeftUp landed
