@@ -1,6 +1,6 @@
-// A1: the app's own start path under Avalonia.Headless — App, then MainWindow on the runtime
+// The app's own start path under Avalonia.Headless — App, then MainWindow on the runtime
 // folder the build ships (settings/ and instruments/ beside the executable), showing
-// MainDisplayView with its section grid and action strip. A3: the UI-test harness counts passes
+// MainDisplayView with its section grid and action strip. The UI-test harness counts passes
 // and failures and stops acting once cancelled.
 using Avalonia;
 using Avalonia.Controls;

@@ -1,7 +1,7 @@
 // Plan authoring through the app's own views under Avalonia.Headless: every shape and size the
-// Create-Component form offers gives a component with that many pins (D2); the PCB Navigator shows
-// the board and follows the selection (D5); the test point tree selects pins and components both
-// ways (D6); the mini scopes show the selected pin's component with its goldens (D7).
+// Create-Component form offers gives a component with that many pins; the PCB Navigator shows
+// the board and follows the selection; the test point tree selects pins and components both
+// ways; the mini scopes show the selected pin's component with its goldens.
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;

@@ -1,4 +1,4 @@
-// Plan authoring through the app's editor (jobs D1-D4, D8): a PCB image copied into the plan's
+// Plan authoring through the app's editor: a PCB image copied into the plan's
 // images/ folder and referenced; components placed with the wizard state the PCB view drives (two
 // pins from two clicks, a connector row by row, Escape drops the run); rename and delete; the
 // sequence sort; clear golden, no-test and skip shorts; a golden captured in Capture mode saved to

@@ -1,4 +1,4 @@
-// Basic mode on the instrument stand-in (jobs F2, F3), through the main window as the app joins it:
+// Basic mode on the instrument stand-in, through the main window as the app joins it:
 // the Compare pill latches the live part as golden, then the readout view holds each newly settled
 // DUT, the scope reads the match and every compare saves a PNG snapshot that the Recent Compares
 // strip lists. Auto Freeze holds the last stable trace while the probe is lifted and releases it;

@@ -1,4 +1,4 @@
-// Basic mode without the instrument (jobs F1, F4, F5): the Basic pill switches the main window's
+// Basic mode without the instrument: the Basic pill switches the main window's
 // section grid to the five Basic sections, shows Compare and Auto Freeze, and the reference gallery
 // holds a card per reference signature; the Recent Compares strip pages through saved snapshots
 // (first / previous / next / last) and a click recalls one onto the scope, a second click clears it;

@@ -1,6 +1,6 @@
-// L1: AutomationEngine runs workflow JSON through a caller's IAutomationContext, joined to the
-// MessageBus by MessageBusAutomationBridge. L2: run-sequence JSON, complete-on rules, flat
-// requests and instrument headers. L3: CalWorkflowCompiler turns a step table into a workflow.
+// AutomationEngine runs workflow JSON through a caller's IAutomationContext, joined to the
+// MessageBus by MessageBusAutomationBridge. Run-sequence JSON, complete-on rules, flat
+// requests and instrument headers. CalWorkflowCompiler turns a step table into a workflow.
 using System.Text.Json;
 using WELVALIX.Core.Automation;
 using WELVALIX.Core.Calibration;

@@ -1,4 +1,4 @@
-// L7: serial/LAN clients. JsonFrameReader's STX/ETX framing (SystemSerialPort itself needs a
+// Serial/LAN clients. JsonFrameReader's STX/ETX framing (SystemSerialPort itself needs a
 // hardware port), and FixtureClient / DmmClient talking to 127.0.0.1 listeners started here.
 using System.Net;
 using System.Net.Sockets;

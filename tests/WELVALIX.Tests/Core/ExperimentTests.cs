@@ -1,4 +1,4 @@
-// L4: ExperimentFile load/save with its legacy migrations, and InstrumentLibrary / PillDirectory
+// ExperimentFile load/save with its legacy migrations, and InstrumentLibrary / PillDirectory
 // bookkeeping. Also the shipped instruments/ descriptors read by DescriptorLoader (and its
 // bad-file skip), which the descriptor-aware InstrumentLibrary.AddInstrument uses.
 using WELVALIX.Core.Experiments;

@@ -1,7 +1,7 @@
-// H1: the recording chain built with the Core classes the way MainWindow's constructor builds it
+// The recording chain built with the Core classes the way MainWindow's constructor builds it
 // (MessageBus, buffer manager + bus adapter, pause gate, session-file consumer and lifecycle,
 // buffer store, playback controller + transport adapter); the UI dispatcher is a FIFO queue.
-// H2: automation.start messages on the bus land in runs/ through WorkflowAuditWriter.
+// automation.start messages on the bus land in runs/ through WorkflowAuditWriter.
 using WELVALIX.Core.Automation;
 using WELVALIX.Core.Comms;
 using WELVALIX.Core.Recording;

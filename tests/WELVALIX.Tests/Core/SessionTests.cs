@@ -1,4 +1,4 @@
-// L5: session utilities - the JSONL measurement loader, file navigation, the one-shot move of
+// Session utilities - the JSONL measurement loader, file navigation, the one-shot move of
 // legacy sessions/ files into results/<folder>/, and session file naming.
 using WELVALIX.Core.Comms;
 using WELVALIX.Core.Session;

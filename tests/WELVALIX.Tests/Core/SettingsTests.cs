@@ -1,4 +1,4 @@
-// Settings and L6 files: SystemSettings save/load and SettingsMutator patching, run configs (.utr),
+// Settings and related files: SystemSettings save/load and SettingsMutator patching, run configs (.utr),
 // LanguageManager language packs (languages/*.csv), export file naming and CSV title stamping.
 using System.Text.Json;
 using WELVALIX.Core.Localization;

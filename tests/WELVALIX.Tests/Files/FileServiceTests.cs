@@ -1,4 +1,4 @@
-// Test plan and UUT files through WelvalixTestPlanFileService (jobs C1-C7), with its real prompt
+// Test plan and UUT files through WelvalixTestPlanFileService, with its real prompt
 // windows answered under Avalonia.Headless and the file picker answered by a stand-in storage
 // provider: the File menu flyout reaching Open Plan, a new plan written and read back, a legacy plan
 // opened and a .uut refused as a plan, New UUT with and without a plan (and the pills showing it),

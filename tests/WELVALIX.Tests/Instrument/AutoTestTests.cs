@@ -1,4 +1,4 @@
-// Auto and manual test, capture (jobs E1, E2, D8): WelvalixAutoRunner fed synthetic frames labelled by
+// Auto and manual test, capture: WelvalixAutoRunner fed synthetic frames labelled by
 // WelvalixActivityDetector, verdicts recorded into the UUT; walk rules, the probe sequencer.
 using WELVALIX.Instrument.Protocol;
 using WELVALIX.Instrument.TestPlan;

@@ -1,4 +1,4 @@
-// Calibration (job B5): cal text to the stand-in's EEPROM and back, word packing, parsing, verify,
+// Calibration: cal text to the stand-in's EEPROM and back, word packing, parsing, verify,
 // report, cert ID, two-point DAC fit and trim.
 using WELVALIX.Instrument.Cal;
 using WELVALIX.Instrument.Driver;

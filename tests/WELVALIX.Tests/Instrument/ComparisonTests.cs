@@ -1,4 +1,4 @@
-// Comparing curves (jobs B4, F2): the match readout, the component estimator on synthetic R, C and L
+// Comparing curves: the match readout, the component estimator on synthetic R, C and L
 // curves, the short classifier. (The golden classifier is exercised by AutoTestTests.)
 using WELVALIX.Instrument.Models;
 using WELVALIX.Instrument.Protocol;

@@ -1,4 +1,4 @@
-// The stand-in device (jobs B1, B2, B4, L8): enumeration and auto-assignment to an experiment row;
+// The stand-in device: enumeration and auto-assignment to an experiment row;
 // WelvalixManager connecting, adopting the EEPROM calibration and streaming the default 1 kΩ part.
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;

@@ -1,4 +1,4 @@
-// Plan authoring helpers (jobs D2-D4): anchors and pin interpolation, the strip sequence sort (plain
+// Plan authoring helpers: anchors and pin interpolation, the strip sequence sort (plain
 // and per segmented-bus domain), domain membership, the short scan.
 using WELVALIX.Instrument.TestPlan;
 

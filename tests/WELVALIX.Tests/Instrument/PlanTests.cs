@@ -1,4 +1,4 @@
-// Test plans on disk (jobs C2, C3): the .ept JSON save/load round trip, a legacy EPT text plan read
+// Test plans on disk: the .ept JSON save/load round trip, a legacy EPT text plan read
 // through WelvalixPlanReader, and the files the plan reader refuses.
 using WELVALIX.Instrument.TestPlan;
 

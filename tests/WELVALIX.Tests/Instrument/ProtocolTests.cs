@@ -1,4 +1,4 @@
-// Protocol and generator (jobs B1-B3): command records and batches, packet decoding, reassembly and
+// Protocol and generator: command records and batches, packet decoding, reassembly and
 // resync, the steppers and limit envelope through the manager, auto-frequency and auto-voltage.
 using WELVALIX.Instrument.Driver;
 using WELVALIX.Instrument.Manager;

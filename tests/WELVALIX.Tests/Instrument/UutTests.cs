@@ -1,4 +1,4 @@
-// UUT documents (jobs C4-C6, E4, E5): create from a plan, record, save/load, history, retest, amend,
+// UUT documents: create from a plan, record, save/load, history, retest, amend,
 // diff against a changed master and rebase; the plan locator and the .uut load checks.
 using WELVALIX.Instrument.TestPlan;
 using S = WELVALIX.Instrument.TestPlan.WelvalixPlanPinStatus;

@@ -1,4 +1,4 @@
-// Jobs B1, B3, B4 and B5 through WelvalixSession on the instrument stand-in: the connect pill's click
+// WelvalixSession on the instrument stand-in: the connect pill's click
 // streams and a second click disconnects, with comms traffic; a voltage step reaches the device; the
 // probe moved onto 1 µF reads as a capacitor; the calibration's DC output decodes to the EEPROM's
 // ADC counts whatever frequency was set before, the sine and its operating point come back after,

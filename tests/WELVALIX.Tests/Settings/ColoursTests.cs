@@ -1,4 +1,4 @@
-// G2: the colours window filters the brush list, edits a brush by hex, saves the override to
+// The colours window filters the brush list, edits a brush by hex, saves the override to
 // settings/colours.json, and the next start's store applies it to the brush registry; Reset and
 // Reset All put the colour back and drop the override, also after a start that applied it. The
 // store keeps a legacy key under its current name and skips a value it cannot parse.

@@ -1,4 +1,4 @@
-// G3: Help in the top-right toolbar opens the dock at the section of the current help context,
+// Help in the top-right toolbar opens the dock at the section of the current help context,
 // follows context changes and closes with Escape; the manual holds a section for every anchor the
 // app pushes (section anchors and workspace modes).
 using Avalonia.Controls;

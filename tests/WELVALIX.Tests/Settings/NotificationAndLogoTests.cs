@@ -1,5 +1,5 @@
-// G4: the logo's badge counts active notifications and opens the popup; a row runs its action,
-// close keeps the notifications, dismiss all clears the badge. G5/G6: the visible logo carries the
+// The logo's badge counts active notifications and opens the popup; a row runs its action,
+// close keeps the notifications, dismiss all clears the badge. The visible logo carries the
 // app-options menu; the daily-check toggle is saved, and "check for updates now" says it could not
 // reach the update server while the check at start stays silent.
 using Avalonia;

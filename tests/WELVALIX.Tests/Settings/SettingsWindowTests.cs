@@ -1,4 +1,4 @@
-// G1: Settings from the top-right toolbar opens WelvalixSettingsWindow on the main window's session;
+// Settings from the top-right toolbar opens WelvalixSettingsWindow on the main window's session;
 // it shows the current values, a change reaches settings/system_settings.json and the session's
 // thresholds, and the stores it feeds (time zone, compact strip) take the change. The session's
 // reload keeps its thresholds when the file is unreadable. The mini-scope cap is read back at the next start.

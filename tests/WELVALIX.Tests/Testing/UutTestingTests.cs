@@ -1,8 +1,8 @@
-// Testing a UUT (jobs E1 to E5) through the app layer. E1 and E2 on the instrument stand-in with the
+// Testing a UUT through the app layer. Auto test and Previous Pin on the instrument stand-in with the
 // pills joined as the app joins them (signature generator, mode pill with its coordinator, failed
 // tests): a 1 µF pin passes at its golden's 1 kHz while auto-frequency is on, also when the drive was
 // moved elsewhere after the pin playback's last send, a different part fails
-// and is listed, Previous Pin steps back and retests; the verdicts reach the .uut on disk. E3 to E5
+// and is listed, Previous Pin steps back and retests; the verdicts reach the .uut on disk. Failed tests, amend and history
 // on a UUT with recorded results: a failed row selects its pin in the test tree, an amend through the
 // coordinator records the amendment and the pin is retested, the scope's history arrows step back;
 // leaving Manual Test is applied at once (only the amend's capture defers a mode change).
