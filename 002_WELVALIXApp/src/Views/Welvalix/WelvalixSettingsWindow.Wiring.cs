@@ -2,7 +2,7 @@
  * Joins the code-built settings layout (BuildLayout) to the rest of the window: InitializeComponent
  * builds it and binds the named controls the constructor fills, CreateDescWidthResource sizes the
  * description column, and WireCaptureTiming loads the settings file and fills the capture-timing,
- * sounds and layout combos, hooking each to its value handler in WelvalixSettingsWindow.2.
+ * sounds and layout combos, hooking each to its value handler in WelvalixSettingsWindow.Handlers.cs.
  */
 using Avalonia.Controls;
 using Avalonia.Data.Converters;
