@@ -121,7 +121,7 @@ public sealed class WelvalixInstrumentConnectPill : UserControl
             VerticalContentAlignment = VerticalAlignment.Top,
             // Ribbon palette (default) — matches the rest of the Live tab's RPS pills.
             // ColourRibbonBg is pure black per Theme/app.py:155.
-            // status-bar-paired-pills 2026-06-03: palette-brush lookup so
+            // Palette-brush lookup so
             // ConnectPill reads ColourRibbonBg from the runtime resources,
             // matching SystemRpsPill / RibbonConnectPill.
             Background = PillPalette.Brush("colourRibbonBg"),
