@@ -8,7 +8,7 @@ using System.IO;
 namespace WELVALIX.Core.Experiments;
 
 /// <summary>
-/// One-time relocation of experiments from the <c>settings/experiments/</c> to the user-content
+/// One-time relocation of experiments from the old <c>settings/experiments/</c> to the user-content
 /// <c>experiments/</c> directory (so a bare git pull does not wipe them). Idempotent: a second run finds
 /// nothing in the legacy directory and does nothing. Never overwrites an existing canonical file.
 /// Design: docs/plans/2026-06-09-user-content-data-pathway-design.md.
