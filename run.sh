@@ -5,5 +5,5 @@ set -euo pipefail
 cd "$(dirname "$0")"
 stubs/ftd2xx/build.sh "$PWD/stubs/ftd2xx/bin" >/dev/null
 export LD_LIBRARY_PATH="$PWD/stubs/ftd2xx/bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
-dotnet build 002_WELVALIXApp/WELVALIX.App.csproj -v q -nologo -clp:ErrorsOnly
-exec 002_WELVALIXApp/bin/Debug/net10.0/WELVALIX26.App "$@"
+dotnet build WELVALIX.App/WELVALIX.App.csproj -v q -nologo -clp:ErrorsOnly
+exec WELVALIX.App/bin/Debug/net10.0/WELVALIX26.App "$@"
