@@ -1,12 +1,14 @@
 // Plan authoring through the app's own views under Avalonia.Headless: every shape and size the
 // Create-Component form offers gives a component with that many pins; the PCB Navigator shows
 // the board and follows the selection; the test point tree selects pins and components both
-// ways; the mini scopes show the selected pin's component with its goldens.
+// ways; the mini scopes show the selected pin's component with its goldens; Mark No Test after a
+// component click marks the pin the board shows as selected.
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
+using WELVALIX.App.Controls;
 using WELVALIX.App.Views.Welvalix;
 using WELVALIX.Core.UI.Welvalix;
 using WELVALIX.Instrument.TestPlan;
@@ -139,7 +141,7 @@ public sealed class AuthoringViewTests
     [AvaloniaFact]
     public void Mini_scopes_show_the_pins_of_the_selected_pins_component_with_their_goldens()
     {
-        const string id = WELVALIX.App.Welvalix.WelvalixSession.InstrumentId;
+        var id = "author-" + Guid.NewGuid().ToString("N");
         var plan = Plans.Sample();
         plan.Pins[1].GoldenSignature = null;
         WelvalixPlanStore.Instance.Set(id, plan, "");
@@ -154,6 +156,27 @@ public sealed class AuthoringViewTests
         Assert.Empty(scopes.Scopes[1].GetTraces());
         window.Close();
         WelvalixPinSelectionStore.Instance.Set(id, "");
+        WelvalixPlanStore.Instance.Set(id, null, "");
+    }
+
+    [AvaloniaFact]
+    public void Mark_no_test_after_a_component_click_marks_the_first_pin_the_board_shows()
+    {
+        var id = "author-" + Guid.NewGuid().ToString("N");
+        var plan = Plans.Sample();
+        WelvalixPlanStore.Instance.Set(id, plan, "");
+        var pill = new WelvalixPcbImagePill(id);
+        var window = Show(pill);
+        var mark = pill.GetLogicalDescendants().OfType<WelvalixPillButton>().Single(b => b.Label == "Mark as No Test");
+
+        WelvalixComponentSelectionStore.Instance.Set(id, "R1");
+        Dispatcher.UIThread.RunJobs();
+        Click(mark.GetLogicalDescendants().OfType<Button>().Single());
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal(new[] { "A" }, plan.Pins.Where(p => p.NoTest).Select(p => p.Uid));
+        Assert.Equal("Un-mark No Test", mark.Label);
+        window.Close();
         WelvalixPlanStore.Instance.Set(id, null, "");
     }
 }

@@ -13,7 +13,7 @@ namespace WELVALIX.App.Views.Welvalix
     {
         public WelvalixMiniScopesPill(string instrumentId)
         {
-            _inner = new WelvalixMiniScopesView();
+            _inner = new WelvalixMiniScopesView(instrumentId);
             Content = _inner;
         }
 

@@ -34,7 +34,7 @@ public partial class WelvalixMiniScopesView : UserControl
     /// </summary>
     private const double CellMargin = 2;
     private const double PresentBorder = 3;
-    private readonly string _instrumentId = "welvalix";
+    private readonly string _instrumentId;
 
     private readonly IBrush _presentBrush = PillPalette.Brush("WelvalixGreen");
 
@@ -62,8 +62,9 @@ public partial class WelvalixMiniScopesView : UserControl
     /// <summary>The live mini-scope WelvalixPlots, in cell order (tests read their trace/range state).</summary>
     public IReadOnlyList<WelvalixPlot> Scopes => _scopes;
 
-    public WelvalixMiniScopesView()
+    public WelvalixMiniScopesView(string instrumentId)
     {
+        _instrumentId = instrumentId;
         InitializeComponent();
 
         // Resize on every layout pass (which runs AFTER Arrange), not on SizeChanged: the grid can

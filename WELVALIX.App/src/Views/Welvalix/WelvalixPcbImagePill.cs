@@ -424,10 +424,11 @@ public class WelvalixPcbImagePill : UserControl
         };
         _inner.ClearGoldenRequested += _onClearGolden;
 
-        // Mark No Test toggles whatever pin is currently selected.
+        // Mark No Test toggles the pin the view shows as selected: the clicked pin, or the first
+        // pin of a clicked component.
         _onMarkNoTest = () =>
         {
-            string? pinUid = WelvalixPinSelectionStore.Instance.Get(_instrumentId);
+            string? pinUid = _inner.SelectedPinUid;
             if (string.IsNullOrEmpty(pinUid)) return; // no pin selected → no-op
             // Toggles rather than sets, so a second request on the same pin undoes the mark;
             // RefreshMarkNoTestLabel keeps the menu wording in step with which way it will go.
@@ -768,6 +769,7 @@ public class WelvalixPcbImagePill : UserControl
             .OrderBy(p => p.PinNumber)
             .FirstOrDefault();
         if (firstPin is not null) _inner.SelectedPinUid = firstPin.Uid;
+        RefreshMarkNoTestLabel();
         // Centres only when the view's AutoCentre is on; unlike the pin path, it does not check
         // for auto-repeat.
         if (_inner.AutoCentre) _inner.CentreOnComponent(compUid);
@@ -779,7 +781,7 @@ public class WelvalixPcbImagePill : UserControl
     {
         // With no selection, no plan or an unknown uid, the view gets false, so the label offers
         // to mark.
-        string? pinUid = WelvalixPinSelectionStore.Instance.Get(_instrumentId);
+        string? pinUid = _inner.SelectedPinUid;
         var (plan, _) = WelvalixPlanStore.Instance.Get(_instrumentId);
         var pin = plan?.Pins.FirstOrDefault(p => p.Uid == pinUid);
         _inner.SetMarkNoTestState(pin?.NoTest == true);
@@ -787,11 +789,11 @@ public class WelvalixPcbImagePill : UserControl
 
     private void ApplyCurrentSelection()
     {
-        // The label is refreshed first so it follows the pin even when the rest of this method
-        // returns early.
-        RefreshMarkNoTestLabel();
         string? pinUid = WelvalixPinSelectionStore.Instance.Get(_instrumentId);
         _inner.SelectedPinUid = pinUid;
+        // The label is refreshed before any return below, so it follows the pin the view now
+        // shows.
+        RefreshMarkNoTestLabel();
         // A null selection clears the view's pin but leaves its selected component in place.
         if (pinUid is null) return;
         // Resolve pin → component and keep that component's body in view.
