@@ -61,9 +61,8 @@ public static class SectionBuilders
         // through as is.
         var wrappedOnParameter = WrapForHelpAnchor(onParameter, setHelpContext, section.HelpAnchor);
         // Unknown types go to the unwired overload, which is called without a column count and so
-        // resets the static field to its default of 2 for that build; deviceType maps to a plain
-        // text placeholder in this switch, and liveStatus needs no callback because it has no
-        // inputs.
+        // resets the static field to its default of 2 for that build; deviceType gets the DUT
+        // arguments as well, and liveStatus needs no callback because it has no inputs.
         return section.Type switch
         {
             "rangeSelector" => BuildRangeSelectorWired(section, wrappedOnParameter),
@@ -84,7 +83,8 @@ public static class SectionBuilders
             "stepCount" => BuildStepCountWired(section, wrappedOnParameter),
             "stepClamp" => BuildStepClampWired(section, wrappedOnParameter),
             "liveStatus" => BuildLiveStatus(section),
-            "deviceType" => BuildPlaceholder(section, "Device Type selector"),
+            "deviceType" => BuildDeviceTypeWired(section, wrappedOnParameter, dutIconResolver, isDutSelected, isDutVisible,
+                dutHelpAnchorLookup, setHelpContext, dutSubset, buttonOnBlack),
             "acquisitionMode" => BuildAcquisitionModeWired(section, wrappedOnParameter),
             _ => Build(section),
         };
